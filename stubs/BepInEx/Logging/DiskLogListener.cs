@@ -1,0 +1,28 @@
+// Stand-in for BepInEx.Logging.DiskLogListener: appends each log event to <root>/BepInEx/LogOutput.log.
+using System.IO;
+
+namespace BepInEx.Logging
+{
+    public class DiskLogListener : ILogListener
+    {
+        private readonly StreamWriter _writer;
+
+        public DiskLogListener()
+        {
+            // Shared so the log can be read while it is being written.
+            var file = new FileStream(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"),
+                FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+            _writer = new StreamWriter(file) { AutoFlush = true };
+        }
+
+        public void LogEvent(object sender, LogEventArgs eventArgs)
+        {
+            lock (_writer) _writer.WriteLine(eventArgs.ToString());
+        }
+
+        public void Dispose()
+        {
+            lock (_writer) _writer.Dispose();
+        }
+    }
+}

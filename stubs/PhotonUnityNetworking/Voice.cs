@@ -1,0 +1,73 @@
+// Stand-in for Photon Voice (core, Unity and PUN parts): voice connection, recorder and speaker components that keep their settings, with no audio.
+using System.Runtime.CompilerServices;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace Photon.Voice
+{
+    public interface ILevelMeter
+    {
+        float CurrentAvgAmp { get; }
+    }
+
+    // A voice client of its own; the stand-in never connects it.
+    public class LoadBalancingTransport : LoadBalancingClient
+    {
+    }
+}
+
+namespace Photon.Voice.Unity
+{
+    public class VoiceConnection : MonoBehaviour
+    {
+        public Photon.Voice.LoadBalancingTransport Client { get; } = new Photon.Voice.LoadBalancingTransport();
+
+        public Recorder PrimaryRecorder { get; set; }
+    }
+
+    public class Recorder : MonoBehaviour
+    {
+        public object InputFactory { get; set; }
+
+        public byte InterestGroup { get; set; }
+
+        // No audio is captured, so there is nothing to measure.
+        public Photon.Voice.ILevelMeter LevelMeter => null;
+
+        public bool RecordingEnabled { get; set; }
+
+        public int[] TargetPlayers { get; set; }
+
+        public bool TransmitEnabled { get; set; }
+
+        // Restarting only makes sense while recording.
+        public bool RestartRecording() => RecordingEnabled;
+    }
+
+    public class Speaker : MonoBehaviour
+    {
+    }
+}
+
+namespace Photon.Voice.PUN
+{
+    public class PunVoiceClient : Photon.Voice.Unity.VoiceConnection
+    {
+        private static PunVoiceClient instance;
+
+        private void Awake()
+        {
+            if (instance == null) instance = this;
+        }
+
+        private void OnDestroy()
+        {
+            if (instance == this) instance = null;
+        }
+
+        // Called for each remote voice in Photon Voice; the stand-in carries no voices, so only patches reach it.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected virtual Photon.Voice.Unity.Speaker InstantiateSpeakerForRemoteVoice(int playerId, byte voiceId, object userData) =>
+            new GameObject("Speaker " + playerId).AddComponent<Photon.Voice.Unity.Speaker>();
+    }
+}
