@@ -10,6 +10,7 @@ namespace Steamworks.StandIn
         internal static bool Started;
         internal static ulong LocalId;
         internal static List<ulong> Friends = new List<ulong>();
+        public static string LastOverlay;
         private static readonly Dictionary<ulong, string> Names = new Dictionary<ulong, string>();
         private static ulong _lobbies;
 

@@ -8,5 +8,8 @@ namespace Steamworks
     {
         public static IEnumerable<Friend> GetFriends() =>
             StandIn.Steam.Friends.Select(id => new Friend(new SteamId { Value = id })).ToList();
+
+        /// <summary>The overlay isn't drawn; the last request is kept so a caller can see it was made.</summary>
+        public static void OpenUserOverlay(SteamId id, string type) => StandIn.Steam.LastOverlay = type + ":" + id.Value;
     }
 }

@@ -13,6 +13,15 @@ namespace Photon.Voice
     // A voice client of its own; the stand-in never connects it.
     public class LoadBalancingTransport : LoadBalancingClient
     {
+        /// <summary>The interest groups this voice client listens to; no audio travels, so only the set is kept.</summary>
+        public readonly System.Collections.Generic.HashSet<byte> Groups = new System.Collections.Generic.HashSet<byte>();
+
+        public bool OpChangeGroups(byte[] groupsToRemove, byte[] groupsToAdd)
+        {
+            if (groupsToRemove != null) foreach (byte g in groupsToRemove) Groups.Remove(g);
+            if (groupsToAdd != null) foreach (byte g in groupsToAdd) Groups.Add(g);
+            return true;
+        }
     }
 }
 

@@ -1,0 +1,137 @@
+// Stand-in harness for the game's flow: boots the managers and main menu, hosts or joins a room, moves the run and chats.
+using System.Linq;
+using Photon.Pun;
+using UnityEngine;
+
+namespace StandIn
+{
+    /// <summary>
+    /// StandIn.Game (the example host drives the game through these; each needs frames run by UnityEngine.StandIn.Loop):
+    ///   Game.Boot()              Makes the persistent managers (one DontDestroyOnLoad "Game" object with GameManager,
+    ///                            RunManager, StatsManager, SteamLobbyManager, MenuManager and pages, ...), registers the
+    ///                            "Player" prefab with the Photon stand-in and generates the main menu level. Call once,
+    ///                            after Steamworks.StandIn.Steam.Start and after Photon.StandIn.Server.Address is set;
+    ///                            before or after the plug-in is loaded (after it, GameManager.Awake is patched too).
+    ///   Game.Host(string room)   Makes NetworkManager (its OnEnable marks Photon as initialised) and NetworkConnect, opens
+    ///                            a Steam lobby, connects, creates the room (PublishUserId) and takes everyone to the lobby menu.
+    ///   Game.Join(string room)   The same, joining the room; the game then follows the master to the level being played.
+    ///   Game.NextLevel()         Master: from the lobby menu presses Start (into the first level); otherwise moves the run on
+    ///                            (level -> shop -> truck lobby -> next level).
+    ///   Game.Shop()              Master: straight to the shop.
+    ///   Game.Lobby()             Master: back to the lobby menu.
+    ///   Game.Chat(string text)   Says a line in chat (every player's log shows "Chat NAME: text").
+    ///   Game.Describe()          One status line: level and its state, room open/closed, players, master.
+    /// </summary>
+    public static class Game
+    {
+        public static void Boot()
+        {
+            var root = new GameObject("Game");
+            Object.DontDestroyOnLoad(root);
+            root.AddComponent<GameManager>();
+            root.AddComponent<DataDirector>();
+            root.AddComponent<BuildManager>();
+            root.AddComponent<HUDCanvas>();
+            root.AddComponent<StatsManager>();
+            root.AddComponent<SteamManager>();
+            root.AddComponent<SteamLobbyManager>();
+            root.AddComponent<GameDirector>();
+            root.AddComponent<ItemManager>();
+            root.AddComponent<RunManager>().runManagerPUN = View<RunManagerPUN>(root, "Run Manager PUN", 1);
+            View<PunManager>(root, "Pun Manager", 2);
+            root.AddComponent<SessionManager>();
+            root.AddComponent<ChatManager>();
+            root.AddComponent<InputManager>();
+            root.AddComponent<LoadingUI>();
+            root.AddComponent<ResultScreenUI>();
+            root.AddComponent<PlayerController>();
+            root.AddComponent<PlayerCollisionStand>();
+            root.AddComponent<Inventory>();
+            root.AddComponent<CursorManager>();
+            root.AddComponent<MenuCursor>();
+            var menus = root.AddComponent<MenuManager>();
+
+            var main = Page<MenuPageMain>(menus, MenuPageIndex.Main, "Main Menu");
+            main.tutorialButton = Button(main, "Tutorial", null).gameObject;
+            var lobby = Page<MenuPageLobby>(menus, MenuPageIndex.Lobby, "Lobby");
+            lobby.startButton = Button(lobby, "Start", lobby.ButtonStart);
+            lobby.inviteButton = Button(lobby, "Invite", () => SteamLobbyManager.instance.OpenSteamOverlayToInvite());
+            lobby.customizeButton = Button(lobby, "Customize", null);
+            Page<MenuPageEsc>(menus, MenuPageIndex.Pause, "Paused");
+
+            Photon.StandIn.Prefabs.Register("Player", PlayerAvatar.Make);
+            new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        }
+
+        static T View<T>(GameObject root, string name, int viewId) where T : Component
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(root.transform);
+            go.AddComponent<PhotonView>().ViewID = viewId;
+            return go.AddComponent<T>();
+        }
+
+        static T Page<T>(MenuManager menus, MenuPageIndex index, string header) where T : Component
+        {
+            var go = new GameObject("Menu Page " + header);
+            go.transform.SetParent(menus.transform);
+            go.SetActive(false);
+            var page = go.AddComponent<MenuPage>();
+            page.menuHeader = go.AddComponent<TMPro.TextMeshProUGUI>();
+            page.menuHeader.text = header;
+            menus.menuPages.Add(new MenuManager.MenuPages { menuPageIndex = index, menuPage = go });
+            return go.AddComponent<T>();
+        }
+
+        static MenuButton Button(Component page, string text, System.Action onClick)
+        {
+            var go = new GameObject("Button " + text);
+            go.transform.SetParent(page.transform);
+            var button = go.AddComponent<MenuButton>();
+            button.buttonTextString = text;
+            button.onClick = onClick;
+            go.AddComponent<MenuSelectableElement>();
+            return button;
+        }
+
+        public static void Host(string room) => Connect(room, true);
+
+        public static void Join(string room) => Connect(room, false);
+
+        static void Connect(string room, bool hosting)
+        {
+            DataDirector.instance.networkServerName = room;
+            if (NetworkManager.instance == null)
+                Object.DontDestroyOnLoad(new GameObject("Network Manager").AddComponent<NetworkManager>().gameObject);
+            if (hosting) SteamLobbyManager.instance.HostLobby(GameManager.instance.lobbyType != GameManager.LobbyTypes.Private);
+            var connect = new GameObject("Network Connect");
+            Object.DontDestroyOnLoad(connect);
+            connect.AddComponent<NetworkConnect>().hosting = hosting;
+        }
+
+        public static void NextLevel()
+        {
+            if (SemiFunc.RunIsLobbyMenu()) MenuPageLobby.instance.startButton.OnSelect();
+            else RunManager.instance.ChangeLevel(true, false);
+        }
+
+        public static void Shop() => RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Shop);
+
+        public static void Lobby() => RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
+
+        public static void Chat(string text) => PlayerAvatar.instance?.photonView.RPC("ChatMessageSendRPC", RpcTarget.All, text);
+
+        public static string Describe()
+        {
+            RunManager run = RunManager.instance;
+            LevelGenerator level = LevelGenerator.Instance;
+            string state = level == null || !level.Generated ? "loading" : GameDirector.instance.currentState.ToString();
+            if (!PhotonNetwork.InRoom) return $"{run.levelCurrent.name} ({state}), not in a room";
+            var room = PhotonNetwork.CurrentRoom;
+            string players = string.Join(", ", PhotonNetwork.PlayerList.Select(p =>
+                p.NickName + (SemiFunc.PlayerAvatarGetFromPhotonPlayer(p) != null ? "" : " (no avatar)")));
+            return $"{run.levelCurrent.name} ({state}), room '{room.Name}' {(room.IsOpen ? "open" : "closed")}, " +
+                $"players {room.PlayerCount}: {players}; master {PhotonNetwork.MasterClient?.NickName}";
+        }
+    }
+}
