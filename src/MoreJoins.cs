@@ -9,7 +9,6 @@ using BepInEx.Bootstrap;
 using Facepunch.Steamworks;
 using HarmonyLib;
 using LateJoinPlus.Client;
-using LateJoinPlus.Control;
 using LateJoinPlus.Core;
 using LateJoinPlus.Guard;
 using LateJoinPlus.Lobby;

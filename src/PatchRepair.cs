@@ -204,7 +204,7 @@ internal static class PatchRepair
 
     internal static int Copies(Expected e)
     {
-        Patches info = Harmony.GetPatchInfo(e.Original);
+        HarmonyLib.Patches info = Harmony.GetPatchInfo(e.Original);
         // If the owner is absent from the target's patch owners, none of its patches can be there.
         if (info == null || !info.Owners.Contains(e.Owner)) return 0;
         IEnumerable<Patch> mine = (e.Kind == "Prefix" ? info.Prefixes

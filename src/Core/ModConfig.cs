@@ -94,6 +94,14 @@ namespace LateJoinPlus.Core
             /// the setting's description accepts.
             /// </summary>
             internal string OtherValue => "Keep" + Key;
+            /// <summary>
+            /// The settings slider's hint: which of the two mods runs this session, from Mode. A
+            /// changed choice applies after a restart.
+            /// </summary>
+            internal string Status =>
+                Mode == "KeepLateJoinPlus" ? Name + " is off this session."
+                : Mode == "KeepOther" || Mode == OtherValue ? "LateJoinPlus is off this session; " + Name + " runs."
+                : "You're asked at the main menu.";
         }
 
         // ---- Bug reports ----

@@ -232,7 +232,7 @@ namespace LateJoinPlus.Join
                 if (Stopped(player, level)) yield break;
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 levelState += part.Send(player);
-                SlowNote($"level state ({part.Name})", watch);
+                SlowNote($"level state ({part.Label})", watch);
                 yield return null; // one part per frame
             }
             Log.Debug($"Sent {levelState} level state update(s) to {Name(player)}.");
@@ -245,7 +245,7 @@ namespace LateJoinPlus.Join
             Log.Debug($"Level snapshot to {Name(player)}{(sentMap ? " sent." : " not sent.")}");
 
             // Tell everyone already here who they are, so their voices reach him.
-            int ahead = Vouch.ForOthers(player, isFirst: true);
+            int ahead = Vouch.ForOthers(player, full: true);
             Log.Debug($"Vouched for {ahead} other player(s) to {Name(player)}.");
 
             // Keep vouching until he is loaded: every 5 s, every 15 s once the join looks slow.
@@ -275,7 +275,7 @@ namespace LateJoinPlus.Join
                 if (Time.unscaledTime >= nextVouch)
                 {
                     nextVouch = Time.unscaledTime + vouchEvery;
-                    ahead = Vouch.ForOthers(player, isFirst: false);
+                    ahead = Vouch.ForOthers(player, full: false);
                     Log.Debug($"Still loading; vouched again for {ahead} player(s) to {Name(player)}.");
                 }
                 yield return new WaitForSeconds(0.5f);

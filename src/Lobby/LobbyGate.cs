@@ -228,18 +228,18 @@ internal static class LobbyGate
     }
 
     /// <summary>
-    /// Acts only when the open/closed decision changes, unless force is set; it records the
+    /// Acts only when the open/closed decision changes, unless forceSteam is set; it records the
     /// decision before acting, so a failed open or close is not retried until the decision changes
     /// or something forces it.
     /// </summary>
-    internal static void Apply(string reason, bool force = false)
+    internal static void Apply(string reason, bool forceSteam = false)
     {
         if (!PunGate.Ready || !PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom)
         {
             return;
         }
         bool open = JoinAllowedNow();
-        if (!force && _appliedState.HasValue && _appliedState.Value == open)
+        if (!forceSteam && _appliedState.HasValue && _appliedState.Value == open)
         {
             return;
         }

@@ -184,7 +184,7 @@ namespace LateJoinPlus.Lobby
             // loop.
             foreach (var method in Harmony.GetAllPatchedMethods().ToList())
             {
-                Patches patches = Harmony.GetPatchInfo(method);
+                HarmonyLib.Patches patches = Harmony.GetPatchInfo(method);
                 if (patches == null) continue;
                 foreach (var p in patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers).Concat(patches.Finalizers).ToList())
                 {

@@ -241,7 +241,7 @@ namespace LateJoinPlus.Menu
         /// A notice that does not belong to any one player's join feed, such as having
         /// been moved somewhere far away.
         /// </summary>
-        internal static void ShowNotice(string text, float seconds)
+        internal static void ShowNotice(string text, float seconds = 4f)
         {
             _notice = text;
             // Unscaled time, so pausing or a changed time scale does not stretch the notice.

@@ -91,7 +91,7 @@ internal static class AdminActions {
             message = L.NF("{0} is already on the floor.", who);
             return false;
         }
-        if ((AdminState.PowersOf(AdminRun.GameIdOf(p)) & AdminPowers.NoTumble) != 0) {
+        if ((AdminState.PowersOf(AdminRun.GameIdOf(p)) & AdminState.NoTumble) != 0) {
             message = L.NF("{0} has No tumbling on; switch it off first.", who);
             return false;
         }

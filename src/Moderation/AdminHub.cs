@@ -492,7 +492,7 @@ internal static class AdminHub
             {
                 // Only the host may take items from players' slots.
                 if (action == "itemsslots" && !by.IsLocal) { message = L.N("Only the host can take items from players' slots."); return false; }
-                int removed = AdminItems.Remove(name, Mathf.Clamp(n, 1, 9999), slots: action == "itemsslots");
+                int removed = AdminItems.Remove(name, Mathf.Clamp(n, 1, 9999), slotsToo: action == "itemsslots");
                 done = removed > 0; string item = AdminItems.DisplayName(name);
                 message = done ? L.NF("Removing {0} of {1}.", removed, item) : L.N("Nothing to remove: what's left is in use or has to stay.");
                 toWhom = item; groupId = ""; caption = L.NF("removed {0}", removed);
@@ -564,15 +564,15 @@ internal static class AdminHub
             case "world":
             {
                 // The rows are value tuples, so an unknown id gives a default row with bit 0.
-                var rule = AdminState.World.FirstOrDefault(w => w.id == name);
+                var rule = AdminState.World.FirstOrDefault(w => w.key == name);
                 if (rule.bit == 0) { message = L.NF("This host's LateJoinPlus doesn't know that ({0}).", name); return false; }
                 bool wanted = n != 0;
                 // This counts as done only if the switch really changes, though SetWorld is called
                 // either way.
                 done = ((AdminState.WorldBits & rule.bit) != 0) != wanted;
                 AdminState.SetWorld(rule.bit, wanted);
-                message = L.NF("{0}: {1}.", rule.what, wanted ? "on" : "off");
-                toWhom = rule.what; groupId = "";
+                message = L.NF("{0}: {1}.", rule.label, wanted ? "on" : "off");
+                toWhom = rule.label; groupId = "";
                 caption = wanted ? L.N("on") : L.N("off");
                 break;
             }
@@ -616,7 +616,7 @@ internal static class AdminHub
                 {
                     case "power":
                     {
-                        var row = AdminState.Powers.FirstOrDefault(x => x.id == name);
+                        var row = AdminState.Powers.FirstOrDefault(x => x.key == name);
                         if (row.bit == 0) { message = L.NF("This host's LateJoinPlus doesn't know that ({0}).", name); return false; }
                         // Powers that run on the target's own game need their Admin page.
                         if ((row.bit & 7) != 0 && !HasAdminFeatures(target))
@@ -625,8 +625,8 @@ internal static class AdminHub
                         // This counts as done even when the power already had that value.
                         AdminState.SetPower(them, row.bit, wanted);
                         done = true;
-                        message = L.NF("{0} for {1}: {2}.", row.what, toWhom, wanted ? "on" : "off");
-                        caption = row.what + ": " + (wanted ? L.N("on") : L.N("off"));
+                        message = L.NF("{0} for {1}: {2}.", row.label, toWhom, wanted ? "on" : "off");
+                        caption = row.label + ": " + (wanted ? L.N("on") : L.N("off"));
                         break;
                     }
                     case "heal":

@@ -631,7 +631,7 @@ namespace LateJoinPlus.Moderation
 
             // Keys not in the game's list go to REPOLib. That path records nothing in Given or
             // LoweredUpgrades, so its levels are neither trimmed at join nor watched.
-            if (!AdminCatalog.Upgrades.Any(u => u.key == key))
+            if (!AdminCatalog.Upgrades.Any(u => u.Code == key))
                 return SetModUpgrade(id, name, key, level, out message);
 
             // The game command takes a change, not a level: setting 5 on a player at 2 sends +3,

@@ -321,13 +321,13 @@ namespace LateJoinPlus.Moderation
                 Ui.Panel(new Rect(x, y, w, h), Ui.Alpha(Ui.Fill, Ui.Fill.a * fade), Ui.Alpha(card.Colour, 0.75f * fade), 12f, 1.5f);
                 // A small block in the card's colour
                 float sq = 10f * s;
-                Ui.Panel(new Rect(x + pad, y + (h - sq) / 2f, sq, sq), Ui.Alpha(card.Colour, fade), radius: 5f, border: 1.5f);
+                Ui.Panel(new Rect(x + pad, y + (h - sq) / 2f, sq, sq), Ui.Alpha(card.Colour, fade), radius: 5f, rimWidth: 1.5f);
                 float tx = x + pad + sq + 12f * s;
                 float tw = w - (tx - x) - pad;
                 string title = card.Verb.ToUpperInvariant()
                     + (card.Target.Length > 0 ? "  <color=" + Hex(Ui.Text) + ">" + card.Target + "</color>" : "");
-                Ui.Label(new Rect(tx, y + 6f * s, tw, 26f * s), title, 20f, Ui.Alpha(card.Colour, fade), TextAnchor.MiddleLeft, rich: true);
-                Ui.Label(new Rect(tx, y + 31f * s, tw, 20f * s), card.Sub, 14f, Ui.Alpha(Ui.Muted, fade), TextAnchor.MiddleLeft, rich: true);
+                Ui.Label(new Rect(tx, y + 6f * s, tw, 26f * s), title, 20f, Ui.Alpha(card.Colour, fade), TextAnchor.MiddleLeft);
+                Ui.Label(new Rect(tx, y + 31f * s, tw, 20f * s), card.Sub, 14f, Ui.Alpha(Ui.Muted, fade), TextAnchor.MiddleLeft);
                 y -= h + 8f * s;
             }
         }
@@ -475,7 +475,7 @@ namespace LateJoinPlus.Moderation
                 Rect trail = new Rect(ix + iw - levelW, row, levelW, lineH);
                 if (member.Connecting)
                 {
-                    Ui.Label(new Rect(ix, row, iw - levelW, lineH), "<i>" + name + "</i>" , 18f, Ui.Muted, TextAnchor.MiddleLeft, rich: true);
+                    Ui.Label(new Rect(ix, row, iw - levelW, lineH), "<i>" + name + "</i>" , 18f, Ui.Muted, TextAnchor.MiddleLeft);
                     Ui.Label(trail, L.T("connecting…"), 14f, Ui.Muted, TextAnchor.MiddleRight);
                 }
                 else if (member.Muted)
@@ -602,7 +602,7 @@ namespace LateJoinPlus.Moderation
             Ui.Label(new Rect(ix, row, iw, 32f * s), title, 26f, Ui.Yellow, TextAnchor.MiddleLeft);
             Ui.Label(new Rect(ix, row, iw, 32f * s), Calls.Clock(ring.Left), 18f, frac < 0.25f ? Ui.Orange : Ui.Muted, TextAnchor.MiddleRight);
             row += 32f * s + 4f * s;
-            Ui.Label(new Rect(ix, row, iw, 24f * s), l2, 18f, Ui.Text, TextAnchor.MiddleLeft, rich: true);
+            Ui.Label(new Rect(ix, row, iw, 24f * s), l2, 18f, Ui.Text, TextAnchor.MiddleLeft);
             row += 24f * s;
             Ui.Label(new Rect(ix, row, iw, 24f * s), l3, 14f, Ui.Muted, TextAnchor.MiddleLeft);
             row += 24f * s + 10f * s;

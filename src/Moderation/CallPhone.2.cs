@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using LateJoinPlus.Core;
-using LateJoinPlus.Panels;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;

@@ -240,6 +240,22 @@ namespace LateJoinPlus.Moderation
                 Do("back " + m.Actor, () => CallBack(m));
         }
 
+        private static void EndOtherRow(Rect r, OtherCall row, string spot)
+        {
+            var whole = new Rect(r.x, r.y + 2 * S, r.width, r.height - 4 * S);
+            Ui.Panel(whole, new Color(1, 1, 1, 0.035f), null, 8, 1.5f);
+            float bw = 64 * S, cw = row.SecondsLeft > 0 ? 44 * S : 0f;
+            float tx = whole.x + 10 * S, tw = whole.xMax - tx - bw - cw - 10 * S;
+            var who = (row.Team ? L.T("Team call") + "  ·  " : "") + row.Who;
+            Ui.Label(new Rect(tx, whole.y, tw, whole.height), FitRow(who, 12, tw), 12, Ui.Text);
+            if (row.SecondsLeft > 0)
+                Ui.Label(new Rect(tx + tw, whole.y, cw, whole.height), Calls.Clock(row.SecondsLeft), 11, Ui.Muted, TextAnchor.MiddleRight);
+            // As with "End it for everyone", the first press only arms the button.
+            var key = "endother:" + row.Id;
+            if (Btn(new Rect(whole.xMax - bw - 5 * S, whole.y + 5 * S, bw, whole.height - 10 * S), (Sure(key) ? L.T("Sure?") : L.T("End")).ToUpperInvariant(), Ui.Red, 11, spot, Sure(key)) && Confirm(key))
+                Do("endother " + row.Id, () => Calls.EndForAll(row.Id));
+        }
+
         /// <summary>
         /// The text is measured with the same size and weight the label draws with. A caller must
         /// pass the label's size, or the trimming won't fit.

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using LateJoinPlus.Core;
-using LateJoinPlus.Gameplay;
 using LateJoinPlus.Lobby;
-using LateJoinPlus.UI;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -388,7 +386,7 @@ namespace LateJoinPlus.Moderation
                 string tag = CallOverlay.KeyCap(key);
                 // The chip is the text width plus 12*S of padding, centred under the button.
                 float tag_w = Ui.Width(tag, 11, true) + 12 * S;
-                Ui.Key(c.x - tag_w / 2f, g.yMax + 28 * S, 20 * S, tag, null);
+                Ui.Key(c.x - tag_w / 2f, g.yMax + 28 * S, 20 * S, tag, null, 11);
             }
 
             // This is an invisible hit area with no style and no content. It is called on every

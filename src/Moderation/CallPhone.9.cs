@@ -2,15 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using LateJoinPlus.Achievements;
-using LateJoinPlus.Config;
 using LateJoinPlus.Core;
 using LateJoinPlus.Guard;
-using LateJoinPlus.Messages;
 using LateJoinPlus.Patches;
-using LateJoinPlus.Players;
-using LateJoinPlus.Servers;
-using LateJoinPlus.Voice;
 
 namespace LateJoinPlus.Moderation
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using LateJoinPlus.Core;
-using LateJoinPlus.Generals;
 using LateJoinPlus.Guard;
 using LateJoinPlus.Lobby;
 using LateJoinPlus.Menu;

@@ -41,8 +41,8 @@ namespace LateJoinPlus.Moderation
                 return null;
             }
             int kind = Store.ToInt(f[1]);
-            // Only 0 to 17 are accepted.
-            if (kind < 0 || kind > 17)
+            // Only 0 to 18 are accepted.
+            if (kind < 0 || kind > 18)
             {
                 return null;                    // a kind this build does not know - dropped, not shown blank
             }
@@ -80,6 +80,7 @@ namespace LateJoinPlus.Moderation
                 case HistoryKind.Run: return "Run";
                 case HistoryKind.Admin: return "Admin";
                 case HistoryKind.Imported: return "Imported";
+                case HistoryKind.HostTakeover: return "Host takeover";
                 // Refused falls here.
                 default: return "Refused";
             }
@@ -93,6 +94,7 @@ namespace LateJoinPlus.Moderation
                 case HistoryKind.Ban:
                 case HistoryKind.Block:
                 case HistoryKind.LobbyGuard:
+                case HistoryKind.HostTakeover:
                     return "#ff5a5a";
                 case HistoryKind.Kick:
                 case HistoryKind.Revoke:
@@ -129,7 +131,7 @@ namespace LateJoinPlus.Moderation
                 case HistoryKind.Imported:
                     return "Imported";
                 default:
-                    // LobbyGuard falls here.
+                    // LobbyGuard and HostTakeover fall here.
                     return "Lobby Guard";
             }
         }

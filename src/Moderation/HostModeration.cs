@@ -17,6 +17,8 @@ internal enum Caps
     RunControl = 32,
     Admin = 64,
     StartRun = 128,
+    StartSetting = 256,
+    AdminMenu = 512,
 }
 
 /// <summary>
@@ -41,5 +43,6 @@ internal enum HistoryKind
     Call,
     Run,
     Admin,
-    Imported
+    Imported,
+    HostTakeover
 }

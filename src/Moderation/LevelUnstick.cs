@@ -269,5 +269,16 @@ namespace LateJoinPlus.Moderation
             // tick. _warned is left set, so the same level change gets no second notice.
             _since = 0f;
         }
+
+        /// <summary>
+        /// Lets everyone past the results screen without a notice or history line, for a rescued
+        /// level reload, which logs its own.
+        /// </summary>
+        internal static void SkipResultScreens()
+        {
+            if (!PhotonNetwork.IsMasterClient) return;
+            foreach (var p in Waiting()) OutroDone(p) = true;
+            _since = 0f;
+        }
     }
 }

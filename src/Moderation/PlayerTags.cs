@@ -59,6 +59,12 @@ namespace LateJoinPlus.Moderation
             Store.Write(File, All.Select(p => Store.Line(p.Key, p.Value)), "Personal player tags (LateJoinPlus). Only on this computer.");
         }
 
+        // Toggles only a tag whose state differs, so setting it to what it already is writes nothing.
+        internal static void Set(string steamId, int index, bool on)
+        {
+            if (((Bits(steamId) >> index & 1) == 1) != on) Toggle(steamId, index);
+        }
+
         internal static string Shown(string steamId)
         {
             int bits = Bits(steamId);

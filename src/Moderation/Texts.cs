@@ -162,7 +162,7 @@ namespace LateJoinPlus.Moderation
             threads.FirstOrDefault(x => x.Key == key)
             ?? threads.FirstOrDefault(x => actor > 0 && x.Actor == actor);
 
-        internal static Thread ThreadWith(int actor, bool make)
+        internal static Thread ThreadWith(int actor, bool make = false)
         {
             Load();
             string key = KeyOf(actor);

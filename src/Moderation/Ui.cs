@@ -304,7 +304,7 @@ namespace LateJoinPlus.Moderation
         }
 
         /// <summary>A rimmed button; true on the frame it's clicked.</summary>
-        internal static bool Button(Rect r, string text, Color colour, float size = 14f, bool on = false, bool enabled = true, string spot = null)
+        internal static bool Button(Rect r, string text, Color colour, float size = 14f, bool arm = false, bool enabled = true, string spot = null)
         {
             // Only heights from 24·S up to 28·S are raised; smaller and larger buttons keep their
             // size.
@@ -313,7 +313,7 @@ namespace LateJoinPlus.Moderation
             // Spots is keyed by spot or text, so two controls with the same name overwrite each
             // other and the last one drawn wins.
             Spots[spot ?? text] = r;
-            Panel(r, Alpha(colour, on ? 0.3f : hover ? 0.2f : 0.08f), Alpha(colour, !enabled ? 0.25f : (hover || on) ? 0.95f : 0.6f),
+            Panel(r, Alpha(colour, arm ? 0.3f : hover ? 0.2f : 0.08f), Alpha(colour, !enabled ? 0.25f : (hover || arm) ? 0.95f : 0.6f),
                 6f, 1f);
             if (PhoneLook && Width(text, size, true) > r.width - 10f * S)
             {

@@ -28,6 +28,8 @@ namespace LateJoinPlus.Settings
 
         internal static bool Is(int actor) => false;
 
+        internal static void SetProtected(int actor, bool on) { var p = Get(actor); if (p != null) p.Protected = on; }
+
         /// <summary>
         /// A fresh list on each read; changes made by callers are not kept.
         /// </summary>
@@ -51,6 +53,7 @@ namespace LateJoinPlus.Settings
         internal sealed class Person
         {
             internal int Actor;        // made-up id, out of the way of a real table
+            internal int Number => Actor - FirstActor + 1;   // place in the roster, from 1
             internal string Name;
             internal string SteamId;
             internal bool Host, Mod, Protected, Muted, Cheating, Blocked;

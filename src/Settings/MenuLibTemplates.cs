@@ -560,6 +560,33 @@ namespace LateJoinPlus.Settings
             return string.Join("/", parts);
         }
 
+        /// <summary>
+        /// Drops the game's localisation hooks under root, which would otherwise overwrite this
+        /// mod's text with the game's own on every language refresh.
+        /// </summary>
+        internal static void RemoveLocalization(Transform root)
+        {
+            if (root == null) return;
+            foreach (LocalizationChangedEvent localized in root.GetComponentsInChildren<LocalizationChangedEvent>(true))
+                UnityEngine.Object.DestroyImmediate(localized);
+        }
+
+        internal static void OpenPage(REPOPopupPage page, bool onTop)
+        {
+            if (page != null) page.OpenPage(onTop);
+        }
+
+        /// <summary>
+        /// Puts a slider's hint at its anchored origin; SliderHintPosition keeps it there if
+        /// anything moves it later.
+        /// </summary>
+        internal static void PlaceSliderHint(RectTransform hint)
+        {
+            if (hint == null) return;
+            hint.anchoredPosition = Vector2.zero;
+            if (hint.GetComponent<SliderHintPosition>() == null) hint.gameObject.AddComponent<SliderHintPosition>();
+        }
+
         private static void WarnOnce(string key, string message)
         {
             if (Reported.Add("warning:" + key)) Log.Warn("[MenuLib compatibility] " + message);

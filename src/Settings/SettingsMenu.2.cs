@@ -473,7 +473,7 @@ namespace LateJoinPlus.Settings
                 set(at >= 0 ? options[at] : v);
             }, sv, shown, shown[index])));
         }
-        private static void Confirm(string header, string text, Action yes)
+        internal static void Confirm(string header, string text, Action yes)
         {
             // _asking pauses deferred refreshes while the popup is open. Both answers clear it,
             // and an exception from yes is logged.

@@ -337,7 +337,7 @@ internal static partial class SettingsMenu
         }
         else
         {
-            Text(page, L.F("{0}", _bugDescription), 0.6f, wrap: true);
+            Text(page, L.F("{0}", _bugDescription), 0.6f);
         }
         Button(page, _bugIncludeName ? L.T("Include my name: on") : L.T("Include my name: off"),
             () =>
@@ -414,7 +414,7 @@ internal static partial class SettingsMenu
         int endBlock = Math.Min(BugPreviewBlocks.Count, _bugPreviewBlock + BugPreviewPerPage);
         for (int index = _bugPreviewBlock; index < endBlock; index++)
         {
-            Text(page, L.F("{0}", BugPreviewBlocks[index]), 0.45f, wrap: true);
+            Text(page, L.F("{0}", BugPreviewBlocks[index]), 0.45f);
         }
         // Counts every block up to the end of this page, earlier pages included, so the hidden
         // counts below are what comes after this page.
@@ -513,7 +513,7 @@ internal static partial class SettingsMenu
         }
         else
         {
-            Text(page, BugReport.Shown(_bugResult.Error), 0.52f, wrap: true, itemColour: Orange);
+            Text(page, BugReport.Shown(_bugResult.Error), 0.52f, colour: Orange);
             if (_bugResult.RetryAfter > 0)
             {
                 Text(page, C(Grey, L.F("The server asked you to wait {0} seconds.", _bugResult.RetryAfter)), 0.48f);

@@ -147,12 +147,12 @@ namespace LateJoinPlus.Settings
                             {
                                 _banChoice = v;
                                 if (banButton != null)
-                                    banButton.SetText(BanLabel, 0.55f);
+                                    banButton.labelTMP.text = BanLabel();
                             }).rectTransform, 0f, 0f);
                         // The click reads _banChoice when it happens, so it uses whatever length
                         // is selected at that moment.
                         page.AddElementToScrollView(sv => (banButton = OwnElement<REPOButton>(
-                            MenuAPI.CreateREPOButton(BanLabel,
+                            MenuAPI.CreateREPOButton(BanLabel(),
                                 () => Settings.PlayerRemove.Confirm(actor, true,
                                     Settings.PlayerRemove.DurationOf(_banChoice)), sv))).rectTransform, 0f, 0f);
                         Text(page, C(Grey, L.T("This lobby: until the lobby closes. Longer: also on your Block List, so they can't join any of your lobbies until it ends.")),0.45f);
@@ -172,7 +172,8 @@ namespace LateJoinPlus.Settings
             {
                 Heading(page, "For you", first);
                 first = false;
-                page.AddElementToScrollView(sv => (RectTransform)OwnElement<REPOButton>(
+                REPOButton muteButton = null;
+                page.AddElementToScrollView(sv => (RectTransform)(muteButton = OwnElement<REPOButton>(
                     MenuAPI.CreateREPOButton(ToggleMutedText(demo != null
                             ? Settings.MuteList.DemoMuted(demo.Number)
                             : Settings.MuteList.Muted(steam, who)), () =>
@@ -182,11 +183,11 @@ namespace LateJoinPlus.Settings
                         else now = Settings.MuteList.ToggleMute(Presence(actor), steam, who);
                         MuteList.Apply();
                         Settings.MuteList.SaveIfChanged();
-                        // The button is looked up again from its own object because the lambda is
-                        // built before the button exists.
-                        OwnElement<REPOButton>(sv.gameObject).SetText(ToggleMutedText(now));
+                        // The lambda is built before the button exists, so it relabels the button
+                        // kept when the element was made.
+                        if (muteButton != null) muteButton.labelTMP.text = ToggleMutedText(now);
                         StatusOverlay.ShowNotice(LateJoinPlus.Core.L.F(now ? "Muted {0}." : "Unmuted {0}.", who), 3f);
-                    }, sv)).rectTransform, 0f, 0f);
+                    }, sv))).rectTransform, 0f, 0f);
             }
 
             Heading(page, "Player", first);
@@ -228,10 +229,12 @@ namespace LateJoinPlus.Settings
             else why = null;
             return why == null;
         }
+        // The mute button on a player's page names what pressing it does.
+        private static string ToggleMutedText(bool muted) => muted ? L.T("Unmute for me") : L.T("Mute for me");
         /// <summary>
         /// Failures stay on screen for 6 s and successes for 4 s. Only a success goes back a page.
         /// </summary>
-        private static void Done(bool ok, string message)
+        internal static void Done(bool ok, string message)
         {
             if (!string.IsNullOrEmpty(message))
                 StatusOverlay.ShowNotice(L.Remote(message), ok ? 4f : 6f);

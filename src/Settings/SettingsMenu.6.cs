@@ -8,7 +8,6 @@ using LateJoinPlus.Guard;
 using LateJoinPlus.Lobby;
 using LateJoinPlus.Menu;
 using LateJoinPlus.Moderation;
-using LateJoinPlus.Welcome;
 using MenuLib;
 using MenuLib.MonoBehaviors;
 using MenuLib.Structs;
@@ -33,7 +32,7 @@ namespace LateJoinPlus.Settings
             if (ModView) { _live = true; Hub.RefreshBlocks(); }
             Text(p, C(Grey, ModView
                 ? L.T("This is the host's Block List: it's the one that counts in their lobby, and changes you make here go to it. Your own list is used when you host.")
-                : L.T("Removed the moment they join your lobbies. Click a name to unblock.")), fontScale: 0.45f);
+                : L.T("Removed the moment they join your lobbies. Click a name to unblock.")), scale: 0.45f);
             p.AddElementToScrollView(s => OwnElement(MenuAPI.CreateREPOInputField(L.T("Add Steam ID"),
                 v =>
                 {
@@ -52,7 +51,7 @@ namespace LateJoinPlus.Settings
                 ? Hub.BlocksCopy.Select(b => (b.Id, Name: string.IsNullOrEmpty(b.Name) ? null : b.Name, b.Until)).ToList()
                 : Guard.Guard.BlockList.Select(id => (Id: id, Name: Guard.Guard.NameOf(id), Until: BlockExpiry.Until(id))).ToList();
             Heading(p, L.F("{0} blocked", rows.Count));
-            if (rows.Count == 0) Text(p, C(Grey, L.T("Nobody is blocked. Add a Steam ID above or block someone from Players.")), fontScale: 0.6f);
+            if (rows.Count == 0) Text(p, C(Grey, L.T("Nobody is blocked. Add a Steam ID above or block someone from Players.")), scale: 0.6f);
             // Alphabetical, by NAME when one is known (the id when not) - a pile of
             // numbers isn't something anyone can scan - both sides the same way.
             foreach (var (id, nm, until) in Paged(p, "blocks",
@@ -119,8 +118,8 @@ namespace LateJoinPlus.Settings
                      : "Anyone can join; listed in the server list.";
             page.AddElementToScrollView(s => Choice(s, "Who Can Join", note, options, current, v =>
             {
-                // Any value not matched here falls through to Open.
-                LobbyAccess.Set(v == "Nobody" ? Access.Closed : v == "Invites only" ? Access.Invites : v == "Friends only" ? Access.Friends : Access.Open);
+                // Any value not matched here falls through to Everyone.
+                LobbyAccess.Set(v == "Nobody" ? Access.Closed : v == "Invites only" ? Access.Invites : v == "Friends only" ? Access.Friends : Access.Everyone);
                 Later(Refresh);
             }).rectTransform);
         }

@@ -22,7 +22,7 @@ internal static partial class SettingsMenu
     /// <summary>
     /// Each pair is the config section name and the heading shown for it, listed in page order.
     /// </summary>
-    private static readonly (string, string)[] Sections =
+    private static readonly (string Label, string Heading)[] Sections =
     {
         ("Mod conflicts", "Mod conflicts"),
         ("Late Join", "Joining mid-run"),
@@ -55,7 +55,7 @@ internal static partial class SettingsMenu
     /// <summary>
     /// Lengths are in hours. "This lobby" carries -1 and "For good" carries 0.
     /// </summary>
-    private static readonly (string, int)[] BanLengths =
+    internal static readonly (string Label, int Until)[] BanLengths =
         {
             ("This lobby", -1),   // for the rest of this lobby only
             ("1 day", 24),        // hours
@@ -63,6 +63,9 @@ internal static partial class SettingsMenu
             ("30 days", 720),
             ("For good", 0),
         };
+    // "This lobby" leaves nothing on the Block List, so it needs only the Ban permission.
+    internal const int BanNone = -1;
+    private static bool CanUse(int until) => until == BanNone ? May(Caps.Ban) : May(Caps.BlockList);
     private static string _banChoice = "This lobby";
     private static string _historyFilter = "All";
     private static string _historySearch = "";
@@ -106,7 +109,7 @@ internal static partial class SettingsMenu
             var secCapture = section;
             // The heading's rect is stored under the section name, not the heading text, so the
             // jumps can find it.
-            Heading(page, heading, record: rect => SettingsHeadings[secCapture] = rect);
+            Heading(page, heading, keep: rect => SettingsHeadings[secCapture] = rect);
             foreach (var entry in Entries(secCapture))
                 AddEntry(page, entry, true);
         }
@@ -146,7 +149,7 @@ internal static partial class SettingsMenu
     private static REPOPopupPage BuildSection(string section, string heading)
     {
         var page = NewPage(section, true);
-        Heading(page, heading, sub: true);
+        Heading(page, heading, first: true);
         // The Display page lists the language, both keys and the key hint first. The Where below
         // drops them from the section list so none shows twice. If L.Setting is null, AddEntry
         // skips it.
@@ -255,6 +258,28 @@ internal static partial class SettingsMenu
                 break;
         }
     }
+
+    // The field for a text entry. Its value is written back on submit, at most maxChars long:
+    // longer text is cut when truncate is set and refused otherwise. Scale shrinks its text.
+    private static REPOInputField TextRecord(Transform scrollView, string label, string description, string value,
+        ConfigEntry<string> entry, float scale, int maxChars, bool truncate)
+    {
+        var field = OwnElement(MenuAPI.CreateREPOInputField(label, typed =>
+        {
+            var next = typed ?? "";
+            if (maxChars > 0 && next.Length > maxChars)
+            {
+                if (!truncate) return;
+                next = SafeText.Cut(next, maxChars);
+            }
+            if (entry.Value != next) entry.Value = next;
+        }, scrollView, default, true, description, value ?? ""));
+        foreach (var text in field.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true)) text.fontSize *= scale;
+        return field;
+    }
+
+    // The slider label of a mod-conflict setting.
+    private static string ConflictLabel(string otherModName) => L.F("Conflict with {0}", otherModName);
 
     // An entry's hover text: its own line if it has one, else its description's first sentence,
     // cut at a word when longer than 48 characters.

@@ -7,7 +7,6 @@ using UnityEngine;
 using TMPro;
 using MenuLib.MonoBehaviors;
 using LateJoinPlus.Core;
-using LateJoinPlus.Demo;
 using LateJoinPlus.Moderation;
 using static MenuLib.MenuAPI;
 
