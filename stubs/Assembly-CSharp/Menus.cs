@@ -36,7 +36,12 @@ public class MenuManager : MonoBehaviour
         GameObject page = menuPages.First(p => p.menuPageIndex == menuPageIndex).menuPage;
         page.SetActive(true);
         currentMenuPage = page.GetComponent<MenuPage>();
+        MenuEffectPageIntro();
     }
+
+    /// <summary>The page-opening sound; nothing is played here.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MenuEffectPageIntro() { }
 
     public void PageCloseAll()
     {
@@ -87,6 +92,8 @@ public class MenuButton : MonoBehaviour
     public bool disabled;
     public Vector2 originalButtonPosition;
     public MenuPage parentPage;
+    public Vector3 buttonTextSelectedOriginalPos;
+    public Vector3 buttonTextHoverPos;
     internal Action onClick;
 
     void Awake() => parentPage = GetComponentInParent<MenuPage>(true);
@@ -135,6 +142,10 @@ public class MenuScrollBox : MonoBehaviour
     public RectTransform scrollBarBackground;
     public RectTransform scroller;
     public RectTransform scrollHandle;
+    public MenuPage parentPage;
+    public float scrollerStartPosition;
+    public float scrollerEndPosition;
+    public bool isAnimating;
 }
 
 public class MenuPageMain : MonoBehaviour
@@ -143,6 +154,9 @@ public class MenuPageMain : MonoBehaviour
     public GameObject tutorialButton;
 
     void Awake() => instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { }
 }
 
 // The room's lobby: the master starts the run from here once nobody is still joining.

@@ -89,6 +89,7 @@ namespace MenuLib.MonoBehaviors
             page.menuPage = rect.gameObject.AddComponent<MenuPage>();
             page.menuPage.menuHeader = page.headerTMP;
             page.menuScrollBox = page.maskRectTransform.gameObject.AddComponent<MenuScrollBox>();
+            page.menuScrollBox.parentPage = page.menuPage;
             page.menuScrollBox.scroller = scroller;
             page.menuScrollBox.scrollHandle = handle;
             page.menuScrollBox.scrollBarBackground = track;
