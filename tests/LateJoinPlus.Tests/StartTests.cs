@@ -32,12 +32,7 @@ namespace LateJoinPlus.Tests
         [Fact]
         public void APlayerJoiningMidLevelIsCaughtUp()
         {
-            World.Hosting();
-            if (!SemiFunc.RunIsLevel())
-            {
-                StandIn.Game.NextLevel();
-                Assert.True(World.Until(() => SemiFunc.RunIsLevel() && Photon.Pun.PhotonNetwork.CurrentRoom.IsOpen, 30));
-            }
+            World.InLevel();
             using var joiner = new Player("Jo", 76561190000000201);
             joiner.Join();
             Assert.True(World.Logged("Late joiner Jo finished loading", 30));

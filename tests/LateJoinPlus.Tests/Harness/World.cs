@@ -54,6 +54,26 @@ namespace LateJoinPlus.Tests
             Assert.True(Until(() => Photon.Pun.PhotonNetwork.InRoom && SemiFunc.RunIsLobbyMenu() && MenuPageLobby.instance != null, 15), "the room was not hosted");
         }
 
+        /// <summary>Hosting, with a level running and the room open again for late joiners.</summary>
+        internal static void InLevel()
+        {
+            Hosting();
+            if (SemiFunc.RunIsLevel() && Photon.Pun.PhotonNetwork.CurrentRoom.IsOpen) return;
+            if (!SemiFunc.RunIsLobbyMenu()) StandIn.Game.Lobby();
+            Assert.True(Until(() => SemiFunc.RunIsLobbyMenu() && MenuPageLobby.instance != null, 20), "not back in the lobby");
+            StandIn.Game.NextLevel();
+            Assert.True(Until(() => SemiFunc.RunIsLevel() && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated
+                && Photon.Pun.PhotonNetwork.CurrentRoom.IsOpen, 30), "no level running");
+        }
+
+        /// <summary>Hosting, back in the lobby menu.</summary>
+        internal static void InLobby()
+        {
+            Hosting();
+            if (!SemiFunc.RunIsLobbyMenu()) StandIn.Game.Lobby();
+            Assert.True(Until(() => SemiFunc.RunIsLobbyMenu() && MenuPageLobby.instance != null, 20), "not back in the lobby");
+        }
+
         /// <summary>Runs frames for this many game seconds, paced to the clock so other players' processes keep step.</summary>
         internal static void Frames(float seconds)
         {
