@@ -46,7 +46,7 @@ internal static class Program
         var friends = options.GetValueOrDefault("friends", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(ulong.Parse);
 
         // Each player stands for another machine, so the plug-in's per-user folder lives under the player's root.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "user"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "user")).FullName);
         Photon.StandIn.Server.Address = server;
         Steamworks.StandIn.Steam.Start(steam, name, friends);
         BepInEx.StandIn.Host.SetRoot(root);

@@ -206,7 +206,7 @@ namespace LateJoinPlus.Moderation
                 return new Report
                 {
                     Preview = top + bottom, Log = bottom, LogStart = top.Length,
-                    Category = category, Description = said,
+                    Category = category, Description = Private(said, names, includeName ? own : null),
                 };
             }
             catch (Exception e)

@@ -454,9 +454,9 @@ namespace LateJoinPlus.Moderation
     internal static class CapsInfo
     {
         /// <summary>
-        /// Default leaves out Admin, StartRun and StartSetting.
+        /// Default leaves out Admin, StartRun, StartSetting and AdminMenu.
         /// </summary>
-        internal const Caps All     = Caps.Kick | Caps.Ban | Caps.BlockList | Caps.Notes | Caps.Calls | Caps.RunControl | Caps.Admin | Caps.StartRun | Caps.StartSetting;
+        internal const Caps All     = Caps.Kick | Caps.Ban | Caps.BlockList | Caps.Notes | Caps.Calls | Caps.RunControl | Caps.Admin | Caps.StartRun | Caps.StartSetting | Caps.AdminMenu;
         internal const Caps Default = Caps.Kick | Caps.Ban | Caps.BlockList | Caps.Notes | Caps.Calls | Caps.RunControl;
 
         internal static readonly (Caps Bit, string Name, string Detail)[] List = {
@@ -469,6 +469,7 @@ namespace LateJoinPlus.Moderation
             (Caps.Admin,       "Admin",        "Use the Admin page: heal, revive, teleport, spawn, upgrades, money and levels. The host's game carries it out."),
             (Caps.StartSetting, "Start setting", "Change Only Staff Start on the Admin page."),
             (Caps.StartRun,   "Truck & extract", "Start the truck, press the shop checkout and the extraction button (BigFriendlyButton) when the host lets only moderators do it (Lobby Guard > OnlyStaffStart)."),
+            (Caps.AdminMenu,  "Admin Menu",    "Use RepoAdminMenu's own menu when the host has it; the host's game carries out its actions."),
         };
 
         internal static string Short(Caps caps)

@@ -12,7 +12,7 @@ namespace StandIn
     ///                            "Player" prefab with the Photon stand-in and generates the main menu level. Call once,
     ///                            after Steamworks.StandIn.Steam.Start and after Photon.StandIn.Server.Address is set;
     ///                            before or after the plug-in is loaded (after it, GameManager.Awake is patched too).
-    ///   Game.Host(string room)   Makes NetworkManager (its OnEnable marks Photon as initialised) and NetworkConnect, opens
+    ///   Game.Host(string room)   Makes NetworkManager (its OnEnable marks Photon as initialised), the voice client and NetworkConnect, opens
     ///                            a Steam lobby, connects, creates the room (PublishUserId) and takes everyone to the lobby menu.
     ///   Game.Join(string room)   The same, joining the room; the game then follows the master to the level being played.
     ///   Game.NextLevel()         Master: from the lobby menu presses Start (into the first level); otherwise moves the run on
@@ -20,7 +20,8 @@ namespace StandIn
     ///   Game.Shop()              Master: straight to the shop.
     ///   Game.Lobby()             Master: back to the lobby menu.
     ///   Game.Chat(string text)   Says a line in chat (every player's log shows "Chat NAME: text").
-    ///   Game.Describe()          One status line: level and its state, room open/closed, players, master.
+    ///   Game.Describe()          One status line: level and its state, room open/closed, players, master; in a level also
+    ///                            the haul goal, the extraction points' states and the rooms explored on this game's map.
     /// </summary>
     public static class Game
     {
@@ -42,7 +43,10 @@ namespace StandIn
             root.AddComponent<SessionManager>();
             root.AddComponent<ChatManager>();
             root.AddComponent<InputManager>();
-            root.AddComponent<LoadingUI>();
+            // The loading screen is a screen of its own, shown only while a level loads.
+            var loading = new GameObject("Loading UI");
+            loading.transform.SetParent(root.transform);
+            loading.AddComponent<LoadingUI>();
             root.AddComponent<ResultScreenUI>();
             root.AddComponent<PlayerController>();
             root.AddComponent<PlayerCollisionStand>();
@@ -54,10 +58,15 @@ namespace StandIn
             var main = Page<MenuPageMain>(menus, MenuPageIndex.Main, "Main Menu");
             main.tutorialButton = Button(main, "Tutorial", null).gameObject;
             var lobby = Page<MenuPageLobby>(menus, MenuPageIndex.Lobby, "Lobby");
-            lobby.startButton = Button(lobby, "Start", lobby.ButtonStart);
-            lobby.inviteButton = Button(lobby, "Invite", () => SteamLobbyManager.instance.OpenSteamOverlayToInvite());
-            lobby.customizeButton = Button(lobby, "Customize", null);
-            Page<MenuPageEsc>(menus, MenuPageIndex.Pause, "Paused");
+            // The lobby's buttons sit in a row under its player list.
+            lobby.startButton = Button(lobby, "Start", lobby.ButtonStart, 60f, -240f);
+            lobby.inviteButton = Button(lobby, "Invite", () => SteamLobbyManager.instance.OpenSteamOverlayToInvite(), 190f, -240f);
+            lobby.customizeButton = Button(lobby, "Customize", null, 320f, -240f);
+            var pause = Page<MenuPageEsc>(menus, MenuPageIndex.Pause, "Paused");
+            pause.mainMenuRectTransform = new GameObject("Main Menu").AddComponent<RectTransform>();
+            pause.mainMenuRectTransform.SetParent(pause.transform, false);
+            // Quit is a UI button: its click runs the button's onClick event.
+            Button(pause, "Quit game", null, 0f, -120f).gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => PhotonNetwork.LeaveRoom());
 
             Photon.StandIn.Prefabs.Register("Player", PlayerAvatar.Make);
             new GameObject("Level Generator").AddComponent<LevelGenerator>();
@@ -83,10 +92,13 @@ namespace StandIn
             return go.AddComponent<T>();
         }
 
-        static MenuButton Button(Component page, string text, System.Action onClick)
+        static MenuButton Button(Component page, string text, System.Action onClick, float x = 0f, float y = 0f)
         {
             var go = new GameObject("Button " + text);
-            go.transform.SetParent(page.transform);
+            var rect = go.AddComponent<RectTransform>();
+            rect.SetParent(page.transform, false);
+            rect.sizeDelta = new Vector2(120f, 30f);
+            rect.localPosition = new Vector3(x, y, 0f);
             var button = go.AddComponent<MenuButton>();
             button.buttonTextString = text;
             button.onClick = onClick;
@@ -102,7 +114,13 @@ namespace StandIn
         {
             DataDirector.instance.networkServerName = room;
             if (NetworkManager.instance == null)
-                Object.DontDestroyOnLoad(new GameObject("Network Manager").AddComponent<NetworkManager>().gameObject);
+            {
+                var network = new GameObject("Network Manager");
+                network.AddComponent<NetworkManager>();
+                // The game's voice connection lives beside it and follows PUN into each room.
+                network.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
+                Object.DontDestroyOnLoad(network);
+            }
             if (hosting) SteamLobbyManager.instance.HostLobby(GameManager.instance.lobbyType != GameManager.LobbyTypes.Private);
             var connect = new GameObject("Network Connect");
             Object.DontDestroyOnLoad(connect);
@@ -131,7 +149,16 @@ namespace StandIn
             string players = string.Join(", ", PhotonNetwork.PlayerList.Select(p =>
                 p.NickName + (SemiFunc.PlayerAvatarGetFromPhotonPlayer(p) != null ? "" : " (no avatar)")));
             return $"{run.levelCurrent.name} ({state}), room '{room.Name}' {(room.IsOpen ? "open" : "closed")}, " +
-                $"players {room.PlayerCount}: {players}; master {PhotonNetwork.MasterClient?.NickName}";
+                $"players {room.PlayerCount}: {players}; master {PhotonNetwork.MasterClient?.NickName}" + Round(level);
+        }
+
+        // What this game knows of the level's round: the haul goal, the extraction points and the rooms uncovered on its map.
+        static string Round(LevelGenerator level)
+        {
+            if (level == null || !level.Generated || !SemiFunc.RunIsLevel()) return "";
+            RoomVolume[] rooms = level.GetComponentsInChildren<RoomVolume>();
+            string points = string.Join("/", RoundDirector.instance.extractionPointList.Select(p => p.GetComponent<ExtractionPoint>().currentState));
+            return $"; haul goal {RoundDirector.instance.haulGoal}, extraction {points}, rooms explored {rooms.Count(r => r.Explored)}/{rooms.Length}";
         }
     }
 }

@@ -38,6 +38,14 @@ public class ItemAttributes : MonoBehaviour
     public string instanceName;
     public int value;
 
+    // A spawned copy names itself by its view and joins the items the manager knows (the level names its own).
+    void Start()
+    {
+        if (instanceName != null) return;
+        instanceName = item.itemName + "/" + GetComponent<PhotonView>().ViewID;
+        ItemManager.instance.spawnedItems.Add(this);
+    }
+
     [PunRPC]
     public void GetValueRPC(int _value) => value = _value;
 }
@@ -165,6 +173,29 @@ public class Inventory : MonoBehaviour
 
     public bool IsItemEquipped(ItemEquippable item) =>
         item.IsEquipped() && item.ownerPlayerId == PlayerAvatar.instance?.photonView.ViewID;
+
+    // Keys 1 to 3 put the nearest item within reach into that slot; the master decides.
+    void Update()
+    {
+        PlayerAvatar me = PlayerAvatar.instance;
+        if (me == null || !me.spawned || !PhotonNetwork.InRoom) return;
+        for (int slot = 0; slot < 3; slot++)
+        {
+            if (!Input.GetKeyDown(KeyCode.Alpha1 + slot)) continue;
+            ItemEquippable nearest = null;
+            float reach = me.physGrabber.grabRange;
+            foreach (ItemEquippable item in FindObjectsOfType<ItemEquippable>())
+            {
+                float distance = Vector3.Distance(item.transform.position, me.transform.position);
+                if (!item.IsEquipped() && distance <= reach)
+                {
+                    nearest = item;
+                    reach = distance;
+                }
+            }
+            if (nearest != null) nearest.GetComponent<PhotonView>().RPC("RPC_RequestEquip", RpcTarget.MasterClient, slot, me.physGrabber.photonView.ViewID);
+        }
+    }
 }
 
 public class PhysGrabObject : MonoBehaviour

@@ -124,7 +124,7 @@ public class LevelGenerator : MonoBehaviour
         Module truck = Room("Truck", new Vector3(0f, 0f, -Cell / 2f), 99, Module.Type.Spawn);
         truck.gameObject.AddComponent<StartRoom>();
         Part<TruckSafetySpawnPoint>("Truck Safety Spawn Point", truck.transform, truck.transform.position + Vector3.up * 0.1f);
-        Part<TruckHealer>("Truck Healer", truck.transform, truck.transform.position);
+        Part<TruckHealer>("Truck Healer", truck.transform, truck.transform.position, 14);
         TruckScreenText screen = Part<TruckScreenText>("Truck Screen", truck.transform, truck.transform.position + Vector3.forward * 3f, 13);
         screen.staticGrabObject = screen.gameObject.AddComponent<StaticGrabObject>();
 
@@ -393,27 +393,35 @@ public class TruckSafetySpawnPoint : MonoBehaviour
     void Awake() => instance = this;
 }
 
-// In the truck between levels every player heals their own avatar once.
+// Once the level's extraction points are all done the master opens the truck's heal for everyone, a live moment
+// that later joiners don't hear of; while it is open each game heals its own player once they stand in the truck.
 public class TruckHealer : MonoBehaviour
 {
-    public enum State { Idle, Heal, Done }
+    public enum State { Idle, Heal }
 
     public static TruckHealer instance;
     public State currentState;
-    float healTimer;
+    PhotonView photonView;
 
-    void Awake() => instance = this;
+    void Awake()
+    {
+        instance = this;
+        photonView = GetComponent<PhotonView>();
+    }
 
     void Update()
     {
-        if (currentState == State.Idle && SemiFunc.RunIsLobby() && GameDirector.instance.currentState == GameDirector.gameState.Main)
+        if (currentState == State.Idle && SemiFunc.IsMasterClientOrSingleplayer() && RoundDirector.instance.allExtractionPointsCompleted)
         {
             currentState = State.Heal;
-            healTimer = 2f;
-            PlayerAvatar.instance?.playerHealth.HealOther(25, true);
+            if (PhotonNetwork.InRoom) photonView.RPC("StateSetRPC", RpcTarget.Others, State.Heal);
         }
-        else if (currentState == State.Heal && (healTimer -= Time.deltaTime) <= 0f) currentState = State.Done;
+        PlayerAvatar me = PlayerAvatar.instance;
+        if (currentState == State.Heal && me != null && me.RoomVolumeCheck.inTruck && !me.finalHeal && !me.deadSet) me.FinalHeal();
     }
+
+    [PunRPC]
+    public void StateSetRPC(State state) => currentState = state;
 }
 
 // The truck's screen: chat lines, and holding it starts the truck.

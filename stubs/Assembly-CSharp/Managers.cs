@@ -32,11 +32,13 @@ public class GameManager : MonoBehaviour
 
     public void SetConnectRandom(bool _connectRandom) => connectRandom = _connectRandom;
 
+    // The new limit also applies at once to the room this game hosts.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMaxPlayers(int _target)
     {
         maxPlayers = _target;
         maxPlayersPhoton = _target;
+        if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) PhotonNetwork.CurrentRoom.MaxPlayers = maxPlayersPhoton;
     }
 }
 
@@ -99,6 +101,9 @@ public class StatsManager : MonoBehaviour
             ["playerInventorySpot1"] = playerInventorySpot1, ["playerInventorySpot2"] = playerInventorySpot2,
             ["playerInventorySpot3"] = playerInventorySpot3,
         };
+        // One count a player for each of the game's other player upgrades.
+        foreach (string upgrade in new[] { "Stamina", "Speed", "Strength", "Range", "Throw", "ExtraJump", "Launch", "TumbleWings", "TumbleClimb", "CrouchRest", "DeathHeadBattery", "MapPlayerCount" })
+            dictionaryOfDictionaries["playerUpgrade" + upgrade] = new Dictionary<string, int>();
         AddItem("Item Gun", SemiFunc.itemType.gun);
         AddItem("Item Health Pack", SemiFunc.itemType.healthPack);
         AddItem("Item Grenade", SemiFunc.itemType.grenade);
@@ -112,6 +117,17 @@ public class StatsManager : MonoBehaviour
         made.prefab = new PrefabRef { PrefabName = name, ResourcePath = "Items/" + name };
         itemDictionary[name] = made;
         itemsPurchased[name] = 0;
+        // The master spawns more copies as room objects; every client builds one like the level's own.
+        Photon.StandIn.Prefabs.Register(made.prefab.ResourcePath, () =>
+        {
+            var go = new GameObject(name);
+            go.AddComponent<PhotonView>();
+            go.AddComponent<ItemAttributes>().item = made;
+            go.AddComponent<PhysGrabObject>();
+            go.AddComponent<ItemEquippable>();
+            if (type == SemiFunc.itemType.gun) go.AddComponent<ItemBattery>();
+            return go;
+        });
     }
 
     public void ItemRemove(string instanceName)
@@ -178,8 +194,15 @@ public class PunManager : MonoBehaviour
     [PunRPC]
     public void TesterUpgradeCommandRPC(string _steamID, string upgradeName, int upgradeNum)
     {
-        Dictionary<string, int> upgrades = StatsManager.instance.dictionaryOfDictionaries[upgradeName];
+        Dictionary<string, int> upgrades = StatsManager.instance.dictionaryOfDictionaries["playerUpgrade" + upgradeName];
         upgrades[_steamID] = (upgrades.TryGetValue(_steamID, out int had) ? had : 0) + upgradeNum;
+        // Each step also changes the player's character on every game.
+        PlayerAvatar avatar = SemiFunc.PlayerAvatarGetFromSteamID(_steamID);
+        if (avatar == null) return;
+        if (upgradeName == "Health") avatar.playerHealth.maxHealth += 20 * upgradeNum;
+        else if (upgradeName == "Strength") avatar.physGrabber.grabStrength += 0.2f * upgradeNum;
+        else if (upgradeName == "Throw") avatar.physGrabber.throwStrength += 0.3f * upgradeNum;
+        else if (upgradeName == "Range") avatar.physGrabber.grabRange += upgradeNum;
     }
 
     [PunRPC]
@@ -331,10 +354,8 @@ public class SteamLobbyManager : MonoBehaviour
         PhotonNetwork.CurrentRoom.IsVisible = _open;
     }
 
-    // The overlay would list friends to invite.
-    public void OpenSteamOverlayToInvite()
-    {
-    }
+    // Steam's overlay lists friends to invite to this lobby.
+    public void OpenSteamOverlayToInvite() => Steamworks.SteamFriends.OpenGameInviteOverlay(currentLobby.Id);
 
     // The owner's lobby lists the room's players who say they are in it.
     void Update()
@@ -365,6 +386,18 @@ public class NetworkManager : MonoBehaviourPunCallbacks
     {
         base.OnEnable();
         instance = this;
+        PhotonNetwork.NetworkingClient.EventReceived -= KickOrBan;
+        PhotonNetwork.NetworkingClient.EventReceived += KickOrBan;
+    }
+
+    // The host's kick (123) and ban (124) name one actor; that player leaves the room.
+    void KickOrBan(EventData photonEvent)
+    {
+        if ((photonEvent.Code != 123 && photonEvent.Code != 124) || !(photonEvent.CustomData is object[] named) || named.Length == 0
+            || !(named[0] is int actor) || actor != PhotonNetwork.LocalPlayer.ActorNumber || photonEvent.Sender != PhotonNetwork.CurrentRoom?.MasterClientId)
+            return;
+        Debug.Log(photonEvent.Code == 123 ? "Kicked by the host; left the room." : "Banned by the host; left the room.");
+        TriggerLeavePhotonRoomForced();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

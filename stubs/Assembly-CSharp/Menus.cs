@@ -65,7 +65,11 @@ public class MenuManager : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PagePopUpTextInput(string popUpHeader, string defaultText) => TextInputActive();
+    public void PagePopUpTextInput(string popUpHeader, string defaultText)
+    {
+        TextInputActive();
+        Debug.Log("Pop-up '" + popUpHeader + "' opened with '" + defaultText + "'.");
+    }
 }
 
 public class MenuPage : MonoBehaviour
@@ -111,6 +115,7 @@ public class MenuButton : MonoBehaviour
         if (disabled) return;
         RegisterHover();
         onClick?.Invoke();
+        GetComponent<UnityEngine.UI.Button>()?.onClick.Invoke();
     }
 }
 
@@ -168,8 +173,13 @@ public class MenuPageLobby : MonoBehaviour
     public MenuButton customizeButton;
     public bool joiningPlayer;
     readonly List<MenuPlayerListed> listed = new List<MenuPlayerListed>();
+    RectTransform playerList;
 
-    void Awake() => instance = this;
+    void Awake()
+    {
+        instance = this;
+        playerList = Rect<RectTransform>(transform, "Player List", 0f, 320f, 200f);
+    }
 
     // One row per player, with a kick button for the master; a player still loading holds the start back.
     void Update()
@@ -181,27 +191,31 @@ public class MenuPageLobby : MonoBehaviour
             listed.Remove(gone);
             Destroy(gone.gameObject);
         }
+        for (int i = 0; i < listed.Count; i++) listed[i].listSpot = i;
         foreach (PlayerAvatar avatar in players.Where(a => a != null && listed.All(row => row.playerAvatar != a)).ToList())
         {
-            var row = new GameObject("Player Listed").AddComponent<MenuPlayerListed>();
-            row.transform.SetParent(transform);
+            // A row: the head on the left, then the name, the ping on the right.
+            var row = Rect<MenuPlayerListed>(playerList, "Player Listed", 0f, 320f, 32f);
             row.playerAvatar = avatar;
             row.listSpot = listed.Count;
-            row.playerName = Text(row.transform, "Name");
-            row.pingText = Text(row.transform, "Ping");
-            row.playerHead = new GameObject("Head").AddComponent<MenuPlayerHead>();
-            row.playerHead.transform.SetParent(row.transform);
+            row.playerName = Rect<TextMeshProUGUI>(row.transform, "Name", 40f, 200f, 32f);
+            row.pingText = Rect<TextMeshProUGUI>(row.transform, "Ping", 250f, 60f, 32f);
+            row.playerHead = Rect<MenuPlayerHead>(row.transform, "Head", 0f, 32f, 32f);
             row.playerHead.focusPoint = row.playerHead.myFocusPoint = row.playerHead.transform;
-            if (PhotonNetwork.IsMasterClient && avatar != PlayerAvatar.instance) row.gameObject.AddComponent<MenuButtonKick>().playerAvatar = avatar;
+            if (avatar != PlayerAvatar.instance) MenuButtonKick.Make(row.transform, avatar);
             listed.Add(row);
         }
     }
 
-    static TextMeshProUGUI Text(Transform parent, string name)
+    // A part laid out from its top-left corner, x units right of its parent's.
+    static T Rect<T>(Transform parent, string name, float x, float width, float height) where T : Component
     {
-        var text = new GameObject(name).AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(parent);
-        return text;
+        var rect = new GameObject(name).AddComponent<RectTransform>();
+        rect.SetParent(parent, false);
+        rect.pivot = new Vector2(0f, 1f);
+        rect.sizeDelta = new Vector2(width, height);
+        rect.localPosition = new Vector3(x, 0f, 0f);
+        return rect as T ?? rect.gameObject.AddComponent<T>();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -247,6 +261,7 @@ public class MenuPageEsc : MonoBehaviour
     }
 }
 
+// The public server browser: the rooms on the list, the searched ones shown as one element each.
 public class MenuPageServerList : MonoBehaviour
 {
     public class ServerListRoom
@@ -258,19 +273,26 @@ public class MenuPageServerList : MonoBehaviour
     public List<ServerListRoom> roomList = new List<ServerListRoom>();
     public List<ServerListRoom> roomListSearched = new List<ServerListRoom>();
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    void SetPageLogic() => roomListSearched = roomList.ToList();
+    void Awake()
+    {
+        serverElementParent = new GameObject("Server Elements").transform;
+        serverElementParent.SetParent(transform);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void CreateServerElement()
+    void SetPageLogic()
     {
-        foreach (ServerListRoom room in roomListSearched)
-        {
-            var element = new GameObject(room.displayName).AddComponent<MenuElementServer>();
-            element.transform.SetParent(serverElementParent);
-            element.textName = element.gameObject.AddComponent<TextMeshProUGUI>();
-            element.textName.text = room.displayName;
-        }
+        roomListSearched = roomList.ToList();
+        foreach (ServerListRoom room in roomListSearched) CreateServerElement(room);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void CreateServerElement(ServerListRoom room)
+    {
+        var element = new GameObject(room.displayName).AddComponent<MenuElementServer>();
+        element.transform.SetParent(serverElementParent);
+        element.textName = element.gameObject.AddComponent<TextMeshProUGUI>();
+        element.textName.text = room.displayName;
     }
 }
 
@@ -301,6 +323,8 @@ public class MenuPlayerListed : MonoBehaviour
     public void Update()
     {
         if (playerAvatar == null) return;
+        // Rows stack down the list in the order of their spots.
+        transform.localPosition = new Vector3(0f, -32f * listSpot, 0f);
         playerName.text = playerAvatar.playerName;
         pingText.text = playerAvatar.playerPing + " ms";
     }
@@ -313,13 +337,26 @@ public class MenuButtonKick : MonoBehaviour
     public CanvasGroup canvasGroup;
     public bool setup;
 
+    // A button on the player's row; clicking it kicks.
+    internal static void Make(Transform row, PlayerAvatar avatar)
+    {
+        var go = new GameObject("Kick");
+        go.transform.SetParent(row);
+        var kick = go.AddComponent<MenuButtonKick>();
+        kick.playerAvatar = avatar;
+        kick.canvasGroup = go.AddComponent<CanvasGroup>();
+        go.AddComponent<MenuButton>().onClick = kick.Kick;
+    }
+
     void Start() => Setup();
 
+    // Only the master's button shows and works; everyone else's stays see-through.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Setup()
     {
         playerPhoton = playerAvatar.photonView.Owner;
-        setup = true;
+        setup = PhotonNetwork.IsMasterClient;
+        canvasGroup.alpha = setup ? 1f : 0f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -40,6 +40,8 @@ public class PlayerAvatar : MonoBehaviour
     internal static GameObject Make()
     {
         var go = new GameObject("Player");
+        // Built inactive: Photon wakes it once its views have their ids.
+        go.SetActive(false);
         go.AddComponent<PhotonView>();
         go.AddComponent<PlayerHealth>();
         go.AddComponent<PhysGrabber>();
@@ -169,6 +171,18 @@ public class PlayerAvatar : MonoBehaviour
     [PunRPC]
     public void LoadingLevelAnimationCompletedRPC() => levelAnimationCompleted = true;
 
+    // The truck's heal, once per level: less on later moons; everyone is told it was applied.
+    internal void FinalHeal()
+    {
+        finalHeal = true;
+        int moon = SemiFunc.MoonLevel();
+        playerHealth.HealOther(moon >= 2 ? 25 : moon == 1 ? 35 : 50, true);
+        photonView.RPC("FinalHealRPC", RpcTarget.Others);
+    }
+
+    [PunRPC]
+    public void FinalHealRPC() => finalHeal = true;
+
     public void PlayerDeath(int enemyIndex) => photonView.RPC("PlayerDeathRPC", RpcTarget.All, enemyIndex);
 
     [PunRPC]
@@ -267,12 +281,12 @@ public class PlayerTumble : MonoBehaviour
 
     void Start() => StartCoroutine(Setup());
 
-    // Tumbling needs the owner's Steam ID.
+    // Tumbling is set up with the owner's Steam ID as it stands at this moment; without one it stays broken.
     [MethodImpl(MethodImplOptions.NoInlining)]
     IEnumerator Setup()
     {
-        while (string.IsNullOrEmpty(playerAvatar.steamID)) yield return null;
-        setupDone = true;
+        setupDone = !string.IsNullOrEmpty(playerAvatar.steamID);
+        yield break;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -295,6 +309,16 @@ public class PlayerDeathHead : MonoBehaviour
     }
 
     public void Revive() => playerAvatar.Revive(false);
+
+    // The head shows when its player dies and has dropped to the floor a moment later; only then can they be revived.
+    void OnEnable() => StartCoroutine(Drop());
+
+    IEnumerator Drop()
+    {
+        triggered = false;
+        yield return new WaitForSeconds(1f);
+        triggered = true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdateParticleColors()
@@ -441,4 +465,12 @@ public class EyeLines : MonoBehaviour
 public class RoomVolumeCheck : MonoBehaviour
 {
     public bool inTruck;
+
+    // Every game uncovers on its map the room it sees a spawned player standing in.
+    void Update()
+    {
+        if (!GetComponent<PlayerAvatar>().spawned) return;
+        foreach (Collider room in Physics.OverlapSphere(transform.position + Vector3.up, 0.1f, LayerMask.GetMask("RoomVolume"), QueryTriggerInteraction.Collide))
+            room.GetComponent<RoomVolume>()?.SetExplored();
+    }
 }

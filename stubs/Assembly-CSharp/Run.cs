@@ -34,6 +34,12 @@ public class GameDirector : MonoBehaviour
     public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
 
     void Awake() => instance = this;
+
+    // Play starts once this player's level intro is over, however it ended (a joiner's may be skipped).
+    void Update()
+    {
+        if (currentState == gameState.Start && LoadingUI.instance != null && LoadingUI.instance.levelAnimationCompleted) currentState = gameState.Main;
+    }
 }
 
 // Moves the run between levels. The master picks the next level and tells the others (a buffered RPC, so a
@@ -74,6 +80,15 @@ public class RunManager : MonoBehaviour
         levels.Add(Make("Wizard", "Swiftbroom Academy", true));
         levels.Add(Make("Arctic", "McJannek Station", true));
         levelCurrent = levelMainMenu;
+        // The master spawns more valuables as room objects; every client builds one like the level's own.
+        Photon.StandIn.Prefabs.Register("Valuables/02 Small/Valuable Vase", () =>
+        {
+            var go = new GameObject("Valuable Vase");
+            go.AddComponent<PhotonView>();
+            go.AddComponent<ValuableObject>();
+            go.AddComponent<PhysGrabObject>();
+            return go;
+        });
     }
 
     static Level Make(string name, string narrative, bool enemies)
@@ -165,6 +180,7 @@ public class RunManager : MonoBehaviour
         SceneManager.LoadScene("Main");
         loadLevel++;
         new GameObject("Level Generator").AddComponent<LevelGenerator>();
+        LoadingUI.instance.Show();
         restarting = false;
         restartingDone = false;
     }
@@ -197,6 +213,19 @@ public class LoadingUI : MonoBehaviour
     public bool levelAnimationCompleted;
 
     void Awake() => instance = this;
+
+    internal void Show()
+    {
+        levelAnimationCompleted = false;
+        gameObject.SetActive(true);
+    }
+
+    // The screen goes once the level's name card is over, or once a menu level is built.
+    void Update()
+    {
+        LevelGenerator level = LevelGenerator.Instance;
+        if (levelAnimationCompleted || (level != null && level.Generated && SemiFunc.MenuLevel())) gameObject.SetActive(false);
+    }
 
     // The level's name card; when it is over the player tells everyone and the level starts for them.
     [MethodImpl(MethodImplOptions.NoInlining)]

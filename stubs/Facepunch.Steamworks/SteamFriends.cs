@@ -11,5 +11,7 @@ namespace Steamworks
 
         /// <summary>The overlay isn't drawn; the last request is kept so a caller can see it was made.</summary>
         public static void OpenUserOverlay(SteamId id, string type) => StandIn.Steam.LastOverlay = type + ":" + id.Value;
+
+        public static void OpenGameInviteOverlay(SteamId lobbyId) => StandIn.Steam.LastOverlay = "invite:" + lobbyId.Value;
     }
 }

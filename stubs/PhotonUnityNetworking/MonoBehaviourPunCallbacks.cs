@@ -57,10 +57,10 @@ namespace Photon.Pun
         {
         }
 
-        // Every live, active and enabled callback component hears it, as PUN's registered targets do.
+        // Every live, active and enabled callback component hears it, hidden ones too, as PUN's registered targets do.
         internal static void Each(Action<MonoBehaviourPunCallbacks> call)
         {
-            foreach (var target in FindObjectsOfType<MonoBehaviourPunCallbacks>())
+            foreach (var target in Resources.FindObjectsOfTypeAll<MonoBehaviourPunCallbacks>())
                 if (target != null && target.isActiveAndEnabled) call(target);
         }
     }

@@ -277,6 +277,8 @@ namespace Photon.Pun
                 views[i].InstantiationId = views[0].ViewID;
                 views[i].isRuntimeInstantiated = true;
             }
+            // As PUN's pool does, a prefab built inactive wakes only once its views have their ids.
+            go.SetActive(true);
             return go;
         }
 

@@ -14,6 +14,7 @@ namespace Photon.Realtime
     {
         internal readonly LoadBalancingClient Client;
         private bool _open, _visible;
+        private int _max;
 
         internal Room(LoadBalancingClient client, string name)
         {
@@ -27,7 +28,16 @@ namespace Photon.Realtime
 
         public int PlayerCount => Players.Count;
 
-        public int MaxPlayers { get; private set; }
+        // Changes here at once and on the relay for everyone; 0 means no limit.
+        public int MaxPlayers
+        {
+            get => _max;
+            set
+            {
+                _max = value;
+                Client.OpSetProperties(0, new Hashtable { [GamePropertyKey.MaxPlayers] = value }, null);
+            }
+        }
 
         public int MasterClientId { get; private set; }
 
@@ -75,7 +85,7 @@ namespace Photon.Realtime
             {
                 if (Equals(pair.Key, GamePropertyKey.IsOpen)) _open = (bool)pair.Value;
                 else if (Equals(pair.Key, GamePropertyKey.IsVisible)) _visible = (bool)pair.Value;
-                else if (Equals(pair.Key, GamePropertyKey.MaxPlayers)) MaxPlayers = (int)pair.Value;
+                else if (Equals(pair.Key, GamePropertyKey.MaxPlayers)) _max = (int)pair.Value;
                 else if (Equals(pair.Key, GamePropertyKey.MasterClientId)) MasterClientId = (int)pair.Value;
                 else Merge(CustomProperties, pair.Key, pair.Value);
             }

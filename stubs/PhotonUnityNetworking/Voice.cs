@@ -10,7 +10,7 @@ namespace Photon.Voice
         float CurrentAvgAmp { get; }
     }
 
-    // A voice client of its own; the stand-in never connects it.
+    // A voice client of its own: PunVoiceClient connects it to the relay and keeps it in a voice room beside PUN's room.
     public class LoadBalancingTransport : LoadBalancingClient
     {
         /// <summary>The interest groups this voice client listens to; no audio travels, so only the set is kept.</summary>
@@ -72,6 +72,19 @@ namespace Photon.Voice.PUN
         private void OnDestroy()
         {
             if (instance == this) instance = null;
+        }
+
+        // As PUN's voice client does with auto-join: follows PUN into a voice room named after PUN's room, and out of it.
+        private void Update()
+        {
+            var client = Client;
+            string room = Photon.Pun.PhotonNetwork.InRoom ? Photon.Pun.PhotonNetwork.CurrentRoom.Name + "_voice_" : null;
+            if (client.InRoom && client.CurrentRoom.Name != room) client.OpLeaveRoom();
+            else if (room != null && (client.State == ClientState.PeerCreated || client.State == ClientState.Disconnected))
+                client.ConnectToServer(Photon.StandIn.Server.Address, Photon.Pun.PhotonNetwork.AuthValues?.UserId);
+            else if (room != null && client.State == ClientState.ConnectedToMasterServer)
+                client.OpJoinOrCreateRoom(new EnterRoomParams { RoomName = room, RoomOptions = new RoomOptions { IsVisible = false } });
+            client.Service();
         }
 
         // Called for each remote voice in Photon Voice; the stand-in carries no voices, so only patches reach it.

@@ -21,5 +21,8 @@ internal static class NetworkConnectJoinedRoomPatch
             // A null player is passed on as a null name.
             BugReport.NoteName(player?.NickName);
         }
+
+        // Mutes saved in an earlier game go on here too, not only once a mute button is pressed.
+        Settings.MuteList.Apply();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx.Logging.DiskLogListener: appends each log event to <root>/BepInEx/LogOutput.log.
+// Stand-in for BepInEx.Logging.DiskLogListener: writes each log event to <root>/BepInEx/LogOutput.log, started fresh each run.
 using System.IO;
 
 namespace BepInEx.Logging
@@ -9,9 +9,9 @@ namespace BepInEx.Logging
 
         public DiskLogListener()
         {
-            // Shared so the log can be read while it is being written.
+            // Started fresh each run, as BepInEx does; shared so the log can be read while it is being written.
             var file = new FileStream(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"),
-                FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
             _writer = new StreamWriter(file) { AutoFlush = true };
         }
 

@@ -71,7 +71,9 @@ namespace LateJoinPlus.Tests
         {
             Hosting();
             if (!SemiFunc.RunIsLobbyMenu()) StandIn.Game.Lobby();
-            Assert.True(Until(() => SemiFunc.RunIsLobbyMenu() && MenuPageLobby.instance != null, 20), "not back in the lobby");
+            // The lobby page is only shown once its level is built; a menu opened before that goes with the old scene.
+            Assert.True(Until(() => SemiFunc.RunIsLobbyMenu() && MenuPageLobby.instance != null && LevelGenerator.Instance != null
+                && LevelGenerator.Instance.Generated && MenuPageLobby.instance.gameObject.activeInHierarchy, 20), "not back in the lobby");
         }
 
         /// <summary>Runs frames for this many game seconds, paced to the clock so other players' processes keep step.</summary>
