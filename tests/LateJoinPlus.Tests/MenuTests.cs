@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using LateJoinPlus.Core;
 using LateJoinPlus.Moderation;
 using LateJoinPlus.Settings;
@@ -184,6 +185,8 @@ namespace LateJoinPlus.Tests
                 Hub.Revoke(Grants.ForSteam(id));
                 if (MuteList.Muted(id, "Mia")) MuteList.ToggleMute(null, id, "Mia");
                 MuteList.SaveIfChanged();
+                // The chosen ban length lasts the whole game; the next player page starts at "This lobby" again.
+                typeof(SettingsMenu).GetField("_banChoice", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "This lobby");
             }
         }
 

@@ -58,7 +58,10 @@ namespace LateJoinPlus.Tests
         internal static void InLevel()
         {
             Hosting();
-            if (SemiFunc.RunIsLevel() && Photon.Pun.PhotonNetwork.CurrentRoom.IsOpen) return;
+            // A level where an earlier test left our own player dead or hurt is left for a fresh one.
+            var me = PlayerAvatar.instance;
+            if (SemiFunc.RunIsLevel() && Photon.Pun.PhotonNetwork.CurrentRoom.IsOpen && me != null && !me.deadSet
+                && me.playerHealth.health == me.playerHealth.maxHealth) return;
             if (!SemiFunc.RunIsLobbyMenu()) StandIn.Game.Lobby();
             Assert.True(Until(() => SemiFunc.RunIsLobbyMenu() && MenuPageLobby.instance != null, 20), "not back in the lobby");
             StandIn.Game.NextLevel();
