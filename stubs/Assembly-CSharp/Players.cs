@@ -346,7 +346,6 @@ public class PlayerExpression : MonoBehaviour
 {
     public class ExpressionSettings
     {
-        public string expressionName;
     }
 
     public List<ExpressionSettings> expressions = new List<ExpressionSettings> { new ExpressionSettings(), new ExpressionSettings() };

@@ -85,12 +85,6 @@ namespace Photon.Pun
         public static bool JoinRoom(string roomName) =>
             NetworkingClient.OpJoinRoom(new EnterRoomParams { RoomName = roomName, RoomOptions = new RoomOptions() });
 
-        public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions) =>
-            NetworkingClient.OpJoinOrCreateRoom(new EnterRoomParams { RoomName = roomName, RoomOptions = roomOptions ?? new RoomOptions() });
-
-        public static bool JoinRandomOrCreateRoom(RoomOptions roomOptions = null) =>
-            NetworkingClient.OpJoinRandomOrCreateRoom(new OpJoinRandomRoomParams(), new EnterRoomParams { RoomOptions = roomOptions ?? new RoomOptions() });
-
         public static bool LeaveRoom() => NetworkingClient.OpLeaveRoom();
 
         public static void Disconnect() => NetworkingClient.Disconnect();

@@ -6,8 +6,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
-
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -18,15 +16,7 @@ namespace UnityEngine
 
         public static string consoleLogPath { get; set; } = "";
         public static string version { get; set; } = "1.0";
-        public static string productName { get; set; } = "Game";
-        public static string unityVersion => "2022.3.21f1";
-        public static bool isPlaying => true;
         public static bool isFocused => true;
-        public static bool isEditor => false;
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static string dataPath { get; set; } = AppContext.BaseDirectory;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
 
         public static void OpenURL(string url) => StandIn.App.LastOpenedUrl = url;
         public static void Quit() => StandIn.App.QuitRequested = true;
@@ -64,9 +54,6 @@ namespace UnityEngine
         public static void LogException(Exception exception)
             => Application.Log(exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
     }
 
     public static class SystemInfo
@@ -78,7 +65,6 @@ namespace UnityEngine
         public static string processorType => "Stand-in CPU";
         public static string graphicsDeviceName => "Stand-in GPU";
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static string deviceUniqueIdentifier => "stand-in-device";
     }
 }
 
@@ -104,6 +90,5 @@ namespace UnityEngine.Profiling
     public static class Profiler
     {
         public static long GetTotalReservedMemoryLong() => GC.GetTotalMemory(false);
-        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
     }
 }

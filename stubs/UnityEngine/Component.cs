@@ -40,7 +40,6 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)InParents(typeof(T), includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => InParents(typeof(T), includeInactive).Cast<T>().ToArray();
 
         private IEnumerable<Component> InChildren(Type type, bool includeInactive)
         {
@@ -61,8 +60,6 @@ namespace UnityEngine
                     if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
             }
         }
-
-        public bool CompareTag(string tag) => tag == "Untagged";
 
         internal override void DestroyNow()
         {
@@ -116,7 +113,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value.x, value.y, value.z); }
 
         public Vector3 position
         {
@@ -169,8 +165,6 @@ namespace UnityEngine
             Vector3 v = m_Parent == null ? vector : m_Parent.InverseTransformVector(vector);
             return Vector3.Unscale(Quaternion.Inverse(m_LocalRotation) * v, m_LocalScale);
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -235,8 +229,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
 
         // Copies links and local values from the Transform this one replaces.
         internal void TakeOver(Transform old)
@@ -254,7 +246,6 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -336,15 +327,5 @@ namespace UnityEngine
             m_SizeDelta = s;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1f : 0f;
-            Vector2 min = m_AnchorMin, max = m_AnchorMax, s = m_SizeDelta, p = m_AnchoredPosition;
-            min[axis] = a; max[axis] = a; s[axis] = size;
-            p[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchorMin = min; m_AnchorMax = max; m_SizeDelta = s; m_AnchoredPosition = p;
-        }
     }
 }

@@ -42,8 +42,6 @@ namespace UnityEngine.Events
         internal void AddCall(Delegate d) => m_Calls.Add(new InvokableCall(d));
         internal void RemoveCall(Delegate d) => m_Calls.Remove(d);
         public void RemoveAllListeners() => m_Calls.Clear();
-        public int GetPersistentEventCount() => 0;
-        internal int ListenerCount => m_Calls.Count;
 
         protected void InvokeAll(params object[] args)
         {

@@ -35,11 +35,7 @@ namespace UnityEngine
         public int clickCount { get; set; }
         public bool shift { get; set; }
         public bool control { get; set; }
-        public bool alt { get; set; }
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
-        public EventType rawType { get; internal set; }
 
         public void Use() => type = EventType.Used;
 
@@ -145,13 +141,6 @@ namespace UnityEngine
             return WrapLines(Plain(content?.text), width - padding.horizontal).Count * LineHeight + padding.vertical;
         }
 
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            string[] words = Plain(content?.text).Split(' ', '\n');
-            minWidth = wordWrap ? words.Max(w => w.Length) * CharWidth + padding.horizontal : maxWidth;
-        }
-
         private List<string> WrapLines(string text, float width)
         {
             var lines = new List<string>();
@@ -189,9 +178,6 @@ namespace UnityEngine
     public sealed class GUISettings
     {
         public Color cursorColor { get; set; } = Color.white;
-        public float cursorFlashSpeed { get; set; } = 1f;
-        public Color selectionColor { get; set; } = new Color(0.24f, 0.49f, 0.91f, 1f);
-        public bool doubleClickSelectsWord { get; set; } = true;
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -202,7 +188,6 @@ namespace UnityEngine
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle", padding = new RectOffset(15, 0, 3, 0) };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 3, 3) };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true, padding = new RectOffset(3, 3, 3, 3) };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
         public GUISettings settings { get; } = new GUISettings();
     }
@@ -355,8 +340,6 @@ namespace UnityEngine
         public static void SetNextControlName(string name) => Gui.NextName = name;
         public static void FocusControl(string name) => Gui.FocusByName(name);
         public static string GetNameOfFocusedControl() => Gui.FocusedName();
-        public static void FocusWindow(int windowID) { }
-        public static void UnfocusWindow() { }
     }
 
     public class GUIUtility
@@ -380,7 +363,5 @@ namespace UnityEngine
             GUI.matrix = Matrix4x4.Translate(v) * m * Matrix4x4.Translate(-(Vector3)v) * GUI.matrix;
         }
 
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => Gui.ToScreen(guiPoint);
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => Gui.ToLocal(screenPoint);
     }
 }

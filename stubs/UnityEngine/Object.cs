@@ -98,8 +98,6 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => SceneObjects(typeof(T), false).Cast<T>().FirstOrDefault();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => SceneObjects(typeof(T), includeInactive).Cast<T>().FirstOrDefault();
         public static Object FindObjectOfType(Type type) => SceneObjects(type, false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
 
         internal static T[] AllOfType<T>() where T : Object
             => Registry.Where(o => !o.m_Destroyed && o is T).Cast<T>().ToArray();

@@ -33,8 +33,6 @@ namespace UnityEngine
             return names.Count - 1;
         }
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -59,14 +57,12 @@ namespace UnityEngine
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Collider collider => m_Collider;
         public Transform transform => m_Collider?.transform;
-        public Rigidbody rigidbody => m_Collider?.attachedRigidbody;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
@@ -107,14 +103,10 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode) { if (mode == ForceMode.VelocityChange || mode == ForceMode.Impulse) velocity += force / (mode == ForceMode.Impulse ? mass : 1f); }
     }

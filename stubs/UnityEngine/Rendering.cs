@@ -67,16 +67,12 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-            => m_Pixels[Math.Clamp(y, 0, m_Height - 1) * m_Width + Math.Clamp(x, 0, m_Width - 1)];
-
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, m_Pixels, colors.Length);
         }
 
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
@@ -145,13 +141,11 @@ namespace UnityEngine
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
             => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial") { fontNames = fontnames, fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Noto Sans CJK SC" };
 
         public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; private set; } = 16;
         public int ascent => (int)Math.Round(fontSize * 0.8f);
         public int lineHeight => (int)Math.Round(fontSize * 1.15f);
-        public bool dynamic => true;
         public Material material { get; set; }
 
         public void RequestCharactersInTexture(string characters) { }
@@ -171,7 +165,6 @@ namespace UnityEngine
             return true;
         }
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
-        public bool HasCharacter(char c) => true;
     }
 
     public sealed class Canvas : Behaviour
@@ -180,10 +173,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
         public Canvas rootCanvas
         {
             get
@@ -203,17 +192,12 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
     {
         private float m_Alpha = 1f;
         public void SetAlpha(float alpha) => m_Alpha = alpha;
-        public float GetAlpha() => m_Alpha;
-        public void SetColor(Color color) => m_Alpha = color.a;
-        public bool cull { get; set; }
     }
 
     public static class RectTransformUtility
@@ -226,83 +210,18 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main => FindObjectOfType<Camera>();
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
         public Color backgroundColor { get; set; }
         public Vector3 WorldToScreenPoint(Vector3 position) => position;
-        public Vector3 ScreenToWorldPoint(Vector3 position) => position;
     }
 
     public class Light : Behaviour
     {
         public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-    }
-
-    public class Renderer : Component
-    {
-        private Material m_Material;
-        public bool enabled { get; set; } = true;
-        public Material material { get => m_Material; set => m_Material = value; }
-        public Material sharedMaterial { get => m_Material; set => m_Material = value; }
-        public Material[] materials { get => m_Material == null ? new Material[0] : new[] { m_Material }; set => m_Material = value.Length > 0 ? value[0] : null; }
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
-    }
-
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
-    public sealed class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
-
-    public class Animator : Behaviour
-    {
-        private readonly System.Collections.Generic.Dictionary<string, object> m_Parameters = new System.Collections.Generic.Dictionary<string, object>();
-        public float speed { get; set; } = 1f;
-        public void SetBool(string name, bool value) => m_Parameters[name] = value;
-        public bool GetBool(string name) => m_Parameters.TryGetValue(name, out var v) && v is bool b && b;
-        public void SetFloat(string name, float value) => m_Parameters[name] = value;
-        public float GetFloat(string name) => m_Parameters.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => m_Parameters[name] = value;
-        public int GetInteger(string name) => m_Parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => m_Parameters[name] = true;
-        public void ResetTrigger(string name) => m_Parameters.Remove(name);
-        public void Play(string stateName) { }
-    }
-
-    public sealed class AudioClip : Object
-    {
-        public float length { get; set; }
-        public int frequency { get; set; } = 48000;
-        public int channels { get; set; } = 1;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, channels = channels, frequency = frequency, length = (float)lengthSamples / frequency };
     }
 
     public sealed class AudioSource : Behaviour
     {
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
-        public float spatialBlend { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
-    }
-
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
     }
 }

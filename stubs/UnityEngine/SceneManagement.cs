@@ -17,8 +17,6 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => SceneManager.Info(m_Handle).Name;
         public int buildIndex => SceneManager.Info(m_Handle).BuildIndex;
-        public bool isLoaded => IsValid();
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => m_Handle != 0;
 
         public GameObject[] GetRootGameObjects()
@@ -62,7 +60,6 @@ namespace UnityEngine.SceneManagement
 
         internal static SceneInfo Info(int handle) => scenes.TryGetValue(handle, out var info) ? info : new SceneInfo(null, -1);
 
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => new Scene(active);
 
         // Loads at once (Unity waits for the next frame); the caller builds the scene's objects itself.
@@ -87,12 +84,6 @@ namespace UnityEngine.SceneManagement
             return now;
         }
 
-        // Renames the active scene in place, keeping its objects.
-        internal static void Rename(string name, int buildIndex)
-        {
-            scenes[active] = new SceneInfo(name, buildIndex);
-            known[name] = buildIndex;
-        }
     }
 }
 
@@ -100,20 +91,4 @@ namespace UnityEngine.StandIn
 {
     using UnityEngine.SceneManagement;
 
-    public static class Scenes
-    {
-        /// <summary>Unloads the active scene (its objects are destroyed), makes a new one active and raises sceneLoaded.</summary>
-        public static Scene Load(string name, int buildIndex) => SceneManager.Load(name, buildIndex);
-
-        /// <summary>Sets the active scene's name and build index without unloading anything.</summary>
-        public static void SetActive(string name, int buildIndex) => SceneManager.Rename(name, buildIndex);
-
-        /// <summary>A new GameObject outside every scene, as a prefab asset: not awake, not updated, not found by FindObjectsOfType.</summary>
-        public static GameObject Prefab(string name)
-        {
-            var go = new GameObject(name);
-            go.m_Scene = 0;
-            return go;
-        }
-    }
 }

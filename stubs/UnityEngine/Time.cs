@@ -8,10 +8,8 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
@@ -30,9 +28,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => Keys.Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Keys.Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Keys.Up.Contains(key);
-        public static bool anyKey => Keys.Held.Count > 0;
-        public static bool anyKeyDown => Keys.Down.Count > 0;
         public static string inputString { get; internal set; } = "";
         /// <summary>Screen pixels with the origin at the bottom left, as Unity reports it.</summary>
         public static Vector3 mousePosition { get; internal set; } = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
@@ -43,7 +38,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
     }
 
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }

@@ -296,8 +296,11 @@ namespace LateJoinPlus.Tests
                     Assert.True(World.Until(() => log().Any(l => l.Contains("Esperanza (without LateJoinPlus) tried an inventory slot, but Slots For Joiners Without Mod is off")), 5));
                     Assert.False(gun.IsEquipped());
                     ModConfig.SlotsForJoinersWithoutMod.Value = true;
+                    ModConfig.DebugLogging.Value = true;
                     joiner.Send("key Alpha2");
                     Assert.True(World.Until(() => gun.IsEquipped(), 5), "the item did not go into the slot");
+                    // With debug logging on, the slot calls are written down for bug reports.
+                    Assert.Contains(log(), l => l.Contains("[slots] 'Item Gun' asked for slot"));
                     Assert.Contains(log(), l => l.Contains("Esperanza (joined mid-level without LateJoinPlus) put an item in inventory slot 2."));
                     Assert.Equal("Esperanza", gun.GetOwnerPlayerAvatar().playerName);
                 }
@@ -305,7 +308,11 @@ namespace LateJoinPlus.Tests
                 Assert.True(World.Until(() => log().Any(l => l.Contains("Dropped 1 item(s) left in the inventory of a player who is no longer here where they last stood.")), 5));
                 Assert.False(gun.IsEquipped());
             }
-            finally { ModConfig.SlotsForJoinersWithoutMod.Value = false; }
+            finally
+            {
+                ModConfig.SlotsForJoinersWithoutMod.Value = false;
+                ModConfig.DebugLogging.Value = false;
+            }
         }
 
         [Fact]
