@@ -11,23 +11,13 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
+using static LateJoinPlus.Tests.MenuTests;
 
 namespace LateJoinPlus.Tests
 {
     // Bug reports and session logs, area logs and error containment, and the developer badge.
     public class DiagnosticsTests
     {
-        private static string Top => Menus.OpenPages.Count > 0 ? Menus.OpenPages[Menus.OpenPages.Count - 1].headerTMP.text : null;
-
-        private static bool Shows(string text) =>
-            Menus.OpenPages.Any(page => Menus.Elements(page).Any(e => e.Text.Contains(text)));
-
-        private static void Press(string text)
-        {
-            Assert.True(Menus.Press(text), "nothing to press: " + text);
-            World.Frames(0.2f);
-        }
-
         // Presses a MenuLib button in another player's game, once it is there.
         private static void PressIn(Player player, string text)
         {

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
+using static LateJoinPlus.Tests.ModerationTests;
 
 namespace LateJoinPlus.Tests
 {
@@ -24,29 +25,6 @@ namespace LateJoinPlus.Tests
                 .GetValue(SteamLobbyManager.instance.currentLobby);
             bool Flag(string name) => (bool)state.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(state);
             return (Flag("Joinable"), Flag("Private"));
-        }
-
-        private static void HostMenu(params string[] presses)
-        {
-            if (Menus.OpenPages.Count == 0)
-            {
-                Keys.Press(ModConfig.MenuKey.Value);
-                Assert.True(World.Until(() => Menus.OpenPages.Count > 0, 3), "the LJ+ menu did not open");
-            }
-            foreach (string text in presses)
-            {
-                Assert.True(Menus.Press(text), "nothing to press: " + text);
-                World.Frames(0.2f);
-            }
-        }
-
-        private static void CloseMenu()
-        {
-            for (int i = 0; i < 5 && Menus.OpenPages.Count > 0; i++)
-            {
-                if (!Menus.Press("Close") && !Menus.Press("NO")) break;
-                World.Frames(0.2f);
-            }
         }
 
         /// <summary>Walks the host's character through the first rooms of the level, which uncovers them on its map.</summary>

@@ -16,19 +16,19 @@ namespace LateJoinPlus.Tests
     // The LJ+ menu (MenuLib): its starts, tabs, player page, settings editor and language.
     public class MenuTests
     {
-        private static string Top => Menus.OpenPages.Count > 0 ? Menus.OpenPages[Menus.OpenPages.Count - 1].headerTMP.text : null;
+        internal static string Top => Menus.OpenPages.Count > 0 ? Menus.OpenPages[Menus.OpenPages.Count - 1].headerTMP.text : null;
 
-        private static bool Shows(string text) =>
+        internal static bool Shows(string text) =>
             Menus.OpenPages.Any(page => Menus.Elements(page).Any(e => e.Text.Contains(text)));
 
         // Presses an element and runs the frames that deferred menu work needs.
-        private static void Press(string text)
+        internal static void Press(string text)
         {
             Assert.True(Menus.Press(text), "nothing to press: " + text);
             World.Frames(0.2f);
         }
 
-        private static void CloseMenu()
+        internal static void CloseMenu()
         {
             SettingsMenu.CloseForTest();
             MenuLib.MenuAPI.CloseAllPagesAddedOnTop();

@@ -35,7 +35,7 @@ namespace LateJoinPlus.Tests
         }
 
         /// <summary>The host's own hands on the LJ+ menu: the menu key, then each element pressed by its text.</summary>
-        private static void HostMenu(params string[] presses)
+        internal static void HostMenu(params string[] presses)
         {
             if (Menus.OpenPages.Count == 0)
             {
@@ -52,7 +52,7 @@ namespace LateJoinPlus.Tests
         private static string MenuText() =>
             string.Join("\n", Menus.OpenPages.SelectMany(p => Menus.Elements(p)).Select(e => e.Text));
 
-        private static void CloseMenu()
+        internal static void CloseMenu()
         {
             for (int i = 0; i < 5 && Menus.OpenPages.Count > 0; i++)
             {
