@@ -20,12 +20,8 @@ namespace LateJoinPlus.Guard
         /// messages came in it.</summary>
         private static readonly Dictionary<long, (float Start, int Count)> Windows = new Dictionary<long, (float Start, int Count)>();
 
-        internal static string Shorten(string message)
-        {
-            if (message == null || message.Length <= MaxMessage) return message;
-            // Never end between the two halves of a surrogate pair.
-            return message.Substring(0, char.IsHighSurrogate(message[MaxMessage - 1]) ? MaxMessage - 1 : MaxMessage);
-        }
+        /// <summary>SafeText.Cut never ends between the two halves of a surrogate pair.</summary>
+        internal static string Shorten(string message) => message == null ? null : Core.SafeText.Cut(message, MaxMessage);
 
         /// <summary>True when this message is past the chat rate (the same 3 a second the cheat
         /// filter allows), so it is dropped.</summary>

@@ -73,12 +73,12 @@ namespace LateJoinPlus.Join
         }
 
         // Explored is not public; read it by reflection.
-        private static bool IsExplored(RoomVolume room) =>
+        internal static bool IsExplored(RoomVolume room) =>
             Reflect.Get(ExploredField, room, false);
 
         /// <summary>Adds the component's key: its PhotonView's id and its index among the
         /// view's components of the same type.</summary>
-        private static bool AddKey<T>(List<int> into, T item) where T : Component
+        internal static bool AddKey<T>(List<int> into, T item) where T : Component
         {
             PhotonView view = item.GetComponentInParent<PhotonView>(true);
             if (view == null || view.ViewID < 1) return false;
@@ -164,7 +164,7 @@ namespace LateJoinPlus.Join
         }
 
         /// <summary>nth component of type T under a photon view, or null.</summary>
-        private static T Find<T>(int viewId, int index) where T : Component
+        internal static T Find<T>(int viewId, int index) where T : Component
         {
             PhotonView view = PhotonView.Find(viewId);
             if (view == null) return null;

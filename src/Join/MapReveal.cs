@@ -19,7 +19,6 @@ namespace LateJoinPlus.Join
         /// <summary>Long enough for the joiner's game to see the character in the room.</summary>
         private const float PerRoom = 0.3f;
 
-        private static readonly FieldInfo ExploredField = Reflect.Field(typeof(RoomVolume), "Explored");
         private static readonly FieldInfo DeadSetField = Reflect.Field(typeof(PlayerAvatar), "deadSet");
 
         /// <summary>Host coroutine, started once the joiner has finished loading.</summary>
@@ -28,7 +27,7 @@ namespace LateJoinPlus.Join
             if (joiner == null || !PhotonNetwork.IsMasterClient) yield break;
             LevelGenerator level = LevelGenerator.Instance;
             List<RoomVolume> rooms = Object.FindObjectsOfType<RoomVolume>()
-                .Where(room => Reflect.Get(ExploredField, room, false)).ToList();
+                .Where(LevelSnapshot.IsExplored).ToList();
             // Any living player but the joiner will do; a dead one has no character to show.
             PlayerAvatar guide = SemiFunc.PlayerGetList().FirstOrDefault(a => a != null && a.photonView != null
                 && a.photonView.OwnerActorNr != joiner.ActorNumber && !Reflect.Get(DeadSetField, a, false));

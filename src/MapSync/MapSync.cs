@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using LateJoinPlus.Core;
@@ -36,8 +35,6 @@ namespace LateJoinPlus.MapSync
 
         /// <summary>How long a room waits for its map cover before it is uncovered anyway.</summary>
         private const float CoverWait = 15f;
-
-        private static readonly FieldInfo ExploredField = Reflect.Field(typeof(RoomVolume), "Explored");
 
         /// <summary>Host: players who joined during a running level, with that level. Their rooms
         /// go out once their avatar exists here, which means their level has loaded.</summary>
@@ -128,17 +125,11 @@ namespace LateJoinPlus.MapSync
             if (target == null) return;
             try
             {
+                // Rooms are keyed as LevelSnapshot keys them: their module's view id and their index
+                // among that view's rooms, which both games build alike.
                 List<int> keys = new List<int>();
                 foreach (RoomVolume room in UnityEngine.Object.FindObjectsOfType<RoomVolume>())
-                {
-                    if (!Reflect.Get(ExploredField, room, false)) continue;
-                    // A room's key is its module's view id and its index among that view's rooms;
-                    // both games build the same module under the same view.
-                    PhotonView view = room.GetComponentInParent<PhotonView>(true);
-                    if (view == null || view.ViewID < 1) continue;
-                    keys.Add(view.ViewID);
-                    keys.Add(Array.IndexOf(view.GetComponentsInChildren<RoomVolume>(true), room));
-                }
+                    if (LevelSnapshot.IsExplored(room)) LevelSnapshot.AddKey(keys, room);
                 // Reliable and to the joiner alone: it is sent once.
                 if (PhotonNetwork.RaiseEvent(Event, new object[] { Tag, keys.ToArray() },
                         new RaiseEventOptions { TargetActors = new[] { target.ActorNumber } }, SendOptions.SendReliable))
@@ -179,9 +170,8 @@ namespace LateJoinPlus.MapSync
             List<RoomVolume> rooms = new List<RoomVolume>();
             for (int i = 0; i + 1 < keys.Length; i += 2)
             {
-                PhotonView view = PhotonView.Find(keys[i]);
-                RoomVolume[] all = view != null ? view.GetComponentsInChildren<RoomVolume>(true) : null;
-                if (all != null && keys[i + 1] >= 0 && keys[i + 1] < all.Length) rooms.Add(all[keys[i + 1]]);
+                RoomVolume room = LevelSnapshot.Find<RoomVolume>(keys[i], keys[i + 1]);
+                if (room != null) rooms.Add(room);
             }
             return rooms;
         }

@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Logging;
 using LateJoinPlus.Core;
 using Photon.Pun;
 using UnityEngine;
@@ -127,9 +128,8 @@ namespace LateJoinPlus.Moderation
         }
 
         /// <summary>
-        /// Keeps the entries the session log keeps (see BugReportLogs.Write): never chat or history,
-        /// always warnings and errors, this mod's lines but debug, and other mods' info lines only
-        /// with an exception or a KeepInfo match. Lines without a header belong to the entry above.
+        /// Keeps the entries the session log keeps (BugReportLogs.Wanted). Lines without a header
+        /// belong to the entry above.
         /// </summary>
         internal static string FilterLog(string log)
         {
@@ -141,14 +141,8 @@ namespace LateJoinPlus.Moderation
                 Match m = Header.Match(line);
                 if (m.Success)
                 {
-                    string level = m.Groups["level"].Value, source = m.Groups["source"].Value.Trim(), text = m.Groups["text"].Value;
-                    bool ours = source == "LateJoinPlus" || source == "Lobby Guard" || source == "R.E.P.O Fixes+";
-                    keep = source.IndexOf("Chat", StringComparison.OrdinalIgnoreCase) < 0 &&
-                           text.IndexOf("chat:", StringComparison.OrdinalIgnoreCase) < 0 &&
-                           text.IndexOf("ChatMessage", StringComparison.OrdinalIgnoreCase) < 0 &&
-                           !text.StartsWith("[History]", StringComparison.Ordinal) &&
-                           (level is "Fatal" or "Error" or "Warning" || (ours ? level != "Debug"
-                               : text.IndexOf("Exception", StringComparison.Ordinal) >= 0 || BugReportLogs.KeepInfo.IsMatch(text)));
+                    Enum.TryParse(m.Groups["level"].Value, out LogLevel level);
+                    keep = BugReportLogs.Wanted(level, m.Groups["source"].Value.Trim(), m.Groups["text"].Value);
                 }
                 if (keep && line.Length > 0) kept.Append(line).Append('\n');
             }

@@ -317,7 +317,7 @@ namespace LateJoinPlus.Moderation
         [DllImport("kernel32.dll", EntryPoint = "GetCurrentProcess")]
         private static extern IntPtr GetCurrentProcess();
 
-        private static bool Wanted(LogLevel level, string source, string text)
+        internal static bool Wanted(LogLevel level, string source, string text)
         {
             // Chat is checked before level, so even chat errors are dropped.
             if (source.IndexOf("Chat", System.StringComparison.OrdinalIgnoreCase) >= 0 ||

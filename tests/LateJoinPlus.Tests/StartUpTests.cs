@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,7 +57,6 @@ namespace LateJoinPlus.Tests
             }
         }
 
-        private static bool Exited(Player player) => ((Process)typeof(Player).GetField("_process", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(player)).HasExited;
 
         private static string Config(string player) => Path.Combine(World.Root, "players", player, "BepInEx", "config");
 
@@ -112,7 +110,7 @@ namespace LateJoinPlus.Tests
             player.Send("wait 0.5");
             player.Send("screen");
             Assert.True(player.WaitFor("Saved. The game closes in", 5));
-            Assert.True(World.Until(() => Exited(player), 10), "the game did not close");
+            Assert.True(World.Until(() => player.Exited, 10), "the game did not close");
             Assert.Contains("RepoCasino = KeepLateJoinPlus", File.ReadAllText(Path.Combine(Config("Askia"), Plugin.Guid + ".cfg")));
         }
 
@@ -125,7 +123,7 @@ namespace LateJoinPlus.Tests
             Assert.True(player.WaitFor("LateJoinPlus is off because RepoCasino is installed.", 5));
             Assert.DoesNotContain(player.Lines, l => l.Contains("loaded. Late join"));
             player.Send("click Use LateJoinPlus instead");
-            Assert.True(World.Until(() => Exited(player), 10), "the game did not close");
+            Assert.True(World.Until(() => player.Exited, 10), "the game did not close");
             Assert.Contains("RepoCasino = KeepLateJoinPlus", File.ReadAllText(Path.Combine(Config("Kepa"), Plugin.Guid + ".cfg")));
         }
 

@@ -40,6 +40,9 @@ namespace LateJoinPlus.Tests
             get { lock (_lines) return _lines.ToArray(); }
         }
 
+        /// <summary>The player's game has closed (its own Quit, or a crash).</summary>
+        internal bool Exited => _process.HasExited;
+
         internal void Send(string command) => _process.StandardInput.WriteLine(command);
 
         /// <summary>Keeps this process's own game running while the other player works; true once a line holds the text.</summary>
