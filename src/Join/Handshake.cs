@@ -157,7 +157,7 @@ namespace LateJoinPlus.Join
                 // Payload order is tag, mod label, on/off, game version; OnEvent reads the same
                 // positions.
                 return PhotonNetwork.RaiseEvent(Event,
-                    new object[] { Tag, "LJ+ 1.2.1", ModConfig.On, MyVersion() ?? "" }, options, SendOptions.SendReliable);
+                    new object[] { Tag, "LJ+ " + Plugin.Version, ModConfig.On, MyVersion() ?? "" }, options, SendOptions.SendReliable);
             }
             catch (Exception ex)
             {

@@ -39,8 +39,8 @@ namespace LateJoinPlus.Tests
             {
                 using var cal = new Player("Cal", 76561190000000301);
                 cal.Join();
-                Assert.True(Has(log, "Cal is running a compatible late-join mod (LJ+ 1.2.1).", 10));
-                Assert.True(cal.WaitFor("The host is running a compatible late-join mod (LJ+ 1.2.1), late join on", 10));
+                Assert.True(Has(log, "Cal is running a compatible late-join mod (LJ+ " + Plugin.Version + ").", 10));
+                Assert.True(cal.WaitFor("The host is running a compatible late-join mod (LJ+ " + Plugin.Version + "), late join on", 10));
                 Assert.True(Has(log, "Cal is on game version " + version + " (yours: v9.9).", 1));
                 Assert.True(cal.WaitFor("Tess is on game version v9.9 (yours: " + version + ").", 1));
                 int actor = Other("Cal").ActorNumber;
