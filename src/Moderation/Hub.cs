@@ -317,6 +317,7 @@ namespace LateJoinPlus.Moderation
             Run("NameColors", NameColors.Tick);
             Run("GameToolsLock", Guard.GameToolsLock.Tick);
             Run("DevBadge", DevBadge.Tick);
+            Run("BlockExpiry", EndTimedBlocks);
             // Last, so a refresh sees everything this tick took in.
             Run("RefreshDriver", RefreshDriver);
         }
@@ -709,6 +710,15 @@ namespace LateJoinPlus.Moderation
             History.Add(HistoryKind.Unblock, NameOf(by), SteamOf(by), name, steamId, "", true);
             message = L.NF("{0} is off the Block List.", name.Length > 0 ? name : steamId);
             return true;
+        }
+
+        /// <summary>Lifts each timed block whose end has passed, as the Block List's own unblock does. Checked
+        /// twice a minute: a block's end is only ever given in hours.</summary>
+        private static void EndTimedBlocks()
+        {
+            if (!Once("block-expiry", 30f)) return;
+            foreach (string steamId in BlockExpiry.All.Where(e => e.Value > 0 && e.Value <= Store.Now).Select(e => e.Key).ToList())
+                HostUnblock(PhotonNetwork.LocalPlayer, steamId, out _);
         }
 
         /// <summary>A moderator's copy of the host's Block List, as RefreshBlocks last brought it.</summary>

@@ -196,6 +196,30 @@ namespace LateJoinPlus.Tests
         }
 
         [Fact]
+        public void ATimedBanEndsOnItsOwnWhileOneStillRunningKeepsThePlayerOut()
+        {
+            World.Hosting();
+            using var ulla = NewPlayer("Ulla", 14);
+            using var uwe = NewPlayer("Uwe", 15);
+            string ullaId = ulla.Steam.ToString(), uweId = uwe.Steam.ToString();
+            try
+            {
+                Assert.True(Hub.BlockId(ullaId, "Ulla", 24, out _) && Hub.BlockId(uweId, "Uwe", 24, out _));
+                // Ulla's day is over: her end time now lies an hour back.
+                BlockExpiry.All[ullaId] = Store.Now - 3600;
+                Assert.True(World.Until(() => !Guard.Guard.OnBlockList(ullaId), 35), "the ended ban was not lifted");
+                Assert.Equal(0, BlockExpiry.Until(ullaId));
+                Assert.True(World.Logged("[History] Unblocked Ulla by Tess"));
+                ulla.Join();
+                uwe.Send("join " + World.Room);
+                Assert.True(uwe.WaitFor("Banned by the host", 15));
+                Assert.NotEqual(0, ActorOf(ulla));
+                Assert.True(Guard.Guard.OnBlockList(uweId));
+            }
+            finally { Hub.Unblock(uweId); }
+        }
+
+        [Fact]
         public void APlayerWithoutAValidModeratorKeyIsRefused()
         {
             World.InLobby();
