@@ -54,7 +54,7 @@ internal static class Program
         Application.logMessageReceived += (text, trace, type) => Console.WriteLine($"[Unity  :{type}] {text}");
         PointBugReportsAtRelay(options.GetValueOrDefault("reports", null) ?? ReportsNextTo(server));
 
-        if (!options.ContainsKey("no-mod")) LoadPlugins();
+        LoadPlugins(!options.ContainsKey("no-mod"));
         Game.Boot();
         Loop.Frame(Step);
     }
@@ -115,28 +115,31 @@ internal static class Program
         return Step;
     }
 
-    /// <summary>What BepInEx's chainloader does: every BaseUnityPlugin with [BepInPlugin] in the plug-in folder is listed, then started.</summary>
-    private static void LoadPlugins()
+    /// <summary>What BepInEx does at start: the patchers in BepInEx/patchers run, then the chainloader lists every
+    /// BaseUnityPlugin with [BepInPlugin] in BepInEx/plugins and starts them. LateJoinPlus (with its preloader) and
+    /// MenuLib count as installed, from the example's own folder, unless --no-mod.</summary>
+    private static void LoadPlugins(bool mod)
     {
-        string menuLib = typeof(MenuLib.MenuAPI).Assembly.Location;
-        Chainloader.PluginInfos["nickklmao.menulib"] = new PluginInfo { Metadata = new BepInPlugin("nickklmao.menulib", "MenuLib", "2.5.0"), Location = menuLib };
-        string dll = Path.Combine(AppContext.BaseDirectory, "LateJoinPlus.dll");
-        var plugins = Assembly.LoadFrom(dll).GetTypes()
-            .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
-        foreach (var type in plugins)
-        {
-            var meta = type.GetCustomAttribute<BepInPlugin>();
-            Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = dll };
-        }
+        foreach (var patcher in Installed(Paths.PatcherPluginPath, mod ? new[] { "LateJoinPlus.Preloader.dll" } : new string[0])
+                     .SelectMany(dll => Assembly.LoadFrom(dll).GetTypes())
+                     .Where(t => t.GetProperty("TargetDLLs", BindingFlags.Public | BindingFlags.Static) != null && t.GetMethod("Patch") != null))
+            patcher.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static)?.Invoke(null, null);
+        var plugins = Installed(Paths.PluginPath, mod ? new[] { "MenuLib.dll", "LateJoinPlus.dll" } : new string[0])
+            .SelectMany(dll => Assembly.LoadFrom(dll).GetTypes().Select(type => (type, info: Chainloader.ToPluginInfo(type, dll))))
+            .Where(plugin => plugin.info != null).ToList();
+        foreach (var (_, info) in plugins) Chainloader.PluginInfos[info.Metadata.GUID] = info;
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
-        foreach (var type in plugins)
+        foreach (var (type, info) in plugins)
         {
-            var meta = type.GetCustomAttribute<BepInPlugin>();
-            Console.WriteLine($"[Info   :   BepInEx] Loading [{meta.Name} {meta.Version}]");
-            Chainloader.PluginInfos[meta.GUID].Instance = (BaseUnityPlugin)manager.AddComponent(type);
+            Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");
+            info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
         }
     }
+
+    /// <summary>The named files of the example's own folder, then every DLL the player put into the folder.</summary>
+    private static IEnumerable<string> Installed(string folder, string[] own) =>
+        own.Select(file => Path.Combine(AppContext.BaseDirectory, file)).Concat(Directory.GetFiles(folder, "*.dll", SearchOption.AllDirectories));
 
     /// <summary>The relay process runs the bug-report relay on the port after the Photon relay's.</summary>
     private static string ReportsNextTo(string server)

@@ -57,6 +57,8 @@ namespace LateJoinPlus.Tests
                     Assert.Equal("Froze at [link] with [steam id]", sent.RootElement.GetProperty("description").GetString());
                     Assert.Contains("=== This game ===", sent.RootElement.GetProperty("log").GetString());
                     Assert.DoesNotContain("7656119", sent.RootElement.GetProperty("text").GetString() + sent.RootElement.GetProperty("log").GetString());
+                    // Every plug-in the chainloader listed was started, MenuLib included.
+                    Assert.DoesNotContain("Didn't start", sent.RootElement.GetProperty("text").GetString());
                 }
                 Press("Open the report");
                 Assert.Equal(World.Reports.Url + "s/" + (before + 1), App.LastOpenedUrl);

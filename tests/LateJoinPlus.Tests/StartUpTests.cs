@@ -26,14 +26,20 @@ namespace LateJoinPlus.Tests
 
         private static bool PatchedBy(MethodBase method, string owner) => Harmony.GetPatchInfo(method)?.Owners.Contains(owner) == true;
 
+        /// <summary>The other mod's plug-in class, in an assembly of its own.</summary>
+        private static TypeBuilder PluginType(AssemblyBuilder assembly, string guid, string name)
+        {
+            var type = assembly.DefineDynamicModule("GrpA").DefineType("OtherMod", TypeAttributes.Public, typeof(BaseUnityPlugin));
+            type.SetCustomAttribute(new CustomAttributeBuilder(typeof(BepInPlugin).GetConstructors()[0], new object[] { guid, name, "1.0.0" }));
+            type.DefineDefaultConstructor(MethodAttributes.Public);
+            return type;
+        }
+
         /// <summary>Another mod as the chainloader loads one: its plug-in class in an assembly of its own (ModSwitch stops a
         /// mod's whole assembly), listed and started, with a Harmony prefix of its own on Target.</summary>
         private static PluginInfo Install(string guid, string name)
         {
-            var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("GrpA." + guid), AssemblyBuilderAccess.Run);
-            var type = assembly.DefineDynamicModule("GrpA").DefineType("OtherMod", TypeAttributes.Public, typeof(BaseUnityPlugin));
-            type.SetCustomAttribute(new CustomAttributeBuilder(typeof(BepInPlugin).GetConstructors()[0], new object[] { guid, name, "1.0.0" }));
-            type.DefineDefaultConstructor(MethodAttributes.Public);
+            var type = PluginType(AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("GrpA." + guid), AssemblyBuilderAccess.Run), guid, name);
             type.DefineMethod("Prefix", MethodAttributes.Public | MethodAttributes.Static).GetILGenerator().Emit(OpCodes.Ret);
             var plugin = type.CreateType();
             var info = new PluginInfo { Metadata = plugin.GetCustomAttribute<BepInPlugin>(), Location = Target.Module.Assembly.Location };
@@ -43,20 +49,25 @@ namespace LateJoinPlus.Tests
             return info;
         }
 
-        /// <summary>A player whose game hands the plug-in a mod-conflict choice, as AppDomain data, before it loads
-        /// (StartupHook below stands in for the component that posts the saved choices).</summary>
-        private static Player WithConflictChoice(string name, ulong steam, string mode)
+        /// <summary>Another mod installed into a player's BepInEx/plugins: an assembly of its own holding one plug-in class.</summary>
+        private static void InstallFor(string player, string guid, string name)
         {
-            Environment.SetEnvironmentVariable("DOTNET_STARTUP_HOOKS", typeof(StartUpTests).Assembly.Location);
-            Environment.SetEnvironmentVariable("GRPA_APPDOMAIN_DATA", "BrineNo.LJP.Conflict.RepoCasino=" + mode);
-            try { return new Player(name, steam); }
-            finally
-            {
-                Environment.SetEnvironmentVariable("DOTNET_STARTUP_HOOKS", null);
-                Environment.SetEnvironmentVariable("GRPA_APPDOMAIN_DATA", null);
-            }
+            World.Start();
+            var assembly = new PersistedAssemblyBuilder(new AssemblyName("GrpA." + guid), typeof(object).Assembly);
+            PluginType(assembly, guid, name).CreateType();
+            string plugins = Path.Combine(World.Root, "players", player, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            assembly.Save(Path.Combine(plugins, guid + ".dll"));
         }
 
+        /// <summary>A player with RepoCasino installed beside LateJoinPlus and this choice saved in LateJoinPlus's config.</summary>
+        private static Player WithCasino(string name, ulong steam, string mode)
+        {
+            InstallFor(name, "y_meny_IJJu3a.Casino", "RepoCasino");
+            Directory.CreateDirectory(Config(name));
+            File.WriteAllText(Path.Combine(Config(name), Plugin.Guid + ".cfg"), "[Mod conflicts]\n\nRepoCasino = " + mode + "\n");
+            return new Player(name, steam);
+        }
 
         private static string Config(string player) => Path.Combine(World.Root, "players", player, "BepInEx", "config");
 
@@ -100,28 +111,51 @@ namespace LateJoinPlus.Tests
         }
 
         [Fact]
+        public void AModInTheirPluginsFolderIsLoadedAndOneThatDoesTheSameJobSwitchedOff()
+        {
+            InstallFor("Lena", "nolra.latejoin", "LateJoin (Nolra)");
+            using var player = new Player("Lena", 76561190000000115);
+            Assert.True(player.WaitFor("LateJoin (Nolra) was switched off so that only LateJoinPlus handles late joining. You can uninstall it.", 20));
+            Assert.Contains("[Info   :   BepInEx] Loading [LateJoin (Nolra) 1.0.0]", player.Lines);
+        }
+
+        [Fact]
         public void ConflictPopUpAsksAtTheMainMenuSavesTheChoiceAndClosesTheGame()
         {
-            using var player = WithConflictChoice("Askia", 76561190000000111, "Ask");
-            Assert.True(player.WaitFor("[Conflicts] Asked what to do about: RepoCasino.", 20));
-            player.Send("screen");
-            Assert.True(player.WaitFor("Keep RepoCasino", 5));
-            player.Send("click Keep LateJoinPlus");
-            player.Send("wait 0.5");
-            player.Send("screen");
-            Assert.True(player.WaitFor("Saved. The game closes in", 5));
-            Assert.True(World.Until(() => player.Exited, 10), "the game did not close");
-            Assert.Contains("RepoCasino = KeepLateJoinPlus", File.ReadAllText(Path.Combine(Config("Askia"), Plugin.Guid + ".cfg")));
+            using (var player = WithCasino("Askia", 76561190000000111, "Ask"))
+            {
+                Assert.True(player.WaitFor("[Conflicts] Asked what to do about: RepoCasino 1.0.0.", 20));
+                player.Send("screen");
+                Assert.True(player.WaitFor("Keep RepoCasino", 5));
+                player.Send("click Keep LateJoinPlus");
+                player.Send("wait 0.5");
+                player.Send("screen");
+                Assert.True(player.WaitFor("Saved. The game closes in", 5));
+                Assert.True(World.Until(() => player.Exited, 10), "the game did not close");
+                Assert.Contains("RepoCasino = KeepLateJoinPlus", File.ReadAllText(Path.Combine(Config("Askia"), Plugin.Guid + ".cfg")));
+            }
+
+            // The next start: the preloader holds RepoCasino back, nothing asks, and the run starts.
+            using var again = new Player("Askia", 76561190000000111);
+            Assert.True(again.WaitFor("Held back RepoCasino: you chose to keep LateJoinPlus.", 20));
+            again.Send("host askia");
+            again.Send("wait 8");
+            again.Send("level");
+            again.Send("wait 10");
+            again.Send("status");
+            Assert.True(again.WaitFor("Level - Manor (", 40), string.Join("\n", again.Lines));
+            Assert.DoesNotContain(again.Lines, l => l.Contains("Loading [RepoCasino") || l.Contains("[Conflicts]"));
         }
 
         [Fact]
         public void KeptConflictLeavesThePlugInOffAndItsNoticeTakesTheChoiceBack()
         {
-            using var player = WithConflictChoice("Kepa", 76561190000000112, "KeepOther");
+            using var player = WithCasino("Kepa", 76561190000000112, "KeepRepoCasino");
             Assert.True(player.WaitFor("LateJoinPlus is off: you chose to keep RepoCasino. Late joining stays off too.", 20));
             player.Send("screen");
             Assert.True(player.WaitFor("LateJoinPlus is off because RepoCasino is installed.", 5));
             Assert.DoesNotContain(player.Lines, l => l.Contains("loaded. Late join"));
+            Assert.Contains("[Info   :   BepInEx] Loading [RepoCasino 1.0.0]", player.Lines);
             player.Send("click Use LateJoinPlus instead");
             Assert.True(World.Until(() => player.Exited, 10), "the game did not close");
             Assert.Contains("RepoCasino = KeepLateJoinPlus", File.ReadAllText(Path.Combine(Config("Kepa"), Plugin.Guid + ".cfg")));
@@ -238,17 +272,5 @@ namespace LateJoinPlus.Tests
             StandIn.Game.NextLevel();
             Assert.True(World.Until(() => log().Any(l => l.Contains("[Report] Level '" + level + "': OK | joins 1 (1 with LateJoinPlus), loaded 1 (")), 10));
         }
-    }
-}
-
-/// <summary>Runs first in a Player process started with DOTNET_STARTUP_HOOKS naming this assembly, and posts the
-/// AppDomain data GRPA_APPDOMAIN_DATA holds ("name=value;..."), as the component that hands LateJoinPlus the saved
-/// mod-conflict choices does.</summary>
-internal static class StartupHook
-{
-    public static void Initialize()
-    {
-        foreach (string pair in (Environment.GetEnvironmentVariable("GRPA_APPDOMAIN_DATA") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
-            AppDomain.CurrentDomain.SetData(pair.Substring(0, pair.IndexOf('=')), pair.Substring(pair.IndexOf('=') + 1));
     }
 }
