@@ -257,6 +257,8 @@ public class InputManager : MonoBehaviour
 
     internal bool Held(InputKey key) => !disableControlsIncludeList.Contains(key) && Input.GetKey(keys[key]);
 
+    internal bool Down(InputKey key) => !disableControlsIncludeList.Contains(key) && Input.GetKeyDown(keys[key]);
+
     public string GetKeyString(InputKey key) => keys[key].ToString();
 
     public void DisableMovement(float time) => disableMovementTimer = time;

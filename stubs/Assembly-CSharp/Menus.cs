@@ -28,6 +28,14 @@ public class MenuManager : MonoBehaviour
 
     void Awake() => instance = this;
 
+    // Escape pauses a level and resumes it; the menu levels have no pause page.
+    void Update()
+    {
+        if (SemiFunc.MenuLevel() || !InputManager.instance.Down(InputKey.Back)) return;
+        if (currentMenuPage == null) PageOpen(MenuPageIndex.Pause);
+        else if (currentMenuPage.GetComponent<MenuPageEsc>() != null) PageCloseAll();
+    }
+
     internal bool TextInputOn => Time.time < textInputUntil;
 
     public void PageOpen(MenuPageIndex menuPageIndex, bool addedPageOnTop = false)
@@ -181,6 +189,9 @@ public class MenuPageLobby : MonoBehaviour
         playerList = Rect<RectTransform>(transform, "Player List", 0f, 320f, 200f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { }
+
     // One row per player, with a kick button for the master; a player still loading holds the start back.
     void Update()
     {
@@ -226,7 +237,7 @@ public class MenuPageLobby : MonoBehaviour
     }
 }
 
-// The pause page: one microphone-gain slider per other player.
+// The pause page: one microphone-gain slider per other player, each with a kick button.
 public class MenuPageEsc : MonoBehaviour
 {
     public RectTransform mainMenuRectTransform;
@@ -256,6 +267,7 @@ public class MenuPageEsc : MonoBehaviour
             var gain = row.AddComponent<MenuSliderPlayerMicGain>();
             gain.menuSlider = slider;
             gain.playerAvatar = avatar;
+            MenuButtonKick.Make(row.transform, avatar);
             playerMicGainSliders[avatar] = gain;
         }
     }
@@ -337,7 +349,7 @@ public class MenuButtonKick : MonoBehaviour
     public CanvasGroup canvasGroup;
     public bool setup;
 
-    // A button on the player's row; clicking it kicks.
+    // A button on the player's row, labelled with whom it kicks; clicking it kicks.
     internal static void Make(Transform row, PlayerAvatar avatar)
     {
         var go = new GameObject("Kick");
@@ -345,7 +357,9 @@ public class MenuButtonKick : MonoBehaviour
         var kick = go.AddComponent<MenuButtonKick>();
         kick.playerAvatar = avatar;
         kick.canvasGroup = go.AddComponent<CanvasGroup>();
-        go.AddComponent<MenuButton>().onClick = kick.Kick;
+        var button = go.AddComponent<MenuButton>();
+        button.onClick = kick.Kick;
+        button.buttonTextString = "Kick " + avatar.photonView.Owner.NickName;
     }
 
     void Start() => Setup();

@@ -1,6 +1,8 @@
-// Stand-in for MenuLib's MenuAPI and REPOTemplates: stores the menu builders and template slots, and makes live REPO* elements and popup pages from code.
+// Stand-in for MenuLib's MenuAPI and REPOTemplates: stores the menu builders (run as the game's lobby and escape pages start) and template slots, and makes live REPO* elements and popup pages from code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
 using MenuLib.MonoBehaviors;
 using UnityEngine;
 
@@ -10,9 +12,24 @@ namespace MenuLib
     {
         public delegate void BuilderDelegate(Transform parent);
 
-        // Builders run by the host when it shows the game's lobby and escape pages.
+        // Builders run on each of the game's lobby and escape pages as the page starts.
         internal static readonly List<BuilderDelegate> LobbyMenuBuilders = new List<BuilderDelegate>();
         internal static readonly List<BuilderDelegate> EscapeMenuBuilders = new List<BuilderDelegate>();
+
+        // As MenuLib does, the pages' Start is hooked with Harmony; here on first use, before any
+        // builder is added.
+        static MenuAPI()
+        {
+            var harmony = new Harmony("nickklmao.menulib");
+            var started = new HarmonyMethod(typeof(MenuAPI), nameof(PageStarted));
+            harmony.Patch(AccessTools.Method(typeof(MenuPageLobby), "Start"), postfix: started);
+            harmony.Patch(AccessTools.Method(typeof(MenuPageEsc), "Start"), postfix: started);
+        }
+
+        private static void PageStarted(MonoBehaviour __instance)
+        {
+            foreach (var builder in (__instance is MenuPageLobby ? LobbyMenuBuilders : EscapeMenuBuilders).ToList()) builder(__instance.transform);
+        }
 
         internal static Dictionary<MenuPage, REPOPopupPage> customMenuPages = new Dictionary<MenuPage, REPOPopupPage>();
 

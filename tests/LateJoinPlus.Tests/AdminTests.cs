@@ -65,10 +65,10 @@ namespace LateJoinPlus.Tests
             finally { ClosePanel(); }
             Assert.False(AdminPanel.IsOpen);
 
-            // The game's pause page, with what MenuLib adds to it, has the ADMIN title button.
-            MenuManager.instance.PageOpen(MenuPageIndex.Pause);
-            var pause = MenuManager.instance.menuPages.First(p => p.menuPageIndex == MenuPageIndex.Pause).menuPage;
-            MenuLib.StandIn.Menus.BuildEscapeMenu(pause.transform);
+            // Escape opens the game's pause page, where MenuLib has added the ADMIN title button
+            // (once the panel's hold on the game's keys has run out).
+            World.Frames(0.3f);
+            Keys.Press(KeyCode.Escape);
             World.Frames(0.2f);
             try
             {

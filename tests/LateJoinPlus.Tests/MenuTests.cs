@@ -40,11 +40,11 @@ namespace LateJoinPlus.Tests
         {
             World.InLobby();
             var log = World.LogFrom();
-            // MenuLib runs its lobby builders as the lobby page is shown.
-            Menus.BuildLobbyMenu(MenuPageLobby.instance.transform);
             try
             {
-                Press("LJ+");
+                // MenuLib adds its button once the lobby page has started.
+                Assert.True(World.Until(() => Menus.Press("LJ+"), 2), "no LJ+ button in the lobby");
+                World.Frames(0.2f);
                 Assert.Equal("Overview", Top);
                 Assert.Equal("LateJoinPlus", Menus.OpenPages[0].headerTMP.text);
                 Assert.True(Shows("HOST  open"));
@@ -87,8 +87,8 @@ namespace LateJoinPlus.Tests
                 Keys.Press(KeyCode.F6);
                 Assert.True(World.Until(() => Menus.OpenPages.Count == 0 && !pause.activeInHierarchy, 2), "F6 left a menu open");
 
-                menu.PageOpen(MenuPageIndex.Pause);
-                Menus.BuildEscapeMenu(pause.transform);
+                // Escape pauses, and the pause page has the LJ+ button MenuLib put there.
+                Keys.Press(KeyCode.Escape);
                 World.Frames(0.2f);
                 Press("LJ+");
                 Assert.Equal("Overview", Top);

@@ -1,9 +1,8 @@
-// Stand-in harness for MenuLib (not part of MenuLib): lists open pages and their elements, presses elements by text, types into fields and runs the stored menu builders.
+// Stand-in harness for MenuLib (not part of MenuLib): lists open pages and their elements, presses elements (and the game's buttons) by text and types into fields.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using MenuLib.MonoBehaviors;
-using UnityEngine;
 
 namespace MenuLib.StandIn
 {
@@ -18,17 +17,26 @@ namespace MenuLib.StandIn
             return page.GetComponentsInChildren<REPOElement>(false).Select(element => (element, element.Shown)).ToList();
         }
 
-        // Presses the first pressable element whose text contains `text` (ignoring case): on the
-        // open pages from the top one down, or, with no page open, among the active elements
-        // outside pages (the buttons put on the game's menus). False when nothing matches.
+        // Presses the first pressable element whose text is `text` (ignoring case and the text's
+        // surrounding spaces), else the first that starts with it (a label with a count after it),
+        // else the first that contains it: on the open pages from the top one down, or, with no
+        // page open, among the active elements outside pages (the buttons put on the game's menus)
+        // and the game's own buttons on its open pages. False when nothing matches.
         public static bool Press(string text)
         {
             var candidates = REPOPopupPage.Opened.Count > 0
                 ? OpenPages.Reverse().SelectMany(page => Elements(page).Select(entry => entry.Element))
                 : REPOElement.Made.Where(element => element != null && element.gameObject.activeInHierarchy
                     && element.GetComponentInParent<REPOPopupPage>(true) == null);
-            foreach (var element in candidates.ToList())
-                if (element.Shown.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 && element.Press()) return true;
+            var pressable = candidates.Select(element => (element.Shown, (Func<bool>)element.Press)).ToList();
+            // The game's buttons that show a text; MenuLib's own buttons carry one without.
+            if (REPOPopupPage.Opened.Count == 0)
+                pressable.AddRange(UnityEngine.Object.FindObjectsOfType<MenuButton>().Where(button => !string.IsNullOrEmpty(button.buttonTextString))
+                    .Select(button => (button.buttonTextString, (Func<bool>)(() => { button.OnSelect(); return true; }))));
+            foreach (var matches in new Func<string, bool>[] { shown => string.Equals(shown.Trim(), text, StringComparison.OrdinalIgnoreCase),
+                         shown => shown.StartsWith(text, StringComparison.OrdinalIgnoreCase), shown => shown.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 })
+                foreach (var (shown, press) in pressable)
+                    if (matches(shown) && press()) return true;
             return false;
         }
 
@@ -44,20 +52,6 @@ namespace MenuLib.StandIn
             field.inputStringSystem.isFocused = true;
             field.Type(text);
             return true;
-        }
-
-        // Runs the builders added with MenuAPI.AddElementToLobbyMenu, as MenuLib does when the
-        // game's lobby page opens.
-        public static void BuildLobbyMenu(Transform parent)
-        {
-            foreach (var builder in MenuAPI.LobbyMenuBuilders.ToList()) builder(parent);
-        }
-
-        // Runs the builders added with MenuAPI.AddElementToEscapeMenu, as MenuLib does when the
-        // game's escape page opens.
-        public static void BuildEscapeMenu(Transform parent)
-        {
-            foreach (var builder in MenuAPI.EscapeMenuBuilders.ToList()) builder(parent);
         }
     }
 }
