@@ -102,6 +102,8 @@ internal static class Program
             case "chat": Game.Chat(rest); break;
             case "wait": return float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
             case "key": Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;
+            case "hold": Keys.Hold(Enum.Parse<KeyCode>(rest, true)); break;
+            case "release": Keys.Release(Enum.Parse<KeyCode>(rest, true)); break;
             case "click": Gui.Click(rest); break;
             case "type": Gui.Type(rest.Replace("\\n", "\n")); break;
             case "press": Console.WriteLine(MenuLib.StandIn.Menus.Press(rest) ? "pressed " + rest : "no menu element " + rest); break;
@@ -152,11 +154,16 @@ internal static class Program
         File.WriteAllLines(cfg, lines);
     }
 
+    /// <summary>The open MenuLib pages, the player rows on the game's open pages (lobby list, pause sliders) and the last Steam overlay asked for.</summary>
     private static void PrintMenus()
     {
         foreach (var page in MenuLib.StandIn.Menus.OpenPages)
             foreach (var element in MenuLib.StandIn.Menus.Elements(page))
                 Console.WriteLine("  [" + element.Text + "]");
+        foreach (var name in UnityEngine.Object.FindObjectsOfType<MenuPlayerListed>().Select(row => row.playerName)
+                     .Concat(UnityEngine.Object.FindObjectsOfType<MenuSlider>().Select(slider => slider.elementNameText)))
+            Console.WriteLine($"  row '{name.text}' #{ColorUtility.ToHtmlStringRGB(name.color)} scale {name.transform.lossyScale.y:0.00}");
+        if (Steamworks.StandIn.Steam.LastOverlay != null) Console.WriteLine("  Steam overlay: " + Steamworks.StandIn.Steam.LastOverlay);
     }
 
     private static void ReadInput()

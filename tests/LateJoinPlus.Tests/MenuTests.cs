@@ -120,6 +120,46 @@ namespace LateJoinPlus.Tests
         }
 
         [Fact]
+        public void AnExamplePlayerPressesTheLobbysOwnButtonsAndHoldsShiftToStartAtOnce()
+        {
+            using var lou = new Player("Lou", 76561190000000803);
+            foreach (string step in new[] { "host lou", "wait 5", "press LJ+", "press Players", "wait 0.5", "press Close", "press Invite", "menu",
+                         "hold LeftShift", "press Start", "release LeftShift" })
+                lou.Send(step);
+            Assert.True(lou.WaitFor("Run started at once (Shift-click).", 30), string.Join("\n", lou.Lines.TakeLast(20)));
+            // "Players" is the tab's own word, also found in the Overview's "Max Players" above it.
+            Assert.Contains(lou.Lines, l => l.EndsWith("LATE JOIN menu: Players (as host)."));
+            Assert.Contains(lou.Lines, l => l.StartsWith("  Steam overlay: invite:"));
+        }
+
+        [Fact]
+        public void HostKicksFromThePauseListWhereNamesShowTheirTags()
+        {
+            World.InLevel();
+            using var max = new Player("Max", 76561190000000804);
+            max.Join();
+            Assert.True(World.Logged("Late joiner Max finished loading", 30));
+            // Max's own pause list shows the host with the host's tag.
+            foreach (string step in new[] { "key Escape", "wait 1", "menu" }) max.Send(step);
+            Assert.True(max.WaitFor("  row 'Tess", 10), string.Join("\n", max.Lines.TakeLast(20)));
+            Assert.Contains(max.Lines, l => l.StartsWith("  row 'Tess") && l.Contains("HOST"));
+            try
+            {
+                Keys.Press(KeyCode.Escape);
+                World.Frames(0.2f);
+                Press("Kick Max");
+                Press("Kick");
+                Press("YES");
+                Assert.True(World.Until(() => PhotonNetwork.PlayerListOthers.All(p => p.NickName != "Max"), 10), "Max is still here");
+            }
+            finally
+            {
+                CloseMenu();
+                MenuManager.instance.PageCloseAll();
+            }
+        }
+
+        [Fact]
         public void PlayerPageMutesMakesModeratorAndBansForGood()
         {
             World.InLevel();
