@@ -1,6 +1,7 @@
-// Stand-in for MenuLib's MenuAPI and REPOTemplates: stores the menu builders and template slots, and makes live REPO* elements and popup pages from code.
+// Stand-in for MenuLib's MenuAPI and REPOTemplates: stores the menu builders (run as the game's lobby and escape pages start) and template slots, and makes live REPO* elements and popup pages from code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MenuLib.MonoBehaviors;
 using UnityEngine;
 
@@ -10,9 +11,15 @@ namespace MenuLib
     {
         public delegate void BuilderDelegate(Transform parent);
 
-        // Builders run by the host when it shows the game's lobby and escape pages.
+        // Builders run on each of the game's lobby and escape pages as the page starts.
         internal static readonly List<BuilderDelegate> LobbyMenuBuilders = new List<BuilderDelegate>();
         internal static readonly List<BuilderDelegate> EscapeMenuBuilders = new List<BuilderDelegate>();
+
+        // The postfix that MenuLib's plug-in puts on the pages' Start.
+        internal static void PageStarted(MonoBehaviour __instance)
+        {
+            foreach (var builder in (__instance is MenuPageLobby ? LobbyMenuBuilders : EscapeMenuBuilders).ToList()) builder(__instance.transform);
+        }
 
         internal static Dictionary<MenuPage, REPOPopupPage> customMenuPages = new Dictionary<MenuPage, REPOPopupPage>();
 
