@@ -162,16 +162,15 @@ namespace LateJoinPlus.Tests
         public void J27_InviteButtonOnThePauseMenuAndFriendInviteFromTheMenu()
         {
             World.InLevel();
-            var pause = MenuManager.instance.menuPages.First(p => p.menuPageIndex == MenuPageIndex.Pause).menuPage;
-            MenuManager.instance.PageOpen(MenuPageIndex.Pause);
+            Keys.Press(KeyCode.Escape);
             try
             {
                 MenuButton invite = null;
-                Assert.True(World.Until(() => (invite = pause.GetComponentsInChildren<MenuButton>().FirstOrDefault(b => b.name == "LateJoinPlus_InviteButton")) != null, 3));
+                Assert.True(World.Until(() => (invite = UnityEngine.Object.FindObjectsOfType<MenuButton>().FirstOrDefault(b => b.name == "LateJoinPlus_InviteButton")) != null, 3));
                 World.Frames(0.1f);
                 Assert.Equal("INVITE", invite.buttonTextString);
                 Steam.LastOverlay = null;
-                invite.OnSelect();
+                Assert.True(Menus.Press("INVITE"));
                 Assert.Equal("invite:" + SteamLobbyManager.instance.currentLobby.Id.Value, Steam.LastOverlay);
                 Assert.True(PhotonNetwork.InRoom, "the copied Quit button left the room");
             }
