@@ -100,6 +100,8 @@ internal static class Program
             case "shop": Game.Shop(); break;
             case "lobby": Game.Lobby(); break;
             case "chat": Game.Chat(rest); break;
+            case "walk": Game.Walk(int.Parse(rest)); break;
+            case "finish": Game.Finish(); break;
             case "wait": return float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
             case "key": Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;
             case "click": Gui.Click(rest); break;

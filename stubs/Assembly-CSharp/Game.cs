@@ -20,6 +20,9 @@ namespace StandIn
     ///   Game.Shop()              Master: straight to the shop.
     ///   Game.Lobby()             Master: back to the lobby menu.
     ///   Game.Chat(string text)   Says a line in chat (every player's log shows "Chat NAME: text").
+    ///   Game.Walk(int room)      Walks this player's character into room N of the level (0 is the truck).
+    ///   Game.Finish()            Presses the next extraction point's button when none is open, and carries the level's
+    ///                            valuables into the open one until its goal is met (the master then finishes it).
     ///   Game.Describe()          One status line: level and its state, room open/closed, players, master; in a level also
     ///                            the haul goal, the extraction points' states and the rooms explored on this game's map.
     /// </summary>
@@ -138,6 +141,30 @@ namespace StandIn
         public static void Lobby() => RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
 
         public static void Chat(string text) => PlayerAvatar.instance?.photonView.RPC("ChatMessageSendRPC", RpcTarget.All, text);
+
+        public static void Walk(int room)
+        {
+            Module module = LevelGenerator.Instance.GetComponentsInChildren<Module>().ElementAtOrDefault(room);
+            if (module != null && PlayerAvatar.instance != null) PlayerAvatar.instance.transform.position = module.transform.position;
+        }
+
+        public static void Finish()
+        {
+            RoundDirector round = RoundDirector.instance;
+            if (!SemiFunc.RunIsLevel()) return;
+            if (!round.extractionPointActive)
+                round.extractionPointList.Select(p => p.GetComponent<ExtractionPoint>()).FirstOrDefault(p => p.currentState == ExtractionPoint.State.Idle)?.OnClick();
+            ExtractionPoint point = round.extractionPointCurrent;
+            if (!round.extractionPointActive) return;
+            foreach (ValuableObject valuable in Object.FindObjectsOfType<ValuableObject>())
+            {
+                round.HaulCheck();
+                if (round.currentHaul + round.extractionPointSurplus >= point.haulGoal) break;
+                if (round.dollarHaulList.Contains(valuable.gameObject)) continue;
+                valuable.transform.position = point.transform.position;
+                valuable.GetComponent<PhotonView>().RPC("AddToDollarHaulListRPC", RpcTarget.All);
+            }
+        }
 
         public static string Describe()
         {

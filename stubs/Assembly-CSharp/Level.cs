@@ -235,9 +235,11 @@ public class LevelGenerator : MonoBehaviour
             module.ModuleConnectionSetRPC(sides[0], sides[1], sides[2], sides[3], sides[4], default);
             if (PhotonNetwork.InRoom) module.photonView.RPC("ModuleConnectionSetRPC", RpcTarget.Others, sides[0], sides[1], sides[2], sides[3], sides[4]);
         }
-        foreach (ValuableObject valuable in GetComponentsInChildren<ValuableObject>()) valuable.DollarValueSetLogic();
+        ValuableObject[] valuables = GetComponentsInChildren<ValuableObject>();
+        foreach (ValuableObject valuable in valuables) valuable.DollarValueSetLogic();
+        // The haul goal is half of what the level's valuables are worth, so the extraction points can all be filled.
         if (SemiFunc.RunIsLevel() && PhotonNetwork.InRoom)
-            RoundDirector.instance.photonView.RPC("StartRoundRPC", RpcTarget.All, 1000 * (RunManager.instance.levelsCompleted + 2));
+            RoundDirector.instance.photonView.RPC("StartRoundRPC", RpcTarget.All, (int)valuables.Sum(v => v.dollarValueCurrent) / 2);
     }
 
     static (int, int) Cells(Module module) =>
@@ -528,6 +530,19 @@ public class RoundDirector : MonoBehaviour
 
     [PunRPC]
     public void ExtractionCompletedAllRPC() => allExtractionPointsCompleted = true;
+
+    // The master ships what the finished point holds, keeps what it had over its goal for the next point and unlocks the
+    // points; once every point is done, everyone hears it.
+    internal void ExtractionCompleted()
+    {
+        extractionPointSurplus = Mathf.Max(0, currentHaul + extractionPointSurplus - extractionPointCurrent.haulGoal);
+        foreach (GameObject valuable in dollarHaulList) valuable.GetComponent<PhysGrabObject>().DestroyPhysGrabObject();
+        dollarHaulList.Clear();
+        extractionPointCurrent.StateSet(ExtractionPoint.State.Passed);
+        photonView.RPC("ExtractionPointsUnlockRPC", RpcTarget.All);
+        if (extractionPointList.All(p => p.GetComponent<ExtractionPoint>().currentState == ExtractionPoint.State.Passed))
+            photonView.RPC("ExtractionCompletedAllRPC", RpcTarget.All);
+    }
 }
 
 public class ExtractionPoint : MonoBehaviour
@@ -541,6 +556,17 @@ public class ExtractionPoint : MonoBehaviour
     public bool isLocked;
 
     void Awake() => photonView = GetComponent<PhotonView>();
+
+    // The master watches the open point: once what it holds, with what earlier points had over their goal, meets its
+    // goal, it succeeds and the round moves on.
+    void Update()
+    {
+        RoundDirector round = RoundDirector.instance;
+        if (!SemiFunc.IsMasterClientOrSingleplayer() || round.extractionPointCurrent != this || !round.extractionPointActive) return;
+        round.HaulCheck();
+        if (currentState == State.Active && round.currentHaul + round.extractionPointSurplus >= haulGoal) StateSet(State.Success);
+        if (currentState == State.Success) round.ExtractionCompleted();
+    }
 
     // Pressing the button asks the master to start this point.
     public void OnClick()

@@ -165,7 +165,6 @@ public class PlayerAvatar : MonoBehaviour
     {
         transform.SetPositionAndRotation(position, rotation);
         spawned = true;
-        RoomVolumeCheck.inTruck = SemiFunc.RunIsLevel() || SemiFunc.RunIsLobby();
     }
 
     [PunRPC]
@@ -465,11 +464,15 @@ public class RoomVolumeCheck : MonoBehaviour
 {
     public bool inTruck;
 
-    // Every game uncovers on its map the room it sees a spawned player standing in.
+    // Every game uncovers on its map the room it sees a spawned player standing in, and knows when that room is the truck.
     void Update()
     {
         if (!GetComponent<PlayerAvatar>().spawned) return;
+        inTruck = false;
         foreach (Collider room in Physics.OverlapSphere(transform.position + Vector3.up, 0.1f, LayerMask.GetMask("RoomVolume"), QueryTriggerInteraction.Collide))
+        {
             room.GetComponent<RoomVolume>()?.SetExplored();
+            inTruck |= (SemiFunc.RunIsLevel() || SemiFunc.RunIsLobby()) && room.GetComponentInParent<StartRoom>() != null;
+        }
     }
 }

@@ -27,17 +27,15 @@ namespace LateJoinPlus.Tests
             return (Flag("Joinable"), Flag("Private"));
         }
 
-        /// <summary>Walks the host's character through the first rooms of the level, which uncovers them on its map.</summary>
+        /// <summary>Walks the host's character through the first rooms of the level, which uncovers them on its map, and back to the truck.</summary>
         private static void ExploreRooms(int count)
         {
-            var me = PlayerAvatar.instance;
-            Vector3 was = me.transform.position;
-            foreach (Module module in LevelGenerator.Instance.GetComponentsInChildren<Module>().Where(m => m.type == Module.Type.Normal).Take(count))
+            for (int room = 1; room <= count; room++)
             {
-                me.transform.position = module.transform.position;
+                StandIn.Game.Walk(room);
                 World.Frames(0.1f);
             }
-            me.transform.position = was;
+            StandIn.Game.Walk(0);
         }
 
         private static int ExploredRooms() => LevelGenerator.Instance.GetComponentsInChildren<RoomVolume>().Count(r => r.Explored);
@@ -47,7 +45,7 @@ namespace LateJoinPlus.Tests
         {
             int from = player.Lines.Length;
             player.Send("status");
-            Assert.True(player.WaitFor("master Tess", 5));
+            Assert.True(World.Until(() => player.Lines.Skip(from).Any(l => l.Contains("master Tess")), 5));
             return player.Lines.Skip(from).Last(l => l.Contains("master Tess"));
         }
 
@@ -150,13 +148,12 @@ namespace LateJoinPlus.Tests
                 Assert.True(World.Logged($"Uncovered {explored} explored room(s) on Bexley's map.", 15));
                 string status = Status(joiner);
                 Assert.Contains($"haul goal {director.haulGoal}, extraction Activate/Idle, rooms explored {explored}/", status);
+                // Once the host fills the point, the joiner's game follows it to its end.
+                StandIn.Game.Finish();
+                World.Frames(0.5f);
+                Assert.Contains("extraction Passed/Idle", Status(joiner));
             }
-            finally
-            {
-                director.photonView.RPC("ExtractionPointsUnlockRPC", RpcTarget.All);
-                point.photonView.RPC("StateSetRPC", RpcTarget.All, ExtractionPoint.State.Idle);
-                World.Frames(0.3f);
-            }
+            finally { StandIn.Game.NextLevel(); }
         }
 
         [Fact]
@@ -164,11 +161,10 @@ namespace LateJoinPlus.Tests
         {
             World.InLevel();
             var me = PlayerAvatar.instance;
-            Vector3 was = me.transform.position;
-            // The host stands in the middle of an ordinary room, away from the truck.
-            Module room = LevelGenerator.Instance.GetComponentsInChildren<Module>().First(m => m.type == Module.Type.Normal
-                && !m.GetComponentInChildren<RoomVolume>().Extraction);
-            me.transform.position = room.transform.position;
+            // The host walks into the middle of an ordinary room, away from the truck.
+            Module[] rooms = LevelGenerator.Instance.GetComponentsInChildren<Module>();
+            Module room = rooms.First(m => m.type == Module.Type.Normal && !m.GetComponentInChildren<RoomVolume>().Extraction);
+            StandIn.Game.Walk(System.Array.IndexOf(rooms, room));
             ModConfig.JoinSpawn.Value = ModConfig.SpawnLocation.Host;
             ModConfig.DebugLogging.Value = true;
             try
@@ -191,7 +187,7 @@ namespace LateJoinPlus.Tests
             {
                 ModConfig.JoinSpawn.Value = ModConfig.SpawnLocation.Truck;
                 ModConfig.DebugLogging.Value = false;
-                me.transform.position = was;
+                StandIn.Game.Walk(0);
             }
         }
 
@@ -343,22 +339,22 @@ namespace LateJoinPlus.Tests
         public void J18_TheHostHealsAJoinerWhoseGameMissedTheTruckHeal()
         {
             World.InLevel();
-            var director = RoundDirector.instance;
-            // The last extraction is done: the truck's heal opens, and the host's own game heals the host.
-            director.photonView.RPC("ExtractionCompletedAllRPC", RpcTarget.All);
-            Assert.True(World.Until(() => TruckHealer.instance.currentState == TruckHealer.State.Heal && PlayerAvatar.instance.finalHeal, 3));
             try
             {
+                // The host fills the level's extraction points one after the other; after the last, the truck's heal
+                // opens and the host's own game heals the host, who stands in the truck.
+                foreach (GameObject _ in RoundDirector.instance.extractionPointList)
+                {
+                    StandIn.Game.Finish();
+                    World.Frames(0.3f);
+                }
+                Assert.True(World.Until(() => TruckHealer.instance.currentState == TruckHealer.State.Heal && PlayerAvatar.instance.finalHeal, 3));
                 // A joiner arriving in the truck now never hears that the heal opened.
                 using var joiner = new Player("Gaspard", 76561190000000216, mod: false);
                 joiner.Join();
                 Assert.True(World.Logged("[Truck heal] Gaspard stood in the truck 6 s after its heal opened, but their game didn't heal them; healed them from here (+50).", 30));
             }
-            finally
-            {
-                director.allExtractionPointsCompleted = false;
-                TruckHealer.instance.currentState = TruckHealer.State.Idle;
-            }
+            finally { StandIn.Game.NextLevel(); }
         }
 
         [Fact]
