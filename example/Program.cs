@@ -101,6 +101,7 @@ internal static class Program
             case "lobby": Game.Lobby(); break;
             case "chat": Game.Chat(rest); break;
             case "walk": Game.Walk(int.Parse(rest)); break;
+            case "grab": Game.Grab(); break;
             case "finish": Game.Finish(); break;
             case "wait": return float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
             case "key": Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;

@@ -21,6 +21,7 @@ namespace StandIn
     ///   Game.Lobby()             Master: back to the lobby menu.
     ///   Game.Chat(string text)   Says a line in chat (every player's log shows "Chat NAME: text").
     ///   Game.Walk(int room)      Walks this player's character into room N of the level (0 is the truck).
+    ///   Game.Grab()              Grabs the truck's screen, which starts the truck when the master sees it held.
     ///   Game.Finish()            Presses the next extraction point's button when none is open, and carries the level's
     ///                            valuables into the open one until its goal is met (the master then finishes it).
     ///   Game.Describe()          One status line: level and its state, room open/closed, players, master; in a level also
@@ -146,6 +147,12 @@ namespace StandIn
         {
             Module module = LevelGenerator.Instance.GetComponentsInChildren<Module>().ElementAtOrDefault(room);
             if (module != null && PlayerAvatar.instance != null) PlayerAvatar.instance.transform.position = module.transform.position;
+        }
+
+        public static void Grab()
+        {
+            TruckScreenText screen = Object.FindObjectOfType<TruckScreenText>();
+            if (screen != null) PlayerAvatar.instance?.photonView.RPC("GrabStaticRPC", RpcTarget.All, screen.photonView.ViewID, true);
         }
 
         public static void Finish()

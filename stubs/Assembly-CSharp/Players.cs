@@ -269,7 +269,25 @@ public class PhysGrabber : MonoBehaviour
     public float throwStrength = 1f;
     public float overrideGrabRelease;
 
-    public void OverrideGrabRelease(int photonViewId, float time) => overrideGrabRelease = time;
+    // Holding a static object (the truck screen) shows on every game: each copy of this grabber takes or lets go of it there.
+    [PunRPC]
+    public void GrabStaticRPC(int photonViewId, bool grab)
+    {
+        StaticGrabObject held = PhotonView.Find(photonViewId)?.GetComponent<StaticGrabObject>();
+        if (held == null) return;
+        held.playerGrabbing.Remove(this);
+        if (grab) held.playerGrabbing.Add(this);
+    }
+
+    // The master makes a player let go: every game's copy of the grabber drops the object.
+    public void OverrideGrabRelease(int photonViewId, float time) => photonView.RPC("OverrideGrabReleaseRPC", RpcTarget.All, photonViewId, time);
+
+    [PunRPC]
+    public void OverrideGrabReleaseRPC(int photonViewId, float time)
+    {
+        overrideGrabRelease = time;
+        GrabStaticRPC(photonViewId, false);
+    }
 }
 
 public class PlayerTumble : MonoBehaviour

@@ -315,10 +315,11 @@ namespace LateJoinPlus.Tests
             try
             {
                 setting.Value = true;
-                // The guest holds the truck screen, as the game's grab sync reports it to the host.
-                grabbing.Add(grabber);
-                Assert.True(World.Logged("Refused starting the truck by Gus", 3));
+                // The guest grabs the truck screen; the host's game makes them let go.
+                p.Send("grab");
+                Assert.True(World.Logged("Refused starting the truck by Gus", 5));
                 Assert.Equal(0.5f, grabber.overrideGrabRelease);
+                Assert.DoesNotContain(grabber, grabbing);
                 Assert.Same(level, RunManager.instance.levelCurrent);
                 const string note = "Only the host and moderators they allow can start the truck here.";
                 bool told = false;
@@ -328,12 +329,11 @@ namespace LateJoinPlus.Tests
                     told = p.WaitFor(note, 1);
                 }
                 Assert.True(told, string.Join("\n", p.Lines.TakeLast(30)));
+                // The host's own grab starts the truck.
+                StandIn.Game.Grab();
+                Assert.True(World.Until(() => RunManager.instance.levelCurrent != level, 3), "the host's grab did not start the truck");
             }
-            finally
-            {
-                grabbing.Remove(grabber);
-                setting.Value = was;
-            }
+            finally { setting.Value = was; }
         }
 
         [Fact]
