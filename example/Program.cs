@@ -103,6 +103,7 @@ internal static class Program
             case "walk": Game.Walk(int.Parse(rest)); break;
             case "grab": Game.Grab(); break;
             case "finish": Game.Finish(); break;
+            case "break": Game.Break(); break;
             case "wait": return float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
             case "key": Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;
             case "click": Gui.Click(rest); break;

@@ -209,6 +209,7 @@ public class LevelGenerator : MonoBehaviour
         attributes.instanceName = itemName + "/" + viewId;
         attributes.value = 1000;
         attributes.gameObject.AddComponent<PhysGrabObject>();
+        attributes.gameObject.AddComponent<PhysGrabObjectImpactDetector>();
         attributes.gameObject.AddComponent<ItemEquippable>();
         if (attributes.item.itemType == SemiFunc.itemType.gun) attributes.gameObject.AddComponent<ItemBattery>();
         ItemManager.instance.spawnedItems.Add(attributes);

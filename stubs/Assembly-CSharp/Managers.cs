@@ -124,6 +124,7 @@ public class StatsManager : MonoBehaviour
             go.AddComponent<PhotonView>();
             go.AddComponent<ItemAttributes>().item = made;
             go.AddComponent<PhysGrabObject>();
+            go.AddComponent<PhysGrabObjectImpactDetector>();
             go.AddComponent<ItemEquippable>();
             if (type == SemiFunc.itemType.gun) go.AddComponent<ItemBattery>();
             return go;

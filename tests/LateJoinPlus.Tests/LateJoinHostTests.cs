@@ -222,13 +222,12 @@ namespace LateJoinPlus.Tests
         public void J14_DestroyedObjectsLeaveTheRoomCacheAndAGhostIsRemoved()
         {
             World.InLevel();
-            Vector3 truck = TruckSafetySpawnPoint.instance.transform.position;
-            GameObject Spawn() => PhotonNetwork.InstantiateRoomObject("Items/Item Grenade", truck + Vector3.up, Quaternion.identity);
-            // The game breaks a spawned item with a plain destroy on every game; its spawn must not reach later joiners.
-            GameObject broken = Spawn();
+            // A spawned item at the host's feet, which the host breaks: the game destroys it with a plain destroy on every
+            // game, and its spawn must not reach later joiners.
+            GameObject broken = PhotonNetwork.InstantiateRoomObject("Items/Item Grenade", PlayerAvatar.instance.transform.position, Quaternion.identity);
             int brokenId = broken.GetComponent<PhotonView>().ViewID;
             Assert.True(World.Until(() => CachedSpawns().Contains(brokenId), 2), "the spawn was not cached");
-            broken.GetComponent<PhysGrabObject>().DestroyPhysGrabObject();
+            StandIn.Game.Break();
             Assert.True(World.Until(() => broken == null && !CachedSpawns().Contains(brokenId), 2), "the broken item's spawn stayed in the room cache");
             try
             {
