@@ -130,6 +130,7 @@ public class PlayerAvatar : MonoBehaviour
         if (!photonView.IsMine) return;
         voiceChat = GetComponent<PlayerVoiceChat>();
         voiceChat.recorder = gameObject.AddComponent<Recorder>();
+        voiceChat.recorder.UserData = photonView.ViewID;
         voiceChatFetched = true;
         photonView.RPC("UpdateMyPlayerVoiceChat", RpcTarget.Others, photonView.ViewID);
     }

@@ -49,6 +49,9 @@ namespace Photon.Voice.Unity
 
         public bool TransmitEnabled { get; set; }
 
+        /// <summary>Sent with this recorder's voice; PUN's voice view puts its PhotonView's id here.</summary>
+        public object UserData { get; set; }
+
         // Restarting only makes sense while recording.
         public bool RestartRecording() => RecordingEnabled;
     }
@@ -62,11 +65,18 @@ namespace Photon.Voice.PUN
 {
     public class PunVoiceClient : Photon.Voice.Unity.VoiceConnection
     {
+        // Photon Voice's own event; here it carries a voice's id and user data to the others in the voice room.
+        private const byte VoiceEvent = 202;
         private static PunVoiceClient instance;
+        private Room sentIn;
 
         private void Awake()
         {
             if (instance == null) instance = this;
+            Client.EventReceived += e =>
+            {
+                if (e.Code == VoiceEvent && e.CustomData is object[] voice) InstantiateSpeakerForRemoteVoice(e.Sender, (byte)voice[0], voice[1]);
+            };
         }
 
         private void OnDestroy()
@@ -85,9 +95,14 @@ namespace Photon.Voice.PUN
             else if (room != null && client.State == ClientState.ConnectedToMasterServer)
                 client.OpJoinOrCreateRoom(new EnterRoomParams { RoomName = room, RoomOptions = new RoomOptions { IsVisible = false } });
             client.Service();
+            // Once in the voice room, this game's recorder goes out as a voice, kept in the room's cache for later joiners.
+            var recorder = PrimaryRecorder ?? FindObjectOfType<Photon.Voice.Unity.Recorder>();
+            if (!client.InRoom || recorder == null || sentIn == client.CurrentRoom) return;
+            sentIn = client.CurrentRoom;
+            client.OpRaiseEvent(VoiceEvent, new object[] { (byte)1, recorder.UserData }, new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache });
         }
 
-        // Called for each remote voice in Photon Voice; the stand-in carries no voices, so only patches reach it.
+        // Called for each remote voice, with the user data its sender gave it; the speaker plays it (no audio here).
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual Photon.Voice.Unity.Speaker InstantiateSpeakerForRemoteVoice(int playerId, byte voiceId, object userData) =>
             new GameObject("Speaker " + playerId).AddComponent<Photon.Voice.Unity.Speaker>();

@@ -68,7 +68,7 @@ namespace LateJoinPlus.Tests
         {
             internal readonly LoadBalancingClient Client = new LoadBalancingClient();
 
-            internal Cheat(string name, string steamId)
+            internal Cheat(string name, string steamId, string room = null)
             {
                 AccessTools.Property(typeof(Photon.Realtime.Player), "NickName").SetValue(Client.LocalPlayer, name);
                 Call("ConnectToServer", Photon.StandIn.Server.Address, steamId);
@@ -76,14 +76,14 @@ namespace LateJoinPlus.Tests
                 // Tried again while the room is closed for a level change.
                 Assert.True(Pump(() =>
                 {
-                    if (Client.State == ClientState.ConnectedToMasterServer) Client.OpJoinRoom(new EnterRoomParams { RoomName = World.Room });
+                    if (Client.State == ClientState.ConnectedToMasterServer) Client.OpJoinRoom(new EnterRoomParams { RoomName = room ?? World.Room });
                     return Client.InRoom;
                 }));
             }
 
             internal bool Pump(Func<bool> until) => World.Until(() => { Call("Service"); return until(); }, 15);
 
-            private void Call(string method, params object[] args) => AccessTools.Method(typeof(LoadBalancingClient), method).Invoke(Client, args);
+            internal void Call(string method, params object[] args) => AccessTools.Method(typeof(LoadBalancingClient), method).Invoke(Client, args);
 
             public void Dispose()
             {
@@ -160,15 +160,21 @@ namespace LateJoinPlus.Tests
         {
             World.Hosting();
             var voice = (PunVoiceClient)AccessTools.Field(typeof(PunVoiceClient), "instance").GetValue(null);
-            var speaker = AccessTools.Method(typeof(PunVoiceClient), "InstantiateSpeakerForRemoteVoice");
-            // A remote voice naming its character is played; one carrying anything else is not.
-            var played = (Component)speaker.Invoke(voice, new object[] { 70, (byte)1, 2001 });
-            Assert.NotNull(played);
-            UnityEngine.Object.Destroy(played.gameObject);
-            Assert.Null(speaker.Invoke(voice, new object[] { 71, (byte)1, string.Concat(Enumerable.Repeat("😀", 300)) }));
-            Assert.True(World.Logged("BLOCKED voice from", 2));
-            Assert.True(Guard.Guard.IsVoiceBlocked(71));
-            Assert.False(Guard.Guard.IsVoiceBlocked(70));
+            bool Speaks(int actor) => UnityEngine.Object.FindObjectsOfType<Photon.Voice.Unity.Speaker>().Any(s => s.name == "Speaker " + actor);
+            // A joiner's voice names their character: it is played.
+            using var p = new Player("Vic", 76561190000000411, mod: false);
+            p.Join();
+            int vic = 0;
+            Assert.True(World.Until(() => (vic = voice.Client.CurrentRoom?.Players.Values.FirstOrDefault(x => x.UserId == p.Steam.ToString())?.ActorNumber ?? 0) != 0
+                && Speaks(vic), 20), "the joiner's voice got no speaker");
+            // A client in the voice room whose voice carries anything else is not.
+            using var cheat = new Cheat("Vox", Id(12), World.Room + "_voice_");
+            cheat.Call("OpRaiseEvent", (byte)202, new object[] { (byte)1, string.Concat(Enumerable.Repeat("😀", 300)) }, new RaiseEventOptions());
+            Assert.True(cheat.Pump(() => World.Log.Any(l => l.Contains("BLOCKED voice from"))));
+            int vox = cheat.Client.LocalPlayer.ActorNumber;
+            Assert.True(Guard.Guard.IsVoiceBlocked(vox));
+            Assert.False(Speaks(vox));
+            Assert.False(Guard.Guard.IsVoiceBlocked(vic));
         }
 
         [Fact]
