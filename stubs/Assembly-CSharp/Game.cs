@@ -13,7 +13,7 @@ namespace StandIn
     ///                            after Steamworks.StandIn.Steam.Start and after Photon.StandIn.Server.Address is set;
     ///                            before or after the plug-in is loaded (after it, GameManager.Awake is patched too).
     ///   Game.Host(string room)   Makes NetworkManager (its OnEnable marks Photon as initialised), the voice client and NetworkConnect, opens
-    ///                            a Steam lobby, connects, creates the room (PublishUserId) and takes everyone to the lobby menu.
+    ///                            a Steam lobby, connects, creates the room and takes everyone to the lobby menu.
     ///   Game.Join(string room)   The same, joining the room; the game then follows the master to the level being played.
     ///   Game.NextLevel()         Master: from the lobby menu presses Start (into the first level); otherwise moves the run on
     ///                            (level -> shop -> truck lobby -> next level).

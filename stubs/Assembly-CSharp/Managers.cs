@@ -452,7 +452,7 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
     {
         string room = DataDirector.instance.networkServerName;
         if (!hosting) PhotonNetwork.JoinRoom(room);
-        else PhotonNetwork.CreateRoom(room, new RoomOptions { MaxPlayers = GameManager.instance.maxPlayersPhoton, PublishUserId = true });
+        else PhotonNetwork.CreateRoom(room, new RoomOptions { MaxPlayers = GameManager.instance.maxPlayersPhoton });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

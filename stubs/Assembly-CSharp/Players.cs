@@ -88,7 +88,8 @@ public class PlayerAvatar : MonoBehaviour
     void Start()
     {
         playerName = photonView.Owner.NickName;
-        steamID = photonView.Owner.UserId;
+        // Known at once where the room publishes user IDs; elsewhere the owner's own message brings it.
+        steamID ??= photonView.Owner.UserId;
         name = "Player " + playerName;
         if (photonView.IsMine)
         {
@@ -111,7 +112,8 @@ public class PlayerAvatar : MonoBehaviour
     IEnumerator LateStart()
     {
         yield return null;
-        if (!StatsManager.instance.playerHasCrown.ContainsKey(steamID)) StatsManager.instance.playerHasCrown[steamID] = 0;
+        if (photonView.IsMine) photonView.RPC("AddToStatsManagerRPC", RpcTarget.OthersBuffered, playerName, steamID);
+        if (steamID != null && !StatsManager.instance.playerHasCrown.ContainsKey(steamID)) StatsManager.instance.playerHasCrown[steamID] = 0;
         if (!photonView.IsMine)
         {
             var tag = new GameObject("Name Tag").AddComponent<WorldSpaceUIPlayerName>();
@@ -133,6 +135,14 @@ public class PlayerAvatar : MonoBehaviour
         voiceChat.recorder.UserData = photonView.ViewID;
         voiceChatFetched = true;
         photonView.RPC("UpdateMyPlayerVoiceChat", RpcTarget.Others, photonView.ViewID);
+    }
+
+    // The owner's name and Steam ID, sent to the others (and later joiners) once its character has settled.
+    [PunRPC]
+    public void AddToStatsManagerRPC(string _playerName, string _steamID)
+    {
+        playerName = _playerName;
+        steamID = _steamID;
     }
 
     [PunRPC]

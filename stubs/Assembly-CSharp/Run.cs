@@ -198,9 +198,13 @@ public class RunManagerPUN : MonoBehaviour
     public void SendJoinSteamLobby() =>
         photonView.RPC("JoinSteamLobbyRPC", RpcTarget.OthersBuffered, SteamLobbyManager.instance.currentLobby.Id.Value.ToString());
 
+    // The owner is known only where the room publishes user IDs.
     [PunRPC]
-    public void JoinSteamLobbyRPC(string _lobbyID, PhotonMessageInfo _info) =>
-        SteamLobbyManager.instance.JoinLobby(ulong.Parse(_lobbyID), ulong.Parse(_info.Sender.UserId));
+    public void JoinSteamLobbyRPC(string _lobbyID, PhotonMessageInfo _info)
+    {
+        ulong.TryParse(_info.Sender.UserId, out ulong owner);
+        SteamLobbyManager.instance.JoinLobby(ulong.Parse(_lobbyID), owner);
+    }
 
     [PunRPC]
     public void UpdateLevelRPC(string _levelName, int _levelsCompleted, bool _gameOver) =>

@@ -355,6 +355,16 @@ namespace LateJoinPlus.Tests
             client.OpJoinOrCreateRoom(made[1]);
             client.OpJoinRandomOrCreateRoom(new OpJoinRandomRoomParams(), made[2]);
             Assert.All(made, p => Assert.True(p.RoomOptions.PublishUserId));
+
+            // A client in our room sees the host's Steam ID; in a room made by a host without the plug-in, as the game
+            // makes it, it sees none.
+            using (var seen = new Cheat("Pia", Id(11)))
+                Assert.Equal(World.Steam.ToString(), seen.Client.CurrentRoom.GetPlayer(PhotonNetwork.LocalPlayer.ActorNumber).UserId);
+            using var plain = new Player("Pim", 76561190000000403, mod: false);
+            plain.Send("host plain");
+            Assert.True(plain.WaitFor("Joined room 'plain'", 30));
+            using var there = new Cheat("Pia", Id(11), "plain");
+            Assert.Null(there.Client.CurrentRoom.Players.Values.Single(x => !x.IsLocal).UserId);
         }
 
         [Fact]
