@@ -96,6 +96,9 @@ internal static class Program
         {
             case "host": Game.Host(rest); break;
             case "join": Game.Join(rest); break;
+            case "public": Game.HostPublic(rest); break;
+            case "servers": Game.ServerList(); break;
+            case "create": Game.CreateServer(); break;
             case "level": Game.NextLevel(); break;
             case "shop": Game.Shop(); break;
             case "lobby": Game.Lobby(); break;

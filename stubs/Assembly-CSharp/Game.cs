@@ -15,6 +15,9 @@ namespace StandIn
     ///   Game.Host(string room)   Makes NetworkManager (its OnEnable marks Photon as initialised), the voice client and NetworkConnect, opens
     ///                            a Steam lobby, connects, creates the room and takes everyone to the lobby menu.
     ///   Game.Join(string room)   The same, joining the room; the game then follows the master to the level being played.
+    ///   Game.HostPublic(string name) Hosts a public server named NAME (connectRandom; the room is listed under its server name).
+    ///   Game.ServerList()        Opens the server list page, which lists the public servers ("Server list: ..." in the log).
+    ///   Game.CreateServer()      Opens the server list's Create Server pop-up ("Pop-up 'Create Server' opened with '...'").
     ///   Game.NextLevel()         Master: from the lobby menu presses Start (into the first level); otherwise moves the run on
     ///                            (level -> shop -> truck lobby -> next level).
     ///   Game.Shop()              Master: straight to the shop.
@@ -67,6 +70,7 @@ namespace StandIn
             lobby.startButton = Button(lobby, "Start", lobby.ButtonStart, 60f, -240f);
             lobby.inviteButton = Button(lobby, "Invite", () => SteamLobbyManager.instance.OpenSteamOverlayToInvite(), 190f, -240f);
             lobby.customizeButton = Button(lobby, "Customize", null, 320f, -240f);
+            Page<MenuPageServerList>(menus, MenuPageIndex.ServerList, "Server List");
             var pause = Page<MenuPageEsc>(menus, MenuPageIndex.Pause, "Paused");
             pause.mainMenuRectTransform = new GameObject("Main Menu").AddComponent<RectTransform>();
             pause.mainMenuRectTransform.SetParent(pause.transform, false);
@@ -111,25 +115,44 @@ namespace StandIn
             return button;
         }
 
-        public static void Host(string room) => Connect(room, true);
+        public static void Host(string room) => Connect(room, true, false);
 
-        public static void Join(string room) => Connect(room, false);
+        public static void HostPublic(string name) => Connect(name, true, true);
 
-        static void Connect(string room, bool hosting)
+        public static void Join(string room) => Connect(room, false, false);
+
+        static void Connect(string room, bool hosting, bool listed)
         {
             DataDirector.instance.networkServerName = room;
-            if (NetworkManager.instance == null)
-            {
-                var network = new GameObject("Network Manager");
-                network.AddComponent<NetworkManager>();
-                // The game's voice connection lives beside it and follows PUN into each room.
-                network.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
-                Object.DontDestroyOnLoad(network);
-            }
+            GameManager.instance.SetConnectRandom(listed);
+            Network();
             if (hosting) SteamLobbyManager.instance.HostLobby(GameManager.instance.lobbyType != GameManager.LobbyTypes.Private);
             var connect = new GameObject("Network Connect");
             Object.DontDestroyOnLoad(connect);
             connect.AddComponent<NetworkConnect>().hosting = hosting;
+        }
+
+        public static void ServerList()
+        {
+            Network();
+            MenuManager.instance.PageOpen(MenuPageIndex.ServerList);
+        }
+
+        public static void CreateServer()
+        {
+            Network();
+            MenuManager.instance.PagePopUpTextInput("Create Server", "");
+        }
+
+        // The game sets up its network manager (which initialises Photon) before it first goes online.
+        static void Network()
+        {
+            if (NetworkManager.instance != null) return;
+            var network = new GameObject("Network Manager");
+            network.AddComponent<NetworkManager>();
+            // The game's voice connection lives beside it and follows PUN into each room.
+            network.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
+            Object.DontDestroyOnLoad(network);
         }
 
         public static void NextLevel()

@@ -460,6 +460,8 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
     {
         Debug.Log("Joined room '" + PhotonNetwork.CurrentRoom.Name + "'.");
         if (!PhotonNetwork.IsMasterClient) return;
+        // A public server is listed under its name.
+        if (GameManager.instance.connectRandom) PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { ["server_name"] = PhotonNetwork.CurrentRoom.Name });
         SteamLobbyManager.instance.Announce();
         SteamLobbyManager.instance.SetLobbyData(PhotonNetwork.CurrentRoom.Name);
         RunManager.instance.runManagerPUN.SendJoinSteamLobby();

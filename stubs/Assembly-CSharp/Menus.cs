@@ -8,7 +8,7 @@ using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 
-public enum MenuPageIndex { Main, Lobby, Pause }
+public enum MenuPageIndex { Main, Lobby, Pause, ServerList }
 
 // Opens one page at a time (or one on top), from the pages Game.Boot made.
 public class MenuManager : MonoBehaviour
@@ -261,8 +261,9 @@ public class MenuPageEsc : MonoBehaviour
     }
 }
 
-// The public server browser: the rooms on the list, the searched ones shown as one element each.
-public class MenuPageServerList : MonoBehaviour
+// The public server browser: the rooms on the list, the searched ones shown as one element each. Opening it connects to
+// ask the server once for the listed rooms; the public servers among them are those with a server name.
+public class MenuPageServerList : MonoBehaviourPunCallbacks
 {
     public class ServerListRoom
     {
@@ -272,6 +273,7 @@ public class MenuPageServerList : MonoBehaviour
     public Transform serverElementParent;
     public List<ServerListRoom> roomList = new List<ServerListRoom>();
     public List<ServerListRoom> roomListSearched = new List<ServerListRoom>();
+    bool asking;
 
     void Awake()
     {
@@ -279,11 +281,30 @@ public class MenuPageServerList : MonoBehaviour
         serverElementParent.SetParent(transform);
     }
 
+    public override void OnEnable() => asking = PhotonNetwork.ConnectUsingSettings();
+
+    public override void OnConnectedToMaster()
+    {
+        if (asking) PhotonNetwork.JoinLobby();
+    }
+
+    public override void OnRoomListUpdate(List<RoomInfo> rooms)
+    {
+        if (!asking) return;
+        asking = false;
+        PhotonNetwork.Disconnect();
+        roomList = rooms.Where(r => r.CustomProperties["server_name"] is string).Select(r => new ServerListRoom { displayName = (string)r.CustomProperties["server_name"] }).ToList();
+        SetPageLogic();
+    }
+
+    // One element a listed server; the log says what the page shows.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void SetPageLogic()
     {
+        foreach (Transform old in serverElementParent) DestroyImmediate(old.gameObject);
         roomListSearched = roomList.ToList();
         foreach (ServerListRoom room in roomListSearched) CreateServerElement(room);
+        Debug.Log("Server list: " + string.Join(" | ", serverElementParent.GetComponentsInChildren<MenuElementServer>().Select(e => e.textName.text)));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -18,6 +18,7 @@ namespace Photon.Realtime
         internal const byte PlayerProperties = 249;
         internal const byte GameProperties = 248;
         internal const byte CustomEventContent = 245;
+        internal const byte GameList = 222;
         internal const byte UserId = 225;
         internal const byte MasterClientId = 203;
     }
@@ -54,7 +55,7 @@ namespace Photon.Realtime
     internal static class Ops
     {
         internal const byte Response = 0, Event = 1;
-        internal const byte Connect = 230, Create = 227, Join = 226, JoinRandomOrCreate = 225, JoinOrCreate = 224, Leave = 254, RaiseEvent = 253;
+        internal const byte Connect = 230, JoinLobby = 229, Create = 227, Join = 226, JoinRandomOrCreate = 225, JoinOrCreate = 224, Leave = 254, RaiseEvent = 253;
         // Response parameters of the stand-in's own: the relay's clock and whether the room was just made.
         internal const byte ServerTime = 1, Created = 2;
     }

@@ -77,6 +77,13 @@ namespace Photon.Realtime
             return true;
         }
 
+        internal bool OpJoinLobby()
+        {
+            if (State != ClientState.ConnectedToMasterServer) return false;
+            LoadBalancingPeer.Send(Ops.JoinLobby);
+            return true;
+        }
+
         public bool OpLeaveRoom()
         {
             if (!InRoom) return false;
@@ -196,6 +203,16 @@ namespace Photon.Realtime
                     State = ClientState.ConnectedToMasterServer;
                     if (r.OperationCode == Ops.Create) Callback(c => c.OnCreateRoomFailed(r.ReturnCode, r.DebugMessage));
                     else Callback(c => c.OnJoinRoomFailed(r.ReturnCode, r.DebugMessage));
+                    break;
+                case Ops.JoinLobby:
+                    var rooms = new List<RoomInfo>();
+                    foreach (Hashtable props in (object[])r[ParameterCode.GameList])
+                    {
+                        var room = new RoomInfo();
+                        foreach (var pair in props) Room.Merge(room.CustomProperties, pair.Key, pair.Value);
+                        rooms.Add(room);
+                    }
+                    Callback(c => c.OnRoomListUpdate(rooms));
                     break;
                 case Ops.Leave:
                     if (CurrentRoom == null) break;

@@ -1,5 +1,6 @@
 // Stand-in for PUN's MonoBehaviourPunCallbacks: a behaviour whose virtual callbacks the network layer calls.
 using System;
+using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using UnityEngine;
@@ -54,6 +55,10 @@ namespace Photon.Pun
         }
 
         public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged)
+        {
+        }
+
+        public virtual void OnRoomListUpdate(List<RoomInfo> roomList)
         {
         }
 

@@ -85,6 +85,9 @@ namespace Photon.Pun
         public static bool JoinRoom(string roomName) =>
             NetworkingClient.OpJoinRoom(new EnterRoomParams { RoomName = roomName, RoomOptions = new RoomOptions() });
 
+        /// <summary>Asks for the listed rooms; OnRoomListUpdate follows.</summary>
+        public static bool JoinLobby() => NetworkingClient.OpJoinLobby();
+
         public static bool LeaveRoom() => NetworkingClient.OpLeaveRoom();
 
         public static void Disconnect() => NetworkingClient.Disconnect();

@@ -102,6 +102,11 @@ namespace Photon.StandIn
                 case Ops.JoinRandomOrCreate:
                     Enter(conn, op, m);
                     break;
+                case Ops.JoinLobby:
+                    // The lobby lists the open, visible rooms' custom properties, by room name.
+                    var listed = _games.Values.Where(g => g.Open && g.Visible).OrderBy(g => g.Name, StringComparer.Ordinal);
+                    Respond(conn, op, 0, null, new Hashtable { [ParameterCode.GameList] = listed.Select(g => (object)g.Props).ToArray() });
+                    break;
                 case Ops.Leave:
                     Leave(conn);
                     Respond(conn, op, 0, null, new Hashtable());

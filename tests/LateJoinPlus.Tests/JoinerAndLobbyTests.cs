@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using ExitGames.Client.Photon;
-using HarmonyLib;
 using LateJoinPlus.Core;
 using LateJoinPlus.Guard;
 using LateJoinPlus.Join;
@@ -106,36 +105,21 @@ namespace LateJoinPlus.Tests
             }
             finally { room.SetCustomProperties(new Hashtable { ["server_name"] = null }); }
 
-            // Connecting for a public server: the name is tagged and remembered for the next create dialog.
-            GameManager.instance.connectRandom = true;
-            DataDirector.instance.networkServerName = "Tess den";
-            string named;
-            try
-            {
-                Object.FindObjectOfType<NetworkConnect>().OnConnectedToMaster();
-                named = DataDirector.instance.networkServerName;
-            }
-            finally
-            {
-                GameManager.instance.connectRandom = false;
-                DataDirector.instance.networkServerName = World.Room;
-            }
-            Assert.Equal("[LateJoinPlus] Tess den", named);
-            MenuManager.instance.PagePopUpTextInput("Create Server", "");
-            Assert.True(Has(log, "Pop-up 'Create Server' opened with 'Tess den'.", 1));
+            // Hosting a public server: the name is tagged for the list and remembered for the next Create Server pop-up.
+            using var bob = new Player("Bob", 76561190000000308, mod: false);
+            using var wren = new Player("Wren", 76561190000000309);
+            using var vera = new Player("Vera", 76561190000000311);
+            bob.Send("public Bob's room");
+            wren.Send("public Wren den");
+            Assert.True(bob.WaitFor("Joined room 'Bob's room'", 30));
+            Assert.True(wren.WaitFor("Joined room '[LateJoinPlus] Wren den'", 30));
+            wren.Send("create");
+            Assert.True(wren.WaitFor("Pop-up 'Create Server' opened with 'Wren den'.", 5));
 
-            // The server browser: tagged lobbies first, their tag in gold.
-            var page = new GameObject("Server List").AddComponent<MenuPageServerList>();
-            try
-            {
-                foreach (string name in new[] { "Bob's room", "[LateJoinPlus] Tess den", "Zed" })
-                    page.roomList.Add(new MenuPageServerList.ServerListRoom { displayName = name });
-                AccessTools.Method(typeof(MenuPageServerList), "SetPageLogic").Invoke(page, null);
-                Assert.Equal(new[] { "[LateJoinPlus] Tess den", "Bob's room", "Zed" }, page.roomListSearched.Select(r => r.displayName));
-                var shown = page.serverElementParent.GetComponentsInChildren<MenuElementServer>().Select(e => e.textName.text).ToArray();
-                Assert.Equal(new[] { "<color=#ffd84a>[LateJoinPlus]</color> Tess den", "Bob's room", "Zed" }, shown);
-            }
-            finally { Object.Destroy(page.gameObject); }
+            // The server browser, opened from the main menu: tagged lobbies first, their tag in gold.
+            vera.Send("wait 1");
+            vera.Send("servers");
+            Assert.True(vera.WaitFor("Server list: <color=#ffd84a>[LateJoinPlus]</color> Wren den | Bob's room", 30), string.Join("\n", vera.Lines.TakeLast(20)));
         }
 
         [Fact]
