@@ -38,6 +38,13 @@ namespace LateJoinPlus.Tests
             StandIn.Game.Walk(0);
         }
 
+        /// <summary>Ends the level, so the next test gets a fresh one, and waits until the shop after it has loaded.</summary>
+        private static void EndLevel()
+        {
+            StandIn.Game.NextLevel();
+            World.Until(() => SemiFunc.RunIsShop() && LevelGenerator.Instance.Generated, 20);
+        }
+
         private static int ExploredRooms() => LevelGenerator.Instance.GetComponentsInChildren<RoomVolume>().Count(r => r.Explored);
 
         /// <summary>The other player's own status line.</summary>
@@ -153,7 +160,7 @@ namespace LateJoinPlus.Tests
                 World.Frames(0.5f);
                 Assert.Contains("extraction Passed/Idle", Status(joiner));
             }
-            finally { StandIn.Game.NextLevel(); }
+            finally { EndLevel(); }
         }
 
         [Fact]
@@ -249,7 +256,7 @@ namespace LateJoinPlus.Tests
                 World.Frames(1f);
                 Assert.Single(log(), l => l.Contains("still had Item Grenade"));
             }
-            finally { StandIn.Game.NextLevel(); }
+            finally { EndLevel(); }
         }
 
         [Fact]
@@ -353,7 +360,7 @@ namespace LateJoinPlus.Tests
                 joiner.Join();
                 Assert.True(World.Logged("[Truck heal] Gaspard stood in the truck 6 s after its heal opened, but their game didn't heal them; healed them from here (+50).", 30));
             }
-            finally { StandIn.Game.NextLevel(); }
+            finally { EndLevel(); }
         }
 
         [Fact]

@@ -338,6 +338,8 @@ namespace LateJoinPlus.Tests
                 // The host's own grab starts the truck.
                 StandIn.Game.Grab();
                 Assert.True(World.Until(() => RunManager.instance.levelCurrent != level, 3), "the host's grab did not start the truck");
+                // The next tests find the room open again once the shop has loaded.
+                Assert.True(World.Until(() => SemiFunc.RunIsShop() && LevelGenerator.Instance.Generated && PhotonNetwork.CurrentRoom.IsOpen, 20));
             }
             finally { setting.Value = was; }
         }
