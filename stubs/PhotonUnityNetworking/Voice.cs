@@ -75,7 +75,8 @@ namespace Photon.Voice.PUN
             if (instance == null) instance = this;
             Client.EventReceived += e =>
             {
-                if (e.Code == VoiceEvent && e.CustomData is object[] voice) InstantiateSpeakerForRemoteVoice(e.Sender, (byte)voice[0], voice[1]);
+                if (e.Code == VoiceEvent && e.CustomData is object[] voice && InstantiateSpeakerForRemoteVoice(e.Sender, (byte)voice[0], voice[1]) != null)
+                    Debug.Log("Playing the voice of voice player #" + e.Sender + ".");
             };
         }
 
