@@ -193,8 +193,8 @@ namespace StandIn
             if (!SemiFunc.RunIsLevel()) return;
             if (!round.extractionPointActive)
                 round.extractionPointList.Select(p => p.GetComponent<ExtractionPoint>()).FirstOrDefault(p => p.currentState == ExtractionPoint.State.Idle)?.OnClick();
-            ExtractionPoint point = round.extractionPointCurrent;
             if (!round.extractionPointActive) return;
+            ExtractionPoint point = round.extractionPointCurrent;
             foreach (ValuableObject valuable in Object.FindObjectsOfType<ValuableObject>())
             {
                 round.HaulCheck();

@@ -293,7 +293,7 @@ public class MenuPageServerList : MonoBehaviourPunCallbacks
         if (!asking) return;
         asking = false;
         PhotonNetwork.Disconnect();
-        roomList = rooms.Where(r => r.CustomProperties["server_name"] is string).Select(r => new ServerListRoom { displayName = (string)r.CustomProperties["server_name"] }).ToList();
+        roomList = rooms.Select(r => r.CustomProperties["server_name"] as string).Where(n => n != null).Select(n => new ServerListRoom { displayName = n }).ToList();
         SetPageLogic();
     }
 

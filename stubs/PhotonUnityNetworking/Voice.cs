@@ -97,8 +97,9 @@ namespace Photon.Voice.PUN
                 client.OpJoinOrCreateRoom(new EnterRoomParams { RoomName = room, RoomOptions = new RoomOptions { IsVisible = false } });
             client.Service();
             // Once in the voice room, this game's recorder goes out as a voice, kept in the room's cache for later joiners.
+            if (!client.InRoom || sentIn == client.CurrentRoom) return;
             var recorder = PrimaryRecorder ?? FindObjectOfType<Photon.Voice.Unity.Recorder>();
-            if (!client.InRoom || recorder == null || sentIn == client.CurrentRoom) return;
+            if (recorder == null) return;
             sentIn = client.CurrentRoom;
             client.OpRaiseEvent(VoiceEvent, new object[] { (byte)1, recorder.UserData }, new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCache });
         }
