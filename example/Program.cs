@@ -96,10 +96,17 @@ internal static class Program
         {
             case "host": Game.Host(rest); break;
             case "join": Game.Join(rest); break;
+            case "public": Game.HostPublic(rest); break;
+            case "servers": Game.ServerList(); break;
+            case "create": Game.CreateServer(); break;
             case "level": Game.NextLevel(); break;
             case "shop": Game.Shop(); break;
             case "lobby": Game.Lobby(); break;
             case "chat": Game.Chat(rest); break;
+            case "walk": Game.Walk(int.Parse(rest)); break;
+            case "grab": Game.Grab(); break;
+            case "finish": Game.Finish(); break;
+            case "break": Game.Break(); break;
             case "wait": return float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
             case "key": Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;
             case "hold": Keys.Hold(Enum.Parse<KeyCode>(rest, true)); break;

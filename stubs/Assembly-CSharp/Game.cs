@@ -13,13 +13,21 @@ namespace StandIn
     ///                            after Steamworks.StandIn.Steam.Start and after Photon.StandIn.Server.Address is set;
     ///                            before or after the plug-in is loaded (after it, GameManager.Awake is patched too).
     ///   Game.Host(string room)   Makes NetworkManager (its OnEnable marks Photon as initialised), the voice client and NetworkConnect, opens
-    ///                            a Steam lobby, connects, creates the room (PublishUserId) and takes everyone to the lobby menu.
+    ///                            a Steam lobby, connects, creates the room and takes everyone to the lobby menu.
     ///   Game.Join(string room)   The same, joining the room; the game then follows the master to the level being played.
+    ///   Game.HostPublic(string name) Hosts a public server named NAME (connectRandom; the room is listed under its server name).
+    ///   Game.ServerList()        Opens the server list page, which lists the public servers ("Server list: ..." in the log).
+    ///   Game.CreateServer()      Opens the server list's Create Server pop-up ("Pop-up 'Create Server' opened with '...'").
     ///   Game.NextLevel()         Master: from the lobby menu presses Start (into the first level); otherwise moves the run on
     ///                            (level -> shop -> truck lobby -> next level).
     ///   Game.Shop()              Master: straight to the shop.
     ///   Game.Lobby()             Master: back to the lobby menu.
     ///   Game.Chat(string text)   Says a line in chat (every player's log shows "Chat NAME: text").
+    ///   Game.Walk(int room)      Walks this player's character into room N of the level (0 is the truck).
+    ///   Game.Grab()              Grabs the truck's screen, which starts the truck when the master sees it held.
+    ///   Game.Break()             Breaks the item nearest this player's character, within reach, on every game.
+    ///   Game.Finish()            Presses the next extraction point's button when none is open, and carries the level's
+    ///                            valuables into the open one until its goal is met (the master then finishes it).
     ///   Game.Describe()          One status line: level and its state, room open/closed, players, master; in a level also
     ///                            the haul goal, the extraction points' states and the rooms explored on this game's map.
     /// </summary>
@@ -62,6 +70,7 @@ namespace StandIn
             lobby.startButton = Button(lobby, "Start", lobby.ButtonStart, 60f, -240f);
             lobby.inviteButton = Button(lobby, "Invite", () => SteamLobbyManager.instance.OpenSteamOverlayToInvite(), 190f, -240f);
             lobby.customizeButton = Button(lobby, "Customize", null, 320f, -240f);
+            Page<MenuPageServerList>(menus, MenuPageIndex.ServerList, "Server List");
             var pause = Page<MenuPageEsc>(menus, MenuPageIndex.Pause, "Paused");
             pause.mainMenuRectTransform = new GameObject("Main Menu").AddComponent<RectTransform>();
             pause.mainMenuRectTransform.SetParent(pause.transform, false);
@@ -106,25 +115,44 @@ namespace StandIn
             return button;
         }
 
-        public static void Host(string room) => Connect(room, true);
+        public static void Host(string room) => Connect(room, true, false);
 
-        public static void Join(string room) => Connect(room, false);
+        public static void HostPublic(string name) => Connect(name, true, true);
 
-        static void Connect(string room, bool hosting)
+        public static void Join(string room) => Connect(room, false, false);
+
+        static void Connect(string room, bool hosting, bool listed)
         {
             DataDirector.instance.networkServerName = room;
-            if (NetworkManager.instance == null)
-            {
-                var network = new GameObject("Network Manager");
-                network.AddComponent<NetworkManager>();
-                // The game's voice connection lives beside it and follows PUN into each room.
-                network.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
-                Object.DontDestroyOnLoad(network);
-            }
+            GameManager.instance.SetConnectRandom(listed);
+            Network();
             if (hosting) SteamLobbyManager.instance.HostLobby(GameManager.instance.lobbyType != GameManager.LobbyTypes.Private);
             var connect = new GameObject("Network Connect");
             Object.DontDestroyOnLoad(connect);
             connect.AddComponent<NetworkConnect>().hosting = hosting;
+        }
+
+        public static void ServerList()
+        {
+            Network();
+            MenuManager.instance.PageOpen(MenuPageIndex.ServerList);
+        }
+
+        public static void CreateServer()
+        {
+            Network();
+            MenuManager.instance.PagePopUpTextInput("Create Server", "");
+        }
+
+        // The game sets up its network manager (which initialises Photon) before it first goes online.
+        static void Network()
+        {
+            if (NetworkManager.instance != null) return;
+            var network = new GameObject("Network Manager");
+            network.AddComponent<NetworkManager>();
+            // The game's voice connection lives beside it and follows PUN into each room.
+            network.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
+            Object.DontDestroyOnLoad(network);
         }
 
         public static void NextLevel()
@@ -138,6 +166,44 @@ namespace StandIn
         public static void Lobby() => RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
 
         public static void Chat(string text) => PlayerAvatar.instance?.photonView.RPC("ChatMessageSendRPC", RpcTarget.All, text);
+
+        public static void Walk(int room)
+        {
+            Module module = LevelGenerator.Instance.GetComponentsInChildren<Module>().ElementAtOrDefault(room);
+            if (module != null && PlayerAvatar.instance != null) PlayerAvatar.instance.transform.position = module.transform.position;
+        }
+
+        public static void Grab()
+        {
+            TruckScreenText screen = Object.FindObjectOfType<TruckScreenText>();
+            if (screen != null) PlayerAvatar.instance?.photonView.RPC("GrabStaticRPC", RpcTarget.All, screen.photonView.ViewID, true);
+        }
+
+        public static void Break()
+        {
+            PlayerAvatar me = PlayerAvatar.instance;
+            if (me == null) return;
+            Object.FindObjectsOfType<PhysGrabObjectImpactDetector>().Where(i => Vector3.Distance(i.transform.position, me.transform.position) <= me.physGrabber.grabRange)
+                .OrderBy(i => Vector3.Distance(i.transform.position, me.transform.position)).FirstOrDefault()?.Break();
+        }
+
+        public static void Finish()
+        {
+            RoundDirector round = RoundDirector.instance;
+            if (!SemiFunc.RunIsLevel()) return;
+            if (!round.extractionPointActive)
+                round.extractionPointList.Select(p => p.GetComponent<ExtractionPoint>()).FirstOrDefault(p => p.currentState == ExtractionPoint.State.Idle)?.OnClick();
+            if (!round.extractionPointActive) return;
+            ExtractionPoint point = round.extractionPointCurrent;
+            foreach (ValuableObject valuable in Object.FindObjectsOfType<ValuableObject>())
+            {
+                round.HaulCheck();
+                if (round.currentHaul + round.extractionPointSurplus >= point.haulGoal) break;
+                if (round.dollarHaulList.Contains(valuable.gameObject)) continue;
+                valuable.transform.position = point.transform.position;
+                valuable.GetComponent<PhotonView>().RPC("AddToDollarHaulListRPC", RpcTarget.All);
+            }
+        }
 
         public static string Describe()
         {

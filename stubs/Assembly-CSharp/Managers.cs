@@ -124,6 +124,7 @@ public class StatsManager : MonoBehaviour
             go.AddComponent<PhotonView>();
             go.AddComponent<ItemAttributes>().item = made;
             go.AddComponent<PhysGrabObject>();
+            go.AddComponent<PhysGrabObjectImpactDetector>();
             go.AddComponent<ItemEquippable>();
             if (type == SemiFunc.itemType.gun) go.AddComponent<ItemBattery>();
             return go;
@@ -453,7 +454,7 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
     {
         string room = DataDirector.instance.networkServerName;
         if (!hosting) PhotonNetwork.JoinRoom(room);
-        else PhotonNetwork.CreateRoom(room, new RoomOptions { MaxPlayers = GameManager.instance.maxPlayersPhoton, PublishUserId = true });
+        else PhotonNetwork.CreateRoom(room, new RoomOptions { MaxPlayers = GameManager.instance.maxPlayersPhoton });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -461,6 +462,8 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
     {
         Debug.Log("Joined room '" + PhotonNetwork.CurrentRoom.Name + "'.");
         if (!PhotonNetwork.IsMasterClient) return;
+        // A public server is listed under its name.
+        if (GameManager.instance.connectRandom) PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { ["server_name"] = PhotonNetwork.CurrentRoom.Name });
         SteamLobbyManager.instance.Announce();
         SteamLobbyManager.instance.SetLobbyData(PhotonNetwork.CurrentRoom.Name);
         RunManager.instance.runManagerPUN.SendJoinSteamLobby();

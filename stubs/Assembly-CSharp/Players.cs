@@ -88,7 +88,8 @@ public class PlayerAvatar : MonoBehaviour
     void Start()
     {
         playerName = photonView.Owner.NickName;
-        steamID = photonView.Owner.UserId;
+        // Known at once where the room publishes user IDs; elsewhere the owner's own message brings it.
+        steamID ??= photonView.Owner.UserId;
         name = "Player " + playerName;
         if (photonView.IsMine)
         {
@@ -111,7 +112,8 @@ public class PlayerAvatar : MonoBehaviour
     IEnumerator LateStart()
     {
         yield return null;
-        if (!StatsManager.instance.playerHasCrown.ContainsKey(steamID)) StatsManager.instance.playerHasCrown[steamID] = 0;
+        if (photonView.IsMine) photonView.RPC("AddToStatsManagerRPC", RpcTarget.OthersBuffered, playerName, steamID);
+        if (steamID != null && !StatsManager.instance.playerHasCrown.ContainsKey(steamID)) StatsManager.instance.playerHasCrown[steamID] = 0;
         if (!photonView.IsMine)
         {
             var tag = new GameObject("Name Tag").AddComponent<WorldSpaceUIPlayerName>();
@@ -130,8 +132,17 @@ public class PlayerAvatar : MonoBehaviour
         if (!photonView.IsMine) return;
         voiceChat = GetComponent<PlayerVoiceChat>();
         voiceChat.recorder = gameObject.AddComponent<Recorder>();
+        voiceChat.recorder.UserData = photonView.ViewID;
         voiceChatFetched = true;
         photonView.RPC("UpdateMyPlayerVoiceChat", RpcTarget.Others, photonView.ViewID);
+    }
+
+    // The owner's name and Steam ID, sent to the others (and later joiners) once its character has settled.
+    [PunRPC]
+    public void AddToStatsManagerRPC(string _playerName, string _steamID)
+    {
+        playerName = _playerName;
+        steamID = _steamID;
     }
 
     [PunRPC]
@@ -165,7 +176,6 @@ public class PlayerAvatar : MonoBehaviour
     {
         transform.SetPositionAndRotation(position, rotation);
         spawned = true;
-        RoomVolumeCheck.inTruck = SemiFunc.RunIsLevel() || SemiFunc.RunIsLobby();
     }
 
     [PunRPC]
@@ -270,7 +280,25 @@ public class PhysGrabber : MonoBehaviour
     public float throwStrength = 1f;
     public float overrideGrabRelease;
 
-    public void OverrideGrabRelease(int photonViewId, float time) => overrideGrabRelease = time;
+    // Holding a static object (the truck screen) shows on every game: each copy of this grabber takes or lets go of it there.
+    [PunRPC]
+    public void GrabStaticRPC(int photonViewId, bool grab)
+    {
+        StaticGrabObject held = PhotonView.Find(photonViewId)?.GetComponent<StaticGrabObject>();
+        if (held == null) return;
+        held.playerGrabbing.Remove(this);
+        if (grab) held.playerGrabbing.Add(this);
+    }
+
+    // The master makes a player let go: every game's copy of the grabber drops the object.
+    public void OverrideGrabRelease(int photonViewId, float time) => photonView.RPC("OverrideGrabReleaseRPC", RpcTarget.All, photonViewId, time);
+
+    [PunRPC]
+    public void OverrideGrabReleaseRPC(int photonViewId, float time)
+    {
+        overrideGrabRelease = time;
+        GrabStaticRPC(photonViewId, false);
+    }
 }
 
 public class PlayerTumble : MonoBehaviour
@@ -465,11 +493,15 @@ public class RoomVolumeCheck : MonoBehaviour
 {
     public bool inTruck;
 
-    // Every game uncovers on its map the room it sees a spawned player standing in.
+    // Every game uncovers on its map the room it sees a spawned player standing in, and knows when that room is the truck.
     void Update()
     {
         if (!GetComponent<PlayerAvatar>().spawned) return;
+        inTruck = false;
         foreach (Collider room in Physics.OverlapSphere(transform.position + Vector3.up, 0.1f, LayerMask.GetMask("RoomVolume"), QueryTriggerInteraction.Collide))
+        {
             room.GetComponent<RoomVolume>()?.SetExplored();
+            inTruck |= (SemiFunc.RunIsLevel() || SemiFunc.RunIsLobby()) && room.GetComponentInParent<StartRoom>() != null;
+        }
     }
 }

@@ -68,7 +68,7 @@ namespace LateJoinPlus.Tests
         {
             internal readonly LoadBalancingClient Client = new LoadBalancingClient();
 
-            internal Cheat(string name, string steamId)
+            internal Cheat(string name, string steamId, string room = null)
             {
                 AccessTools.Property(typeof(Photon.Realtime.Player), "NickName").SetValue(Client.LocalPlayer, name);
                 Call("ConnectToServer", Photon.StandIn.Server.Address, steamId);
@@ -76,14 +76,14 @@ namespace LateJoinPlus.Tests
                 // Tried again while the room is closed for a level change.
                 Assert.True(Pump(() =>
                 {
-                    if (Client.State == ClientState.ConnectedToMasterServer) Client.OpJoinRoom(new EnterRoomParams { RoomName = World.Room });
+                    if (Client.State == ClientState.ConnectedToMasterServer) Client.OpJoinRoom(new EnterRoomParams { RoomName = room ?? World.Room });
                     return Client.InRoom;
                 }));
             }
 
             internal bool Pump(Func<bool> until) => World.Until(() => { Call("Service"); return until(); }, 15);
 
-            private void Call(string method, params object[] args) => AccessTools.Method(typeof(LoadBalancingClient), method).Invoke(Client, args);
+            internal void Call(string method, params object[] args) => AccessTools.Method(typeof(LoadBalancingClient), method).Invoke(Client, args);
 
             public void Dispose()
             {
@@ -160,15 +160,21 @@ namespace LateJoinPlus.Tests
         {
             World.Hosting();
             var voice = (PunVoiceClient)AccessTools.Field(typeof(PunVoiceClient), "instance").GetValue(null);
-            var speaker = AccessTools.Method(typeof(PunVoiceClient), "InstantiateSpeakerForRemoteVoice");
-            // A remote voice naming its character is played; one carrying anything else is not.
-            var played = (Component)speaker.Invoke(voice, new object[] { 70, (byte)1, 2001 });
-            Assert.NotNull(played);
-            UnityEngine.Object.Destroy(played.gameObject);
-            Assert.Null(speaker.Invoke(voice, new object[] { 71, (byte)1, string.Concat(Enumerable.Repeat("😀", 300)) }));
-            Assert.True(World.Logged("BLOCKED voice from", 2));
-            Assert.True(Guard.Guard.IsVoiceBlocked(71));
-            Assert.False(Guard.Guard.IsVoiceBlocked(70));
+            bool Speaks(int actor) => UnityEngine.Object.FindObjectsOfType<Photon.Voice.Unity.Speaker>().Any(s => s.name == "Speaker " + actor);
+            // A joiner's voice names their character: it is played.
+            using var p = new Player("Vic", 76561190000000411, mod: false);
+            p.Join();
+            int vic = 0;
+            Assert.True(World.Until(() => (vic = voice.Client.CurrentRoom?.Players.Values.FirstOrDefault(x => x.UserId == p.Steam.ToString())?.ActorNumber ?? 0) != 0
+                && Speaks(vic), 20), "the joiner's voice got no speaker");
+            // A client in the voice room whose voice carries anything else is not.
+            using var cheat = new Cheat("Vox", Id(12), World.Room + "_voice_");
+            cheat.Call("OpRaiseEvent", (byte)202, new object[] { (byte)1, string.Concat(Enumerable.Repeat("😀", 300)) }, new RaiseEventOptions());
+            Assert.True(cheat.Pump(() => World.Log.Any(l => l.Contains("BLOCKED voice from"))));
+            int vox = cheat.Client.LocalPlayer.ActorNumber;
+            Assert.True(Guard.Guard.IsVoiceBlocked(vox));
+            Assert.False(Speaks(vox));
+            Assert.False(Guard.Guard.IsVoiceBlocked(vic));
         }
 
         [Fact]
@@ -315,10 +321,11 @@ namespace LateJoinPlus.Tests
             try
             {
                 setting.Value = true;
-                // The guest holds the truck screen, as the game's grab sync reports it to the host.
-                grabbing.Add(grabber);
-                Assert.True(World.Logged("Refused starting the truck by Gus", 3));
+                // The guest grabs the truck screen; the host's game makes them let go.
+                p.Send("grab");
+                Assert.True(World.Logged("Refused starting the truck by Gus", 5));
                 Assert.Equal(0.5f, grabber.overrideGrabRelease);
+                Assert.DoesNotContain(grabber, grabbing);
                 Assert.Same(level, RunManager.instance.levelCurrent);
                 const string note = "Only the host and moderators they allow can start the truck here.";
                 bool told = false;
@@ -328,12 +335,13 @@ namespace LateJoinPlus.Tests
                     told = p.WaitFor(note, 1);
                 }
                 Assert.True(told, string.Join("\n", p.Lines.TakeLast(30)));
+                // The host's own grab starts the truck.
+                StandIn.Game.Grab();
+                Assert.True(World.Until(() => RunManager.instance.levelCurrent != level, 3), "the host's grab did not start the truck");
+                // The next tests find the room open again once the shop has loaded.
+                Assert.True(World.Until(() => SemiFunc.RunIsShop() && LevelGenerator.Instance.Generated && PhotonNetwork.CurrentRoom.IsOpen, 20));
             }
-            finally
-            {
-                grabbing.Remove(grabber);
-                setting.Value = was;
-            }
+            finally { setting.Value = was; }
         }
 
         [Fact]
@@ -349,6 +357,16 @@ namespace LateJoinPlus.Tests
             client.OpJoinOrCreateRoom(made[1]);
             client.OpJoinRandomOrCreateRoom(new OpJoinRandomRoomParams(), made[2]);
             Assert.All(made, p => Assert.True(p.RoomOptions.PublishUserId));
+
+            // A client in our room sees the host's Steam ID; in a room made by a host without the plug-in, as the game
+            // makes it, it sees none.
+            using (var seen = new Cheat("Pia", Id(11)))
+                Assert.Equal(World.Steam.ToString(), seen.Client.CurrentRoom.GetPlayer(PhotonNetwork.LocalPlayer.ActorNumber).UserId);
+            using var plain = new Player("Pim", 76561190000000403, mod: false);
+            plain.Send("host plain");
+            Assert.True(plain.WaitFor("Joined room 'plain'", 30));
+            using var there = new Cheat("Pia", Id(11), "plain");
+            Assert.Null(there.Client.CurrentRoom.Players.Values.Single(x => !x.IsLocal).UserId);
         }
 
         [Fact]
