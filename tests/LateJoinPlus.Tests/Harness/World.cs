@@ -67,6 +67,9 @@ namespace LateJoinPlus.Tests
             StandIn.Game.NextLevel();
             Assert.True(Until(() => SemiFunc.RunIsLevel() && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated
                 && Photon.Pun.PhotonNetwork.CurrentRoom.IsOpen, 30), "no level running");
+            // Health carries over from level to level, as in the game: a host left hurt or revived is healed for the next test.
+            PlayerAvatar.instance.playerHealth.HealOther(PlayerAvatar.instance.playerHealth.maxHealth, false);
+            Frames(0.1f);
         }
 
         /// <summary>Hosting, back in the lobby menu.</summary>
