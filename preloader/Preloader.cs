@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Mono.Cecil;
@@ -24,7 +25,7 @@ namespace LateJoinPlus.Preloader
         };
 
         private static readonly ManualLogSource Log = Logger.CreateLogSource("LateJoinPlus Preloader");
-        private static Dictionary<string, string> _choices;
+        private static ConfigFile _config;
 
         // No game assembly is rewritten; the work is done in Initialize.
         public static IEnumerable<string> TargetDLLs => new string[0];
@@ -33,7 +34,8 @@ namespace LateJoinPlus.Preloader
 
         public static void Initialize()
         {
-            _choices = ReadChoices(Path.Combine(Paths.ConfigPath, "brineno.repo.latejoinplus.cfg"));
+            // Read only: the plug-in binds and writes this file itself once it starts.
+            _config = new ConfigFile(Path.Combine(Paths.ConfigPath, "brineno.repo.latejoinplus.cfg"), false) { SaveOnConfigSet = false };
             new Harmony("brineno.repo.latejoinplus.preloader").Patch(AccessTools.Method(typeof(Chainloader), nameof(Chainloader.ToPluginInfo)),
                 postfix: new HarmonyMethod(typeof(Preloader), nameof(Listed)));
         }
@@ -45,30 +47,13 @@ namespace LateJoinPlus.Preloader
         private static void Listed(ref PluginInfo __result)
         {
             if (__result == null || !Conflicts.TryGetValue(__result.Metadata.GUID, out string key)) return;
-            string mode = _choices.TryGetValue(key, out string saved) ? saved : "Ask";
+            string mode = _config.Bind("Mod conflicts", key, "Ask").Value;
             // The setting also takes "Keep"+key for keeping the other mod; the plug-in reads that choice as "KeepOther".
             if (mode == "Keep" + key) mode = "KeepOther";
             AppDomain.CurrentDomain.SetData("BrineNo.LJP.Conflict." + key, mode);
             if (mode != "KeepLateJoinPlus") return;
             Log.LogInfo("Held back " + __result.Metadata.Name + ": you chose to keep LateJoinPlus.");
             __result = null;
-        }
-
-        /// <summary>The saved choices: the "Key = Value" lines of the config file's [Mod conflicts] section.</summary>
-        private static Dictionary<string, string> ReadChoices(string path)
-        {
-            var choices = new Dictionary<string, string>();
-            if (!File.Exists(path)) return choices;
-            string section = null;
-            foreach (string raw in File.ReadAllLines(path))
-            {
-                string line = raw.Trim();
-                int equals = line.IndexOf('=');
-                if (line.StartsWith("[")) section = line;
-                else if (section == "[Mod conflicts]" && equals > 0 && !line.StartsWith("#"))
-                    choices[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
-            }
-            return choices;
         }
     }
 }

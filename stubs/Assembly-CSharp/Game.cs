@@ -197,8 +197,7 @@ namespace StandIn
             ExtractionPoint point = round.extractionPointCurrent;
             foreach (ValuableObject valuable in Object.FindObjectsOfType<ValuableObject>())
             {
-                round.HaulCheck();
-                if (round.currentHaul + round.extractionPointSurplus >= point.haulGoal) break;
+                if (point.GoalMet()) break;
                 if (round.dollarHaulList.Contains(valuable.gameObject)) continue;
                 valuable.transform.position = point.transform.position;
                 valuable.GetComponent<PhotonView>().RPC("AddToDollarHaulListRPC", RpcTarget.All);

@@ -564,9 +564,16 @@ public class ExtractionPoint : MonoBehaviour
     {
         RoundDirector round = RoundDirector.instance;
         if (!SemiFunc.IsMasterClientOrSingleplayer() || round.extractionPointCurrent != this || !round.extractionPointActive) return;
-        round.HaulCheck();
-        if (currentState == State.Active && round.currentHaul + round.extractionPointSurplus >= haulGoal) StateSet(State.Success);
+        if (currentState == State.Active && GoalMet()) StateSet(State.Success);
         if (currentState == State.Success) round.ExtractionCompleted();
+    }
+
+    // What the point holds, with what earlier points had over their goal, meets its goal.
+    internal bool GoalMet()
+    {
+        RoundDirector round = RoundDirector.instance;
+        round.HaulCheck();
+        return round.currentHaul + round.extractionPointSurplus >= haulGoal;
     }
 
     // Pressing the button asks the master to start this point.
