@@ -139,11 +139,18 @@ internal static class Program
         foreach (var (_, info) in plugins) Chainloader.PluginInfos[info.Metadata.GUID] = info;
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
-        foreach (var (type, info) in plugins)
+        var started = new HashSet<string>();
+        // Each plug-in starts after the installed plug-ins it names as a dependency, hard or soft.
+        void Start(Type type, PluginInfo info)
         {
+            if (!started.Add(info.Metadata.GUID)) return;
+            var dependencies = type.GetCustomAttributes<BepInDependency>().Select(dependency => dependency.DependencyGUID).ToList();
+            foreach (var (needed, neededInfo) in plugins.Where(plugin => dependencies.Contains(plugin.info.Metadata.GUID)))
+                Start(needed, neededInfo);
             Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");
             info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
         }
+        foreach (var (type, info) in plugins) Start(type, info);
     }
 
     /// <summary>The named files of the example's own folder, then every DLL the player put into the folder.</summary>

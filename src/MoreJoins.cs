@@ -23,9 +23,9 @@ namespace LateJoinPlus
 {
     [BepInPlugin(Guid, "LateJoinPlus", Version)]
     [BepInDependency("nickklmao.menulib", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("nolra.moreplayers", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("vantrel.MorePlayers", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("Orrick.Repo.RoboUnion", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("ozoka.moreplayers", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("zelofi.MorePlayers", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("Linkoid.Repo.RoboUnion", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>

@@ -58,7 +58,7 @@ internal static class AdminHub
     /// <summary>Clicks waiting a moment before they are sent (see <see cref="RequestSoon"/>).</summary>
     private static readonly Dictionary<string, (float at, string action, int target, string name, int n)> Soon = new();
 
-    internal const string RepoAdminMenuGuid = "modmaker.REPO.RepoAdminMenu";
+    internal const string RepoAdminMenuGuid = "proferabg.REPO.RepoAdminMenu";
 
     internal static bool QuietDemo;
 

@@ -712,13 +712,18 @@ namespace LateJoinPlus.Moderation
             return true;
         }
 
-        /// <summary>Lifts each timed block whose end has passed, as the Block List's own unblock does. Checked
-        /// twice a minute: a block's end is only ever given in hours.</summary>
+        /// <summary>Lifts each timed block whose end has passed: off the Block List, its end cleared, and recorded as
+        /// "Block ended" by nobody. Checked twice a minute: a block's end is only ever given in hours.</summary>
         private static void EndTimedBlocks()
         {
             if (!Once("block-expiry", 30f)) return;
             foreach (string steamId in BlockExpiry.All.Where(e => e.Value > 0 && e.Value <= Store.Now).Select(e => e.Key).ToList())
-                HostUnblock(PhotonNetwork.LocalPlayer, steamId, out _);
+            {
+                string name = Guard.Guard.NameOf(steamId) ?? "";
+                Guard.Guard.Unblock(steamId);
+                BlockExpiry.Set(steamId, 0);
+                History.Add(HistoryKind.BlockEnded, "", "", name, steamId, "", true);
+            }
         }
 
         /// <summary>A moderator's copy of the host's Block List, as RefreshBlocks last brought it.</summary>

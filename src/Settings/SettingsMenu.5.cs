@@ -118,11 +118,12 @@ namespace LateJoinPlus.Settings
                 foreach (var pl in PhotonNetwork.PlayerListOthers.OrderBy(x => x.IsMasterClient ? 0 : Hub.IsModerator(x.ActorNumber) ? 1 : 2).ThenBy(x => x.NickName))
                 {
                     var actor = pl.ActorNumber;
-                    // rung also counts players who are busy on another call, so "Nobody to ring"
+                    // rung also counts players on our call or busy on another, so "Nobody to ring"
                     // shows only when nobody here could be on a call at all, not when everyone is
                     // busy.
-                    if (!Calls.Callable(actor) || Calls.Members.Contains(actor)) continue;
+                    if (!Calls.Callable(actor)) continue;
                     rung++;
+                    if (Calls.Members.Contains(actor)) continue;
                     if (Calls.OnAnyCall(actor))
                     {
                         Text(p, C(Grey, Guard.Guard.Trim(pl.NickName) + "  " + L.T("on another call")), 0.55f);

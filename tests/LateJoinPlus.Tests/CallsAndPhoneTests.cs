@@ -132,6 +132,12 @@ namespace LateJoinPlus.Tests
                 Assert.Contains("\"Cass\"", panel);
                 Assert.Contains("hold: everyone", panel);
                 Assert.Contains("\"END\"", panel);
+                // Cass, already on our call, still counts as someone who could be on one.
+                ModerationTests.HostMenu("Calls");
+                string page = string.Join("\n", MenuLib.StandIn.Menus.OpenPages.SelectMany(p => MenuLib.StandIn.Menus.Elements(p)).Select(e => e.Text));
+                Assert.Contains("bring someone in", page.ToLowerInvariant());
+                Assert.DoesNotContain("Nobody to ring", page);
+                ModerationTests.CloseMenu();
 
                 Keys.Press(KeyCode.End);
                 Assert.True(cass.WaitFor("Off call #", 10));

@@ -209,7 +209,9 @@ namespace LateJoinPlus.Tests
                 BlockExpiry.All[ullaId] = Store.Now - 3600;
                 Assert.True(World.Until(() => !Guard.Guard.OnBlockList(ullaId), 35), "the ended ban was not lifted");
                 Assert.Equal(0, BlockExpiry.Until(ullaId));
-                Assert.True(World.Logged("[History] Unblocked Ulla by Tess", 1), string.Join("\n", World.Log.TakeLast(30)));
+                // Recorded as a block that ended, by nobody, not as the host's own unblock.
+                Assert.True(World.Logged("[History] Block ended Ulla", 1), string.Join("\n", World.Log.TakeLast(30)));
+                Assert.DoesNotContain(World.Log, l => l.Contains("Unblocked Ulla"));
                 ulla.Join();
                 uwe.Send("join " + World.Room);
                 Assert.True(uwe.WaitFor("Banned by the host", 15));

@@ -49,12 +49,27 @@ namespace LateJoinPlus.Tests
             return info;
         }
 
-        /// <summary>Another mod installed into a player's BepInEx/plugins: an assembly of its own holding one plug-in class.</summary>
-        private static void InstallFor(string player, string guid, string name)
+        /// <summary>Another mod installed into a player's BepInEx/plugins: an assembly of its own holding one plug-in class,
+        /// which, given a game method, patches it with a Harmony prefix as it starts.</summary>
+        private static void InstallFor(string player, string guid, string name, Type patchedType = null, string patchedMethod = null)
         {
             World.Start();
             var assembly = new PersistedAssemblyBuilder(new AssemblyName("GrpA." + guid), typeof(object).Assembly);
-            PluginType(assembly, guid, name).CreateType();
+            var type = PluginType(assembly, guid, name);
+            if (patchedType != null)
+            {
+                type.SetCustomAttribute(new CustomAttributeBuilder(typeof(HarmonyPatch).GetConstructor(new[] { typeof(Type), typeof(string) }), new object[] { patchedType, patchedMethod }));
+                type.DefineMethod("Prefix", MethodAttributes.Public | MethodAttributes.Static).GetILGenerator().Emit(OpCodes.Ret);
+                var awake = type.DefineMethod("Awake", MethodAttributes.Private).GetILGenerator();
+                awake.Emit(OpCodes.Ldstr, guid);
+                awake.Emit(OpCodes.Newobj, typeof(Harmony).GetConstructor(new[] { typeof(string) }));
+                awake.Emit(OpCodes.Ldtoken, type);
+                awake.Emit(OpCodes.Call, typeof(Type).GetMethod(nameof(Type.GetTypeFromHandle)));
+                awake.Emit(OpCodes.Callvirt, typeof(Type).GetProperty(nameof(Type.Assembly)).GetMethod);
+                awake.Emit(OpCodes.Callvirt, typeof(Harmony).GetMethod(nameof(Harmony.PatchAll), new[] { typeof(Assembly) }));
+                awake.Emit(OpCodes.Ret);
+            }
+            type.CreateType();
             string plugins = Path.Combine(World.Root, "players", player, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
             assembly.Save(Path.Combine(plugins, guid + ".dll"));
@@ -117,6 +132,20 @@ namespace LateJoinPlus.Tests
             using var player = new Player("Lena", 76561190000000115);
             Assert.True(player.WaitFor("LateJoin (Nolra) was switched off so that only LateJoinPlus handles late joining. You can uninstall it.", 20));
             Assert.Contains("[Info   :   BepInEx] Loading [LateJoin (Nolra) 1.0.0]", player.Lines);
+        }
+
+        [Fact]
+        public void APlayerLimitModAndRepoAdminMenuInstalledBesideAreTakenOverAtStart()
+        {
+            InstallFor("Mira", "ozoka.moreplayers", "MorePlayers", typeof(GameManager), nameof(GameManager.SetMaxPlayers));
+            InstallFor("Mira", "proferabg.REPO.RepoAdminMenu", "RepoAdminMenu");
+            using var player = new Player("Mira", 76561190000000116);
+            Assert.True(player.WaitFor("MorePlayers is installed: LateJoinPlus Max Players (10) takes over, so its 1 patch(es) are switched off", 20));
+            // The chainloader starts a mod that LateJoinPlus names as a dependency before LateJoinPlus.
+            var lines = player.Lines.ToList();
+            int mod = lines.IndexOf("[Info   :   BepInEx] Loading [MorePlayers 1.0.0]");
+            Assert.InRange(mod, 0, lines.IndexOf("[Info   :   BepInEx] Loading [LateJoinPlus " + Plugin.Version + "]") - 1);
+            Assert.True(player.WaitFor("RepoAdminMenu is installed too. LateJoinPlus has its own Admin page now", 10));
         }
 
         [Fact]
