@@ -106,7 +106,7 @@ internal static class Program
             case "walk": Game.Walk(int.Parse(rest)); break;
             case "grab": Game.Grab(); break;
             case "finish": Game.Finish(); break;
-            case "break": Game.Break(); break;
+            case "break": Console.WriteLine(Game.Break()); break;
             case "wait": return float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
             case "key": Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); break;
             case "hold": Keys.Hold(Enum.Parse<KeyCode>(rest, true)); break;

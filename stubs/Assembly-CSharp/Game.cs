@@ -25,7 +25,7 @@ namespace StandIn
     ///   Game.Chat(string text)   Says a line in chat (every player's log shows "Chat NAME: text").
     ///   Game.Walk(int room)      Walks this player's character into room N of the level (0 is the truck).
     ///   Game.Grab()              Grabs the truck's screen, which starts the truck when the master sees it held.
-    ///   Game.Break()             Breaks the item nearest this player's character, within reach, on every game.
+    ///   Game.Break()             Breaks the item nearest this player's character, within reach, on every game; says which.
     ///   Game.Finish()            Presses the next extraction point's button when none is open, and carries the level's
     ///                            valuables into the open one until its goal is met (the master then finishes it).
     ///   Game.Describe()          One status line: level and its state, room open/closed, players, master; in a level also
@@ -179,12 +179,14 @@ namespace StandIn
             if (screen != null) PlayerAvatar.instance?.photonView.RPC("GrabStaticRPC", RpcTarget.All, screen.photonView.ViewID, true);
         }
 
-        public static void Break()
+        public static string Break()
         {
             PlayerAvatar me = PlayerAvatar.instance;
-            if (me == null) return;
-            Object.FindObjectsOfType<PhysGrabObjectImpactDetector>().Where(i => Vector3.Distance(i.transform.position, me.transform.position) <= me.physGrabber.grabRange)
-                .OrderBy(i => Vector3.Distance(i.transform.position, me.transform.position)).FirstOrDefault()?.Break();
+            PhysGrabObjectImpactDetector item = me == null ? null : Object.FindObjectsOfType<PhysGrabObjectImpactDetector>()
+                .Where(i => Vector3.Distance(i.transform.position, me.transform.position) <= me.physGrabber.grabRange)
+                .OrderBy(i => Vector3.Distance(i.transform.position, me.transform.position)).FirstOrDefault();
+            item?.Break();
+            return item == null ? "nothing within reach to break" : $"broke {item.name} (view {item.GetComponent<PhotonView>()?.ViewID})";
         }
 
         public static void Finish()

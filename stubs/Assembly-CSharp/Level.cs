@@ -62,11 +62,15 @@ public class LevelGenerator : MonoBehaviour
             yield return null;
         }
         if (SemiFunc.IsMasterClientOrSingleplayer()) HostSetup(level);
+        // The players here while the level is generated are spawned as part of it.
+        if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) SpawnPlayers();
         generateDonePending = true;
         yield return null;
         Generated = true;
         generateDonePending = false;
         State = LevelState.Completed;
+        // The level is built: the messages held back while it loaded come in now.
+        PhotonNetwork.IsMessageQueueRunning = true;
 
         bool menu = SemiFunc.MenuLevel();
         GameDirector.instance.currentState = menu ? GameDirector.gameState.Main : GameDirector.gameState.Start;
@@ -85,14 +89,20 @@ public class LevelGenerator : MonoBehaviour
         }
     }
 
-    // The master spawns every player who has no place in this level yet, late joiners included.
+    // Once the level is generated, the master spawns the players who arrive later: late joiners.
     void Update()
     {
         if (!Generated || !PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient || RunManager.instance.restarting) return;
         List<PlayerAvatar> players = GameDirector.instance.PlayerList;
         AllPlayersReady = PhotonNetwork.PlayerList.All(p => players.Any(a => a != null && a.photonView.OwnerActorNr == p.ActorNumber));
+        SpawnPlayers();
+    }
+
+    // The master spawns every player who has no place in this level yet.
+    void SpawnPlayers()
+    {
         if (SemiFunc.MenuLevel()) return;
-        foreach (PlayerAvatar avatar in players.Where(a => a != null && !a.spawned && !spawnAsked.Contains(a)).ToList())
+        foreach (PlayerAvatar avatar in GameDirector.instance.PlayerList.Where(a => a != null && !a.spawned && !spawnAsked.Contains(a)).ToList())
         {
             spawnAsked.Add(avatar);
             avatar.Spawn(SpawnPoint(avatar.photonView.OwnerActorNr), Quaternion.identity);

@@ -150,6 +150,8 @@ public class RunManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateLevel(string _levelName, int _levelsCompleted, bool _gameOver)
     {
+        // Whatever comes after the master's level change belongs to the new level: held back until it is generated.
+        PhotonNetwork.IsMessageQueueRunning = false;
         levelCurrent = All().First(l => l.name == _levelName);
         levelsCompleted = _levelsCompleted;
         gameOver = _gameOver;
@@ -177,6 +179,7 @@ public class RunManager : MonoBehaviour
     {
         yield return null;
         GameDirector.instance.currentState = GameDirector.gameState.Load;
+        PhotonNetwork.IsMessageQueueRunning = false;
         SceneManager.LoadScene("Main");
         loadLevel++;
         new GameObject("Level Generator").AddComponent<LevelGenerator>();

@@ -17,21 +17,21 @@ namespace LateJoinPlus.Tests
     public class AdminTests
     {
         // A click on the Admin panel, then a few frames for the host to carry it out.
-        private static void Click(string text, float seconds = 0.3f)
+        internal static void Click(string text, float seconds = 0.3f)
         {
             Gui.Click(text);
             World.Frames(seconds);
             Assert.True(Gui.LastClicked != null, "nothing to click showing " + text);
         }
 
-        private static void OpenPanel()
+        internal static void OpenPanel()
         {
             Keys.Press(KeyCode.F8);
             Assert.True(World.Until(() => AdminPanel.IsOpen, 2), "the Admin key didn't open the Admin panel");
             Click("Home");
         }
 
-        private static void ClosePanel()
+        internal static void ClosePanel()
         {
             Keys.Press(KeyCode.Escape);
             World.Until(() => !AdminPanel.IsOpen, 2);

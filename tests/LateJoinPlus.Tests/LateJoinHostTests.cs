@@ -166,14 +166,19 @@ namespace LateJoinPlus.Tests
         [Fact]
         public void J12_ALateJoinerAppearsOnSafeFloorBesideTheHost()
         {
+            // Those here as a level starts are spawned as part of it, where the level puts them.
+            World.InLobby();
+            ModConfig.JoinSpawn.Value = ModConfig.SpawnLocation.Host;
+            ModConfig.DebugLogging.Value = true;
+            var log = World.LogFrom();
             World.InLevel();
+            Assert.True(World.Until(() => PlayerAvatar.instance.spawned, 5));
+            Assert.DoesNotContain(log(), l => l.Contains("Late joiner placed"));
             var me = PlayerAvatar.instance;
             // The host walks into the middle of an ordinary room, away from the truck.
             Module[] rooms = LevelGenerator.Instance.GetComponentsInChildren<Module>();
             Module room = rooms.First(m => m.type == Module.Type.Normal && !m.GetComponentInChildren<RoomVolume>().Extraction);
             StandIn.Game.Walk(System.Array.IndexOf(rooms, room));
-            ModConfig.JoinSpawn.Value = ModConfig.SpawnLocation.Host;
-            ModConfig.DebugLogging.Value = true;
             try
             {
                 using var joiner = new Player("Dariela", 76561190000000213, mod: false);
@@ -229,21 +234,40 @@ namespace LateJoinPlus.Tests
         public void J14_DestroyedObjectsLeaveTheRoomCacheAndAGhostIsRemoved()
         {
             World.InLevel();
-            // A spawned item at the host's feet, which the host breaks: the game destroys it with a plain destroy on every
-            // game, and its spawn must not reach later joiners.
-            GameObject broken = PhotonNetwork.InstantiateRoomObject("Items/Item Grenade", PlayerAvatar.instance.transform.position, Quaternion.identity);
-            int brokenId = broken.GetComponent<PhotonView>().ViewID;
-            Assert.True(World.Until(() => CachedSpawns().Contains(brokenId), 2), "the spawn was not cached");
-            StandIn.Game.Break();
-            Assert.True(World.Until(() => broken == null && !CachedSpawns().Contains(brokenId), 2), "the broken item's spawn stayed in the room cache");
+            // Two grenades spawned from the Admin panel in room 1, one of which the host breaks: the game destroys it with a
+            // plain destroy on every game, and its spawn must not reach later joiners.
+            StandIn.Game.Walk(1);
+            int[] Grenades() => Object.FindObjectsOfType<ItemAttributes>().Where(i => i.name == "Item Grenade").Select(i => i.GetComponent<PhotonView>().ViewID).ToArray();
+            int[] before = Grenades();
+            AdminTests.OpenPanel();
+            AdminTests.Click("Spawn");
+            AdminTests.Click("Grenade");
+            AdminTests.Click("Grenade");
+            AdminTests.ClosePanel();
+            var grenades = Grenades().Except(before).ToList();
+            Assert.Equal(2, grenades.Count);
+            Assert.True(World.Until(() => grenades.All(CachedSpawns().Contains), 2), "the spawns were not cached");
+            int brokenId = int.Parse(StandIn.Game.Break().Split("view ")[1].TrimEnd(')'));
+            int liveId = grenades.Single(id => id != brokenId);
+            Assert.True(World.Until(() => PhotonView.Find(brokenId) == null && !CachedSpawns().Contains(brokenId), 2), "the broken item's spawn stayed in the room cache");
+            ModConfig.DebugLogging.Value = true;
             try
             {
                 using var joiner = new Player("Jolyon", 76561190000000219, mod: false);
                 joiner.Join();
                 Assert.True(World.Logged("Late joiner Jolyon finished loading", 30));
-                PlayerAvatar avatar = GameDirector.instance.PlayerList.First(a => a != null && a.playerName == "Jolyon");
-                // An item at their feet that the host's game then loses: theirs still has it.
-                GameObject kept = PhotonNetwork.InstantiateRoomObject("Items/Item Grenade", avatar.transform.position + Vector3.up * 0.5f, Quaternion.identity);
+                // The cached spawn reached the joiner's level: breaking it there breaks it here too, and the host takes it
+                // out of the room cache. The broken one never reached the joiner's game.
+                joiner.Send("walk 1");
+                joiner.Send("break");
+                Assert.True(joiner.WaitFor($"broke Item Grenade (view {liveId})", 5));
+                Assert.True(World.Logged($"Removed destroyed Item Grenade (view {liveId}) from the room cache.", 5));
+                Assert.Null(PhotonView.Find(liveId));
+                joiner.Send("break");
+                Assert.True(joiner.WaitFor("nothing within reach to break", 5));
+                // An item at their feet in room 1 that the host's game then loses: theirs still has it.
+                Vector3 feet = LevelGenerator.Instance.GetComponentsInChildren<Module>()[1].transform.position;
+                GameObject kept = PhotonNetwork.InstantiateRoomObject("Items/Item Grenade", feet + Vector3.up * 0.5f, Quaternion.identity);
                 int keptId = kept.GetComponent<PhotonView>().ViewID;
                 World.Frames(0.5f);
                 Object.Destroy(kept);
@@ -256,7 +280,11 @@ namespace LateJoinPlus.Tests
                 World.Frames(1f);
                 Assert.Single(log(), l => l.Contains("still had Item Grenade"));
             }
-            finally { EndLevel(); }
+            finally
+            {
+                ModConfig.DebugLogging.Value = false;
+                EndLevel();
+            }
         }
 
         [Fact]
