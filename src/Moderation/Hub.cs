@@ -704,12 +704,19 @@ namespace LateJoinPlus.Moderation
         private static bool HostUnblock(Player by, string steamId, out string message)
         {
             if (!Guard.Guard.OnBlockList(steamId)) { message = L.N("Not on the Block List."); return false; }
+            string name = Lift(steamId, HistoryKind.Unblock, NameOf(by), SteamOf(by));
+            message = L.NF("{0} is off the Block List.", name.Length > 0 ? name : steamId);
+            return true;
+        }
+
+        /// <summary>Takes a player off the Block List, clears the block's end and records it; gives the name it was listed under.</summary>
+        private static string Lift(string steamId, HistoryKind kind, string by, string bySteamId)
+        {
             string name = Guard.Guard.NameOf(steamId) ?? "";
             Guard.Guard.Unblock(steamId);
             BlockExpiry.Set(steamId, 0);
-            History.Add(HistoryKind.Unblock, NameOf(by), SteamOf(by), name, steamId, "", true);
-            message = L.NF("{0} is off the Block List.", name.Length > 0 ? name : steamId);
-            return true;
+            History.Add(kind, by, bySteamId, name, steamId, "", true);
+            return name;
         }
 
         /// <summary>Lifts each timed block whose end has passed: off the Block List, its end cleared, and recorded as
@@ -718,12 +725,7 @@ namespace LateJoinPlus.Moderation
         {
             if (!Once("block-expiry", 30f)) return;
             foreach (string steamId in BlockExpiry.All.Where(e => e.Value > 0 && e.Value <= Store.Now).Select(e => e.Key).ToList())
-            {
-                string name = Guard.Guard.NameOf(steamId) ?? "";
-                Guard.Guard.Unblock(steamId);
-                BlockExpiry.Set(steamId, 0);
-                History.Add(HistoryKind.BlockEnded, "", "", name, steamId, "", true);
-            }
+                Lift(steamId, HistoryKind.BlockEnded, "", "");
         }
 
         /// <summary>A moderator's copy of the host's Block List, as RefreshBlocks last brought it.</summary>

@@ -134,7 +134,7 @@ namespace LateJoinPlus.Tests
                 Assert.Contains("\"END\"", panel);
                 // Cass, already on our call, still counts as someone who could be on one.
                 ModerationTests.HostMenu("Calls");
-                string page = string.Join("\n", MenuLib.StandIn.Menus.OpenPages.SelectMany(p => MenuLib.StandIn.Menus.Elements(p)).Select(e => e.Text));
+                string page = ModerationTests.MenuText();
                 Assert.Contains("bring someone in", page.ToLowerInvariant());
                 Assert.DoesNotContain("Nobody to ring", page);
                 ModerationTests.CloseMenu();

@@ -49,7 +49,7 @@ namespace LateJoinPlus.Tests
             }
         }
 
-        private static string MenuText() =>
+        internal static string MenuText() =>
             string.Join("\n", Menus.OpenPages.SelectMany(p => Menus.Elements(p)).Select(e => e.Text));
 
         internal static void CloseMenu()
