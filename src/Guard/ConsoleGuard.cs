@@ -95,7 +95,6 @@ namespace LateJoinPlus.Guard
         static volatile NameCopy[] _names = new NameCopy[0];
         static volatile CharacterMap _characters;
         const int NameLimit = 24;  // UTF-16 characters, truncated before any replacement.
-        const int UnsafeLimit = 4; // Unsafe characters counted across a name before replacing it.
         const double RetainSeconds = 60.0;
 
         sealed class NameCopy
@@ -166,11 +165,8 @@ namespace LateJoinPlus.Guard
                     for (int k = 0; k < element.Length; k++)
                         if (!CanPrint(element[k], characters)) { unsafeCharacters++; break; }
                 }
+                // Every name with at least one unsafe element gets a cleaned copy.
                 if (unsafeCharacters == 0) continue;
-                // Only a name over NameLimit, or with at least UnsafeLimit unsafe elements, gets a
-                // cleaned copy. Any other name is left as is.
-                if (original.Length > NameLimit || unsafeCharacters >= UnsafeLimit)
-                {
                 var pieces = new StringBuilder();
                 // Stops at NameLimit output characters. A surrogate pair becomes a single '?'. A
                 // 30-character name gives 24 characters plus "…".
@@ -182,8 +178,7 @@ namespace LateJoinPlus.Guard
                         j++;
                 }
                 if (original.Length > NameLimit) pieces.Append("…");
-                    copies.Add(new NameCopy(original, pieces.ToString()));
-                }
+                copies.Add(new NameCopy(original, pieces.ToString()));
             }
             _names = copies.ToArray();
         }

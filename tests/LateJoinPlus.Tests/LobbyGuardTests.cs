@@ -381,6 +381,10 @@ namespace LateJoinPlus.Tests
                 using var p = new Player("😀😀😀😀Zoe", 76561190000000410);
                 p.Join();
                 Assert.True(World.Until(() => seen.ToString().Contains("Joined: '????Zoe'"), 10), seen.ToString());
+                // One such character is enough for a cleaned copy.
+                using var q = new Player("😀Ann", 76561190000000412);
+                q.Join();
+                Assert.True(World.Until(() => seen.ToString().Contains("Joined: '?Ann'"), 10), seen.ToString());
             }
             finally
             {
