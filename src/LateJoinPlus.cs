@@ -154,7 +154,8 @@ namespace LateJoinPlus
             try
             {
                 string file = System.IO.Path.Combine(Paths.ConfigPath, LobbyGuardGuid + ".cfg");
-                if (!System.IO.File.Exists(file)) return;
+                string done = System.IO.Path.Combine(Paths.ConfigPath, Plugin.Guid + ".lobbyguard-imported");
+                if (!System.IO.File.Exists(file) || System.IO.File.Exists(done)) return;
                 string line = System.IO.File.ReadAllLines(file)
                     .FirstOrDefault(l => l.TrimStart().StartsWith("BlockedSteamIds", StringComparison.Ordinal));
                 // When no BlockedSteamIds line exists, line is null and eq becomes -1, so nothing
@@ -177,6 +178,7 @@ namespace LateJoinPlus
                     Guard.Guard.BlockedSteamIdsEntry.Value = string.Join(",", mine);
                     GuardLog.Source.LogInfo($"[Lobby Guard] Copied {added} Steam ID(s) from the separate Lobby Guard's block list.");
                 }
+                System.IO.File.WriteAllText(done, "");
             }
             catch (Exception e) { Log.Debug("Could not read the old Lobby Guard block list: " + e.Message); }
         }
