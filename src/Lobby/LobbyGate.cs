@@ -189,8 +189,8 @@ internal static class LobbyGate
         // When open, drift means the listing differs from what Advertised asks for; when closed,
         // it means the room was reopened.
         bool drifted = _appliedState == true ? room.IsVisible != Advertised() : room.IsOpen;
-        // When access is Closed the drift is left as it is.
-        if (drifted && LobbyAccess.Current != Access.Closed)
+        // Drift is set back whatever the access setting, including Closed.
+        if (drifted)
         {
             Log.Debug("The game changed the room's open/listed state; set it back (lobby is " + LobbyAccess.Describe(LobbyAccess.Current) + ").");
             Apply("lobby access kept", true);

@@ -114,6 +114,9 @@ namespace LateJoinPlus.Tests
                 HostMenu("Who Can Join");   // -> Nobody
                 Assert.Equal(Access.Closed, LobbyAccess.Current);
                 Assert.True(!room.IsOpen && !SteamLobby().Joinable, "nobody can still join");
+                // The game opening the room again doesn't let anyone in.
+                SteamLobbyManager.instance.UnlockLobby(true);
+                Assert.True(World.Until(() => !room.IsOpen, 3), "the game reopened a room closed to new players");
                 HostMenu("Who Can Join");   // -> Everyone
                 Assert.True(room.IsOpen && room.IsVisible, "everyone is open and listed");
                 CloseMenu();
