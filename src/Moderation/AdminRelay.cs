@@ -143,7 +143,7 @@ namespace LateJoinPlus.Moderation
 
         /// <summary>
         /// Patches RAM's upgrade action once, the first time a moderator opens the
-        /// menu while the game's PunManager is up.
+        /// menu, or the host is asked for an action, while the game's PunManager is up.
         /// </summary>
         private static bool _upgradeHooked;
         private static Harmony _harmony;
@@ -472,6 +472,7 @@ namespace LateJoinPlus.Moderation
 
         private static string Do(PlayerAvatar mod, string by, string key, string[] wire)
         {
+            HookUpgrades();
             if (key == null || wire == null || !Actions.TryGetValue(key, out var entry))
                 return L.N("The host's Admin Menu doesn't have that.");
             var ps = entry.Method.GetParameters();

@@ -227,11 +227,11 @@ namespace LateJoinPlus.Tests
                 Assert.True(World.Until(() => AvatarOf("Ida") != null && Hub.SpeaksModeration(AvatarOf("Ida").photonView.OwnerActorNr), 30), "Ida isn't ready");
                 var avatar = AvatarOf("Ida");
                 int actor = avatar.photonView.OwnerActorNr;
-                void Ask()
+                void Ask(string action = "PlayerUtil.healPlayer", string extra = null)
                 {
                     var message = new EventData { Code = 174 };
                     message[254] = actor;
-                    message[245] = new object[] { "a.do", "PlayerUtil.healPlayer", new[] { "p:" + ida.Steam } };
+                    message[245] = new object[] { "a.do", action, new[] { "p:" + ida.Steam, extra }.Where(w => w != null).ToArray() };
                     PhotonNetwork.NetworkingClient.OnEvent(message);
                 }
 
@@ -248,6 +248,10 @@ namespace LateJoinPlus.Tests
                 // The host ran the menu's own action on its copy of the player, acting as the moderator.
                 Assert.Equal(new[] { (avatar, avatar) }, RepoAdminMenu.Utils.PlayerUtil.Healed);
                 Assert.NotEqual(avatar, PlayerAvatar.instance);
+                // The upgrade action is hooked on the host as well.
+                Ask("UpgradeUtil.UpgradeLevel", "u:Jump");
+                Assert.True(World.Logged("Ida (moderator) do: Upgrade Ida: done.", 2));
+                Assert.Equal(new[] { (avatar, "Jump") }, RepoAdminMenu.Utils.UpgradeUtil.Upgraded);
             }
             finally
             {
@@ -277,5 +281,21 @@ namespace RepoAdminMenu.Utils
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void healPlayer(PlayerAvatar avatar) => Healed.Add((avatar, PlayerAvatar.instance));
+    }
+
+    public static class UpgradeUtil
+    {
+        public sealed class ModUpgrade
+        {
+            public string UpgradeId { get; set; }
+        }
+
+        // Whose upgrade went up, and which one.
+        public static readonly List<(PlayerAvatar, string)> Upgraded = new List<(PlayerAvatar, string)>();
+
+        public static Dictionary<string, ModUpgrade> GetModUpgrades() => new Dictionary<string, ModUpgrade> { ["Jump"] = new ModUpgrade { UpgradeId = "Jump" } };
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void UpgradeLevel(PlayerAvatar avatar, ModUpgrade upgrade) => Upgraded.Add((avatar, upgrade.UpgradeId));
     }
 }
