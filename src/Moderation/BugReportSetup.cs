@@ -300,13 +300,26 @@ namespace LateJoinPlus.Moderation
                         if (match.Success && !privacy.Detail(match.Value))
                         {
                             // This "Type.Method" form is compared with the key built from
-                            // DeclaringType.Name in the patch map.
+                            // the declaring type's name in the patch map.
                             names.Add(match.Groups["type"].Value + "." + match.Groups["method"].Value);
                         }
                     }
                 }
             }
             return names;
+        }
+
+        /// <summary>
+        /// The type's bare name, with any outer classes joined by '+' as the log writes them.
+        /// </summary>
+        private static string TypeKey(Type type)
+        {
+            var name = type.Name;
+            for (var outer = type.DeclaringType; outer != null; outer = outer.DeclaringType)
+            {
+                name = outer.Name + "+" + name;
+            }
+            return name;
         }
 
         private static void Add(List<string> owners, IEnumerable<Patch> patches, string how, Privacy privacy)
@@ -363,7 +376,7 @@ namespace LateJoinPlus.Moderation
                 Add(owners, info.Prefixes, "prefix", privacy);
                 Add(owners, info.Postfixes, "postfix", privacy);
                 Add(owners, info.Finalizers, "finalizer", privacy);
-                var key = method.DeclaringType.Name + "." + method.Name;
+                var key = TypeKey(method.DeclaringType) + "." + method.Name;
                 // This happens when every patch on the method is private.
                 if (owners.Count == 0)
                 {
