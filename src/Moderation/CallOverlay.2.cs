@@ -453,8 +453,8 @@ static class CallOverlay
         float w = Mathf.Max(320f * s, pad * 2f + (keysRow ? KeysWidth(v.Keys) : 0f));
         float h = pad + rowH + 6f * s + rows * row + (limitRow ? row : 0f) + (keysRow ? 8f * s + bars : 0f) + pad;
         // Corner.None counts as bottom-right.
-        bool right = v.Corner == ModConfig.Corner.None || v.Corner == ModConfig.Corner.TopRight;
-        bool bottom = v.Corner == ModConfig.Corner.None || v.Corner == ModConfig.Corner.BottomLeft;
+        bool right = v.Corner == ModConfig.Corner.None || v.Corner == ModConfig.Corner.TopRight || v.Corner == ModConfig.Corner.BottomRight;
+        bool bottom = v.Corner == ModConfig.Corner.None || v.Corner == ModConfig.Corner.BottomLeft || v.Corner == ModConfig.Corner.BottomRight;
         float x = right ? Screen.width - w - 16f * s : 16f * s;
         // The given height if there is one, else the corner's.
         float y = v.Y >= 0f ? v.Y
