@@ -20,14 +20,14 @@ namespace LateJoinPlus.Moderation
             return string.Join(", ", List.Where(c => (caps & c.Flag) != 0).Select(c => c.Name));
         }
 
-        // What dialogues show: translated, and 'all but Admin' is the default
-        // grant.
+        // What dialogues show: translated, and 'all but Admin' is every
+        // permission except Admin.
         internal static string Shown(Caps caps)
         {
             if ((caps & All) == All) return Core.L.T("all permissions");
             if ((caps & All) == 0) return Core.L.T("no permissions");
-            // This equals Default, so a standard grant shows as one phrase.
-            if ((caps & All) == (Caps.Kick | Caps.Ban | Caps.BlockList | Caps.Notes | Caps.Calls | Caps.RunControl)) return Core.L.T("all but Admin");
+            // This is All without Admin, so such a grant shows as one phrase.
+            if ((caps & All) == (All & ~Caps.Admin)) return Core.L.T("all but Admin");
             return string.Join(", ", List.Where(c => (caps & c.Flag) != 0).Select(c => Core.L.T(c.Name)));
         }
 
