@@ -134,7 +134,7 @@ namespace LateJoinPlus.Moderation
                 // fade still dims the picture while its RGB tint is ignored.
                 GUI.color = new Color(1f, 1f, 1f, prev.a * Mathf.Clamp01(alpha));
                 // radius here is in screen pixels and is not multiplied by S, unlike Panel.
-                GUI.DrawTexture(r, tex, mode, true, 0f, Color.white, 0f, radius);
+                GUI.DrawTexture(r, tex, mode, true, 0f, GUI.color, 0f, radius);
             }
             finally { GUI.color = prev; }
         }
