@@ -235,9 +235,9 @@ namespace LateJoinPlus.Guard
                     var view = me != null ? me.GetComponent<PhotonView>() : null;
                     if (view != null) view.RPC("ButtonDenyRPC", RpcTarget.All);
                     // The object the grabber holds, or 0 when nothing is held.
-                    var recivable = grabber.grabbedObjectTransform != null
+                    var heldView = grabber.grabbedObjectTransform != null
                         ? grabber.grabbedObjectTransform.GetComponentInParent<PhotonView>() : null;
-                    ReleaseNotAllowed(new[] { grabber }, recivable != null ? recivable.ViewID : 0,
+                    ReleaseNotAllowed(new[] { grabber }, heldView != null ? heldView.ViewID : 0,
                         "the extraction button", L.N("Only the host and moderators they allow can press the extraction button here."));
                     return false;
                 }

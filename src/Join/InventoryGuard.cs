@@ -243,11 +243,11 @@ namespace LateJoinPlus.Join
             {
                 return;
             }
-            Transform host = near.transform;
+            Transform spot = near.transform;
             grab.OverrideDeactivateReset();
             // 0.7 ahead and 0.8 up of the player, so the item lands in front of them rather than
             // inside their body.
-            grab.Teleport(host.position + host.forward * 0.7f + Vector3.up * 0.8f, Quaternion.identity);
+            grab.Teleport(spot.position + spot.forward * 0.7f + Vector3.up * 0.8f, Quaternion.identity);
             MarkReleased(item);
             // Tells every client the item is no longer equipped.
             view.RPC("RPC_UpdateItemState", RpcTarget.All, 3, -1, me.photonView.ViewID);

@@ -262,10 +262,10 @@ internal static class Vouch
         }
     }
 
-    private static void SendColours(PlayerCosmetics head, PhotonView headView, Player joiner)
+    private static void SendColours(PlayerCosmetics cosmetics, PhotonView cosmeticsView, Player joiner)
     {
-        int[] colours = head != null ? Reflect.Get<int[]>(ColoursField, head, null) : null;
-        if (headView == null || colours == null)
+        int[] colours = cosmetics != null ? Reflect.Get<int[]>(ColoursField, cosmetics, null) : null;
+        if (cosmeticsView == null || colours == null)
         {
             return;
         }
@@ -276,6 +276,6 @@ internal static class Vouch
             return;
         }
 
-        headView.RPC("SetupColorsRPC", joiner, colours);
+        cosmeticsView.RPC("SetupColorsRPC", joiner, colours);
     }
 }

@@ -402,9 +402,9 @@ internal static class LobbyGate
         try
         {
             object value = LobbyTypeField.GetValue(GameManager.instance);
-            if (value is GameManager.LobbyTypes text)
+            if (value is GameManager.LobbyTypes lobbyType)
             {
-                return text;
+                return lobbyType;
             }
         }
         catch

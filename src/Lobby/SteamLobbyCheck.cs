@@ -58,7 +58,7 @@ namespace LateJoinPlus.Lobby
         internal static int InLobby { get; private set; }
         internal static int Players { get; private set; }
         private sealed class Missing { internal float Since, SentAt; internal ulong Lobby; internal bool GaveUp; }
-        private static MonoBehaviour _host;
+        private static MonoBehaviour _runner;
         /// <summary>
         /// Starts far in the past so the first rebuild isn't held back by the cooldown.
         /// </summary>
@@ -69,7 +69,7 @@ namespace LateJoinPlus.Lobby
         /// <summary>The room being watched; a new room starts the checks over.</summary>
         private static string _room;
 
-        internal static void Attach(MonoBehaviour host) => _host = host;
+        internal static void Attach(MonoBehaviour runner) => _runner = runner;
 
         /// <summary>Called every frame by the plugin; the checks run every few seconds.</summary>
         internal static void Tick()
@@ -193,11 +193,11 @@ namespace LateJoinPlus.Lobby
         /// <summary>Make a new lobby, follow it, and send it to every player.</summary>
         private static void StartRebuild(ulong oldLobby, string why)
         {
-            if (_rebuilding || _host == null) return;
+            if (_rebuilding || _runner == null) return;
             // The cooldown is set before the coroutine starts, so a failing rebuild still waits
             // 120 s before a player-triggered retry.
             _lastRebuild = Time.unscaledTime;
-            _host.StartCoroutine(Rebuild(oldLobby, why));
+            _runner.StartCoroutine(Rebuild(oldLobby, why));
         }
 
         private static IEnumerator Rebuild(ulong oldLobby, string why)

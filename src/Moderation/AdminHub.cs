@@ -696,9 +696,9 @@ internal static class AdminHub
     /// <summary>Whether the character's own game ID is the account's Steam ID.</summary>
     private static bool IdMatches(PlayerAvatar who, string accountId)
     {
-        string true_ = AdminRun.GameIdOf(who);
+        string gameId = AdminRun.GameIdOf(who);
         // Both IDs must be non-empty, so two missing IDs never match.
-        return !string.IsNullOrEmpty(true_) && !string.IsNullOrEmpty(accountId) && true_ == accountId;
+        return !string.IsNullOrEmpty(gameId) && !string.IsNullOrEmpty(accountId) && gameId == accountId;
     }
 
     /// <summary>Whether the requester may clear the powers kept for <paramref name="steamId"/>: the

@@ -412,7 +412,7 @@ namespace LateJoinPlus.Moderation
                 Hub.Send(new[] { actor }, "r.note", L.N("You don't have the Admin Menu here."));
                 return;
             }
-            var target = AvatarOf(actor);
+            var modAvatar = AvatarOf(actor);
             var who = Guard.Guard.Trim(sender.NickName);
             // Only "a.do" is rate-limited; options and money aren't counted.
             if (verb == "a.do" && !WithinRate(actor))
@@ -427,7 +427,7 @@ namespace LateJoinPlus.Moderation
                 switch (verb)
                 {
                     case "a.do":
-                        note = Do(target, who, a.Length >= 1 ? a[0] as string : null, a.Length >= 2 ? a[1] as string[] : null);
+                        note = Do(modAvatar, who, a.Length >= 1 ? a[0] as string : null, a.Length >= 2 ? a[1] as string[] : null);
                         break;
                     case "a.settings":
                         note = ApplySettings(a.Length >= 1 ? a[0] as string : null, who);

@@ -726,9 +726,9 @@ namespace LateJoinPlus.Moderation
             string name, string key, int before, int level, out string message)
         {
             // Read before the stat update, for the log line.
-            int carries = UpgradeLevel(steamId, "Health");
-            float? effectBefore = EffectOnHost(p, "Health");
-            float? before2 = EffectOnHost(p, key);
+            int healthLevel = UpgradeLevel(steamId, "Health");
+            float? maxHealthBefore = EffectOnHost(p, "Health");
+            float? effectBefore = EffectOnHost(p, key);
 
             // The same flag as in SetUpgrade, set only around this RPC.
             OwnChange = true;
@@ -756,20 +756,20 @@ namespace LateJoinPlus.Moderation
             // Expected effect on the host: a grab range of 3.00 lowered by 2 steps gives 1.00. A
             // strength of 1.00 lowered by 5 steps gives 0, which is not above zero, so the host
             // copy is left as it was. Health is never set here.
-            float expect = before2.HasValue && effect.Key != null ? before2.Value + effect.PerStep * (now - before) : 0f;
+            float expect = effectBefore.HasValue && effect.Key != null ? effectBefore.Value + effect.PerStep * (now - before) : 0f;
 
             // The host's copy of the player is set to it where it stays above zero.
-            if (effect.Key != null && key != "Health" && before2.HasValue && expect > 0f
+            if (effect.Key != null && key != "Health" && effectBefore.HasValue && expect > 0f
                 && SetHostCopy(p, key, expect))
-                onHost = "; " + effect.Label + " on the host " + before2.Value.ToString("0.00")
+                onHost = "; " + effect.Label + " on the host " + effectBefore.Value.ToString("0.00")
                     + " -> " + EffectOnHost(p, key)?.ToString("0.00");
             else if (effect.Key != null && key != "Health")
-                onHost = "; " + effect.Label + " on the host left at " + (before2?.ToString("0.00") ?? "?")
+                onHost = "; " + effect.Label + " on the host left at " + (effectBefore?.ToString("0.00") ?? "?")
                     + " (lowering it would go below zero)";
 
             LastEffectLine = "[Admin] " + key + " for " + name + ": " + before + " -> " + now
                 + " saved only" + onHost + " (their character doesn't carry its upgrades: max health "
-                + (effectBefore?.ToString("0") ?? "?") + " with Health " + carries
+                + (maxHealthBefore?.ToString("0") ?? "?") + " with Health " + healthLevel
                 + "; their own game applies it from the next level).";
             Log.Info(LastEffectLine);
             // Counts only lowerings that moved the counter.

@@ -219,23 +219,23 @@ namespace LateJoinPlus.Moderation
                 AppendNotStarted(text, privacy);
                 // Failed-patch and ambiguous-match lines feed the "Patches that failed" list.
                 // Stack frames naming patched methods only feed the patch map.
-                var inErrors = Targets(log, privacy, FailedPatch, Ambiguous);
-                var failed = Targets(log, privacy, Patched);
+                var failed = Targets(log, privacy, FailedPatch, Ambiguous);
+                var inErrors = Targets(log, privacy, Patched);
                 // these come before the map, which is long and would push them off the end
-                if (inErrors.Count > 0)
+                if (failed.Count > 0)
                 {
                     // Names are sorted ordinally and at most 12 are shown. With 15 names, 12
                     // appear followed by " +3".
                     text.Append("Patches that failed: ")
-                        .Append(string.Join(", ", inErrors.OrderBy(n => n, StringComparer.Ordinal).Take(MaxNamed)))
-                        .Append(inErrors.Count > MaxNamed ? " +" + (inErrors.Count - MaxNamed) : "")
+                        .Append(string.Join(", ", failed.OrderBy(n => n, StringComparer.Ordinal).Take(MaxNamed)))
+                        .Append(failed.Count > MaxNamed ? " +" + (failed.Count - MaxNamed) : "")
                         .Append('\n');
                 }
                 foreach (var (what, note) in KnownConflicts.Found())
                 {
                     text.Append("Known problem: ").Append(what).Append(": ").Append(note).Append('\n');
                 }
-                AppendPatchMap(text, failed, inErrors, privacy);
+                AppendPatchMap(text, inErrors, failed, privacy);
             }
             catch (Exception e)
             {

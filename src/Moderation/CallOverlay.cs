@@ -572,7 +572,7 @@ namespace LateJoinPlus.Moderation
             float s = Ui.S;
             float w = 500f * s, pad = 18f * s;
             // Heights must match the layout below
-            float titleRow = pad + 32f * s + 4f * s + 24f * s * 2 + (10f + 24f + 16f + 4f) * s + pad * 0.6f;
+            float panelH = pad + 32f * s + 4f * s + 24f * s * 2 + (10f + 24f + 16f + 4f) * s + pad * 0.6f;
             float x = (Screen.width - w) / 2f;
             if (LoadingPlayers.Showing) x = Mathf.Max(x, LoadingPlayers.PanelRight + 20f * s);
             // Below the countdown when that's up, so the two don't land on each other
@@ -580,7 +580,7 @@ namespace LateJoinPlus.Moderation
             // Measured against a 30-second ring. Below 25%, which is 7.5 s, the clock and bar turn
             // orange.
             float frac = Mathf.Clamp01(ring.Left / 30f);
-            Ui.Panel(new Rect(x, y, w, titleRow), Ui.Fill, Ui.Alpha(Ui.Yellow, 0.9f), 14f, 2f);
+            Ui.Panel(new Rect(x, y, w, panelH), Ui.Fill, Ui.Alpha(Ui.Yellow, 0.9f), 14f, 2f);
             float ix = x + pad;
             float iw = w - pad * 2f;
             float row = y + pad;

@@ -287,14 +287,14 @@ namespace LateJoinPlus.Moderation
             AdminPersonalTags.TryGetValue(p.Actor, out var note);
             // Without a personal tag the name uses the full row height. With one, the name takes
             // the top Margin band and the tag sits beneath it.
-            float noteW = string.IsNullOrEmpty(note) ? row.height : Margin * S;
+            float nameH = string.IsNullOrEmpty(note) ? row.height : Margin * S;
             // The role sign's width plus 10*S padding is taken from the name's width, so the two
             // never overlap.
             var signW = sign.Length > 0 ? Ui.Width(sign, 10f, true) + 10f * S : 0f;
             var nameW = row.width - 20f * S - signW;
-            Ui.Label(new Rect(row.x + 10f * S, row.y, nameW, noteW), FitRow(PhoneName(p.Name, 0), 14f, nameW), 14f, Ui.Text, TextAnchor.MiddleLeft, false, true);
+            Ui.Label(new Rect(row.x + 10f * S, row.y, nameW, nameH), FitRow(PhoneName(p.Name, 0), 14f, nameW), 14f, Ui.Text, TextAnchor.MiddleLeft, false, true);
             if (sign.Length > 0)
-                Ui.Label(new Rect(row.x, row.y, row.width - 10f * S, noteW), sign, 10f, p.Host ? Ui.Yellow : Ui.Cyan, TextAnchor.MiddleRight, true, true);
+                Ui.Label(new Rect(row.x, row.y, row.width - 10f * S, nameH), sign, 10f, p.Host ? Ui.Yellow : Ui.Cyan, TextAnchor.MiddleRight, true, true);
             if (!string.IsNullOrEmpty(note))
                 Ui.Label(new Rect(row.x + 10f * S, row.y + Margin * S, row.width - 20f * S, 16f * S), FitRow(note, 10f, row.width - 20f * S), 10f, Ui.Orange, TextAnchor.MiddleLeft, false, true);
             // A mouse click, a fake click or a pad press all pick the same person.

@@ -117,9 +117,9 @@ namespace LateJoinPlus.Moderation
             Add(44, r =>
             {
                 // Both buttons get half the width left after the 6 * S space between them.
-                float gap = (r.width - 6 * S) / 2f;
-                var mute = new Rect(r.x, r.y + 5 * S, gap, r.height - 10 * S);
-                var talk = new Rect(r.x + gap + 6 * S, r.y + 5 * S, gap, r.height - 10 * S);
+                float buttonW = (r.width - 6 * S) / 2f;
+                var mute = new Rect(r.x, r.y + 5 * S, buttonW, r.height - 10 * S);
+                var talk = new Rect(r.x + buttonW + 6 * S, r.y + 5 * S, buttonW, r.height - 10 * S);
                 if (Btn(mute, (v.MicMuted ? L.T("Unmute") : L.T("Mute")).ToUpperInvariant(), v.MicMuted ? Ui.Red : Ui.Muted, 12, "phone:mute", v.MicMuted))
                     Do("mute", CallVoice.ToggleMyMic);
                 if (Btn(talk, L.T("Talk to everyone").ToUpperInvariant(), v.TalkingOut ? Ui.Orange : Ui.Muted, 11, "phone:talkout", v.TalkingOut))
@@ -396,8 +396,8 @@ namespace LateJoinPlus.Moderation
             Add(Mathf.Max(28, Ui.ParagraphHeight(what, 11, textW) / S + 8), r =>
             {
                 // The value Ui.Key returns sets where the description text starts.
-                float height = Ui.Key(r.x + 2 * S, r.y + 3 * S, 20 * S, cap, null, 11);
-                Ui.Paragraph(new Rect(r.x + height + 8 * S, r.y + 3 * S, r.width - height - 10 * S, r.height - 6 * S),
+                float keyW = Ui.Key(r.x + 2 * S, r.y + 3 * S, 20 * S, cap, null, 11);
+                Ui.Paragraph(new Rect(r.x + keyW + 8 * S, r.y + 3 * S, r.width - keyW - 10 * S, r.height - 6 * S),
                     what, 11, Ui.Muted);
             });
         }

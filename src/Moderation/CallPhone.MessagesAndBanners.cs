@@ -58,7 +58,7 @@ internal static partial class CallPhone
         var name = thread?.Name
                    ?? PhotonNetwork.CurrentRoom?.GetPlayer(actor)?.NickName;
         Guard.Guard.SafeName(name, actor);
-        var caller = Texts.CanReach(actor);
+        var reachable = Texts.CanReach(actor);
         _trayFrom = -1;
         if (thread != null)
         {
@@ -114,7 +114,7 @@ internal static partial class CallPhone
 
         if (thread == null || thread.Messages.Count == 0)
             Note(L.T("No messages yet. Choose a quick reply or type below."), Ui.Muted, width);
-        if (!caller)
+        if (!reachable)
         {
             Note(L.T("They can't get texts right now."), Ui.Orange, width);
             return;
@@ -534,11 +534,11 @@ internal static partial class CallPhone
             }
         }
 
-        var until = Time.unscaledTime - _volumeShownAt;
-        if (until > 1.6f) return;
+        var sinceChange = Time.unscaledTime - _volumeShownAt;
+        if (sinceChange > 1.6f) return;
         // The bar stays for 1.6 s after a change and fades over the last 0.3 s. At 1.45 s fade is
         // 0.5.
-        var fade = Mathf.Clamp01((1.6f - until) / 0.3f);
+        var fade = Mathf.Clamp01((1.6f - sinceChange) / 0.3f);
         var bar = new Rect(body.x + 18 * S, body.y + 90 * S, 16 * S, 130 * S);
         Ui.Panel(new Rect(bar.x - 3 * S, bar.y - 3 * S, bar.width + 6 * S, bar.height + 6 * S), new Color(0.08f, 0.07f, 0.06f, 0.92f * fade), new Color(1f, 1f, 1f, 0.2f * fade), 11f, 1f);
         // Fill maps 20–300 to 0–1, so 160 gives 0.5. The minimum height of 6·S keeps the lowest

@@ -188,9 +188,9 @@ namespace LateJoinPlus.Moderation
         // from the ping and a battery filled by your health on the right.
         private static void StatusBar(Rect r, View v)
         {
-            float cy = Mathf.Round(r.y + 13 * S), height = Mathf.Round(26 * S);
+            float cy = Mathf.Round(r.y + 13 * S), inset = Mathf.Round(26 * S);
             var now = Clock(DateTime.Now, ModConfig.PhoneClock24Hour?.Value ?? false);
-            Ui.Label(StatusClock(new Rect(r.x + height, cy - 7 * S, 78 * S, 14 * S), now),
+            Ui.Label(StatusClock(new Rect(r.x + inset, cy - 7 * S, 78 * S, 14 * S), now),
                 now, 11f, Ui.Text, TextAnchor.MiddleLeft);
             if (!CallPill(r, cy, out Rect pill))
             {
@@ -199,7 +199,7 @@ namespace LateJoinPlus.Moderation
                 Disc(new Rect(r.center.x - 15 * S, cy - 3 * S, 5 * S, 5 * S), new Color(0.08f, 0.12f, 0.18f));
             }
             float bulbW = Mathf.Round(Margin * S), bulbH = Mathf.Round(12 * S), nub = Mathf.Round(2 * S);
-            var bulb = new Rect(r.xMax - height - bulbW - nub, cy - bulbH / 2f, bulbW, bulbH);
+            var bulb = new Rect(r.xMax - inset - bulbW - nub, cy - bulbH / 2f, bulbW, bulbH);
             // SteadyBars gets the previously shown count, so _shownBars carries over between
             // frames.
             int n = _shownBars = SteadyBars(v.Ping, _shownBars);

@@ -347,16 +347,16 @@ namespace LateJoinPlus.Moderation
                     for (int i = 0; i < 4; i++)
                     {
                         float anchor = width * (0.14f + i * 0.22f);
-                        float baseX = width * 0.65f;
-                        float baseY = width * 0.60f;
-                        float hX = anchor - width * 0.22f;
-                        float hY = anchor - width * 0.84f;
+                        float radiusA = width * 0.65f;
+                        float radiusB = width * 0.60f;
+                        float dxA = anchor - width * 0.22f;
+                        float dxB = anchor - width * 0.84f;
                         // Surface height of each mound at the anchor, treating the two tree panels
                         // below as circles: centre x 0.22w and 0.84w, radius 0.65w and 0.60w, top
                         // edge 0.71h and 0.73h. Outside a mound's span the height is infinity, so
                         // Min picks whichever mound is higher there.
-                        float yA = Mathf.Abs(hX) <= baseX ? height * 0.71f + baseX - Mathf.Sqrt(baseX * baseX - hX * hX) : float.PositiveInfinity;
-                        float yB = Mathf.Abs(hY) <= baseY ? height * 0.73f + baseY - Mathf.Sqrt(baseY * baseY - hY * hY) : float.PositiveInfinity;
+                        float yA = Mathf.Abs(dxA) <= radiusA ? height * 0.71f + radiusA - Mathf.Sqrt(radiusA * radiusA - dxA * dxA) : float.PositiveInfinity;
+                        float yB = Mathf.Abs(dxB) <= radiusB ? height * 0.73f + radiusB - Mathf.Sqrt(radiusB * radiusB - dxB * dxB) : float.PositiveInfinity;
                         float edgeY = Mathf.Min(yA, yB);
                         float trunkW = (7.5f + (i % 2) * 1.5f) * S;
                         float trunkH = (12f + (i % 3) * 2f) * S;

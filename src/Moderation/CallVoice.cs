@@ -164,7 +164,7 @@ namespace LateJoinPlus.Moderation
                 byte group = (byte)(Calls.OnCall ? Calls.Group : 0);
                 // Nothing to set up or undo: we're off a call, no group is joined, the mic is on
                 // everyone, and no voice is moved or opened up.
-                if (group == 0 && _applied == 0 && _sentOn == 0 && Moved.Count == 0 && Clear.Count == 0) return;
+                if (group == 0 && _applied == 0 && _sentOn == 0 && Moved.Count == 0 && OpenedLowPass.Count == 0) return;
                 var voice = GameVoice;
                 var client = voice != null ? voice.Client : null;
                 // Group subscriptions belong to a room. Forgetting them here makes the next room
@@ -274,7 +274,7 @@ namespace LateJoinPlus.Moderation
                 }
                 Moved.Clear();
             }
-            Clear.Clear();
+            OpenedLowPass.Clear();
         }
         /// <summary>
         /// Actor 0 means the voice chat has no photonView, so it is skipped.
@@ -309,7 +309,7 @@ namespace LateJoinPlus.Moderation
             if (!Calls.OnCall) return;
             if (Calls.Members.Contains(actor))
             {
-                Clear.Add(lowPass);
+                OpenedLowPass.Add(lowPass);
                 lowPass.LowPass = false;
                 var source = Source(chat);
                 var mine = PlayerVoiceChat.instance;
@@ -328,7 +328,7 @@ namespace LateJoinPlus.Moderation
             }
             // This actor isn't a caller, for example after leaving the call, so its lowpass logic
             // is no longer counted as opened up.
-            Clear.Remove(lowPass);
+            OpenedLowPass.Remove(lowPass);
             // Outside volume is clamped to 0..1. OutsideCallVolume 40 gives × 0.4, and 150 gives ×
             // 1.0.
             LowPassVolume(lowPass) *= Mathf.Clamp01(ModConfig.OutsideCallVolume.Value / 100f);
@@ -420,7 +420,7 @@ namespace LateJoinPlus.Moderation
         /// </summary>
         private static readonly FieldInfo VoiceInstance = AccessTools.Field(typeof(PunVoiceClient), "instance"); // not public
         // Callers' lowpass logics we opened up, and the voices we moved onto the microphone mixer.
-        internal static readonly HashSet<AudioLowPassLogic> Clear = new HashSet<AudioLowPassLogic>();
+        internal static readonly HashSet<AudioLowPassLogic> OpenedLowPass = new HashSet<AudioLowPassLogic>();
         private static readonly HashSet<PlayerVoiceChat> Moved = new HashSet<PlayerVoiceChat>();
         private static readonly AccessTools.FieldRef<ChatManager, bool> ChatActive = AccessTools.FieldRefAccess<ChatManager, bool>("chatActive");
         private static readonly AccessTools.FieldRef<DataDirector, bool> GameMute = AccessTools.FieldRefAccess<DataDirector, bool>("toggleMute");

@@ -43,7 +43,7 @@ namespace LateJoinPlus.Moderation
         /// <summary>
         /// Per actor: the signature last seen, whether it verified, and when it was checked.
         /// </summary>
-        private static readonly Dictionary<int, (string Store, bool Valid, float At)> Checked = new Dictionary<int, (string, bool, float)>();
+        private static readonly Dictionary<int, (string Signature, bool Valid, float At)> Checked = new Dictionary<int, (string, bool, float)>();
 
         private static string _tag;
 
@@ -137,19 +137,19 @@ namespace LateJoinPlus.Moderation
             Photon.Realtime.Player p = room?.GetPlayer(actor);
             object raw;
             if (p == null || !p.CustomProperties.TryGetValue(PropertyKey, out raw)) return false;
-            string store = raw as string;
+            string signature = raw as string;
             // Values of the wrong length are rejected before any decoding or crypto.
-            if (store == null || store.Length != NoteLength || string.IsNullOrEmpty(p.UserId)) return false;
+            if (signature == null || signature.Length != NoteLength || string.IsNullOrEmpty(p.UserId)) return false;
             // Actor numbers restart in each room, so cached results are dropped when the room
             // changes.
             if (room.Name != _room) { _room = room.Name; Checked.Clear(); }
             float now = Time.unscaledTime;
-            (string Store, bool Valid, float At) seen;
+            (string Signature, bool Valid, float At) seen;
             // An unchanged signature reuses its cached result. A changed one counts as invalid
             // until RecheckSeconds have passed since the last check. A new value within 10 s
             // returns false.
-            if (Checked.TryGetValue(actor, out seen) && (seen.Store == store || now - seen.At < RecheckSeconds))
-                return seen.Store == store && seen.Valid;
+            if (Checked.TryGetValue(actor, out seen) && (seen.Signature == signature || now - seen.At < RecheckSeconds))
+                return seen.Signature == signature && seen.Valid;
 
             bool ok = false;
             try
@@ -158,12 +158,12 @@ namespace LateJoinPlus.Moderation
                 {
                     rsa.FromXmlString(PublicKey);
                     // Bad base64 or a malformed signature throws. The catch leaves ok false.
-                    ok = rsa.VerifyData(Encoding.UTF8.GetBytes(Message(room.Name, actor, p.UserId)), new SHA256CryptoServiceProvider(), Convert.FromBase64String(store));
+                    ok = rsa.VerifyData(Encoding.UTF8.GetBytes(Message(room.Name, actor, p.UserId)), new SHA256CryptoServiceProvider(), Convert.FromBase64String(signature));
                 }
             }
             catch { }
             // Remember even a failure, so looking up a dozen name tags a frame is not a dozen signature checks a frame
-            Checked[actor] = (store, ok, now);
+            Checked[actor] = (signature, ok, now);
             return ok;
         }
 

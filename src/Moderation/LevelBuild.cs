@@ -496,7 +496,7 @@ namespace LateJoinPlus.Moderation
                     // this player had not done it at the last look (Done <= step). StepLast and
                     // StepLastName therefore end on the last player to reach it, not whoever was
                     // looked at most recently.
-                    if (StepLastName[step] == null || (!Entries.TryGetValue(actor, out var took) || took.Done <= step))
+                    if (StepLastName[step] == null || (!Entries.TryGetValue(actor, out var before) || before.Done <= step))
                     {
                         // Keeps the earliest arrival; 0 means no arrival has been recorded yet.
                         StepFirst[step] = StepFirst[step] > 0f ? StepFirst[step] : now;

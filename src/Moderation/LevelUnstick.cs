@@ -76,9 +76,9 @@ namespace LateJoinPlus.Moderation
         {
             get
             {
-                var pm = LevelGenerator.Instance;
+                var level = LevelGenerator.Instance;
                 var nm = NetworkManager.instance;
-                return PhotonNetwork.InRoom && pm != null && nm != null && !AllReady(pm);
+                return PhotonNetwork.InRoom && level != null && nm != null && !AllReady(level);
             }
         }
 
@@ -217,10 +217,10 @@ namespace LateJoinPlus.Moderation
                 if (now >= _nextLook)
                 {
                     _nextLook = now + 0.5f;
-                    var now2 = Waiting();
+                    var stillWaiting = Waiting();
                     // When nobody is left waiting, the previous names are kept, so the log written
                     // once the change ends still names whoever finished last.
-                    string names = now2.Count > 0 ? Names(now2) : _lastWaiting;
+                    string names = stillWaiting.Count > 0 ? Names(stillWaiting) : _lastWaiting;
                     // The clock restarts each time the set of waiting names changes, so "s after
                     // the others" counts from when only these players were left holding things up.
                     if (names != _lastWaiting) { _lastWaiting = names; _lastWaitingSince = now; }

@@ -238,7 +238,7 @@ namespace LateJoinPlus.Moderation
 
             float warn = LevelUnstick.WarnSeconds;
             int loadedFor = (int)LevelUnstick.LoadWaitedSeconds;
-            bool see = Hub.May(Caps.BlockList);
+            bool mayBlock = Hub.May(Caps.BlockList);
 
             var rows = new List<Row>();
             foreach (Photon.Realtime.Player p in PhotonNetwork.PlayerList)
@@ -309,7 +309,7 @@ namespace LateJoinPlus.Moderation
                 bool remove = !p.IsLocal && Hub.CanTarget(actor, out var _);
                 row.CanRemove = remove;
                 // Blocking also needs the block-list right and a valid Steam ID.
-                row.CanBlock = remove && see && Guard.Guard.IsSteamId(Guard.Guard.SteamIdOf(actor));
+                row.CanBlock = remove && mayBlock && Guard.Guard.IsSteamId(Guard.Guard.SteamIdOf(actor));
                 string sid = Guard.Guard.SteamIdOf(actor);
                 // Without a Steam ID, Volume stays -1 and Level stays 0, so no volume control is
                 // drawn for that row.
@@ -402,48 +402,48 @@ namespace LateJoinPlus.Moderation
                 // A preview draws exactly as usual but can never take a click.
                 if (view.Preview) clickAt = null;
 
-                float pad = 20f * s; float left = 80f * s; float panelW = 925f * s;
+                float pad = 20f * s; float top = 80f * s; float panelW = 925f * s;
                 float rowPad = 14f * s; float header = 42f * s;
                 // The note line is only reserved while a wait is running, a build time is known,
                 // or the build has stalled past the warning threshold.
                 float extra = resultsWait > 0f || loadWait > 0f || view.BuildTook > 0 || view.BuildStalled >= warn ? 26f * s : 0f;
                 float buttons = stuck || view.Retry ? 44f * s : 0f;
-                float colheads = 24f * s; float await = 24f * s;
+                float colheads = 24f * s; float footer = 24f * s;
                 // The free height is split between the rows, then clamped to 24–34 px per row at
                 // scale 1. For example, at 1080p with no note or buttons, 1080 − 80 − 150 − 42 −
                 // 24 − 24 = 760. Ten rows would get 76, clamped to 34. Max(1, …) keeps an empty
                 // list from dividing by zero.
                 float rowH = Mathf.Clamp(
-                    (Screen.height - left - 150f * s - header - extra - buttons - colheads - await) / Mathf.Max(1, rows.Count),
+                    (Screen.height - top - 150f * s - header - extra - buttons - colheads - footer) / Mathf.Max(1, rows.Count),
                     24f * s, 34f * s);
                 // Example at scale 1 with ten rows and no note or buttons: 42 + 24 + 340 + 24 + 6
                 // = 436 px.
-                float panelH = header + extra + buttons + colheads + rows.Count * rowH + await + 6f * s;
+                float panelH = header + extra + buttons + colheads + rows.Count * rowH + footer + 6f * s;
 
                 if (repaint)
                 {
                     // The edges are only recorded on Repaint, the pass that actually draws.
-                    PanelBottom = left + panelH;
+                    PanelBottom = top + panelH;
                     PanelRight = pad + panelW;
                     DrawnAt = Time.unscaledTime;
                 }
                 Vector2 mouse = Event.current.mousePosition;
                 if (repaint)
                 {
-                    Ui.Panel(new Rect(pad, left, panelW, panelH), Ui.Fill,
+                    Ui.Panel(new Rect(pad, top, panelW, panelH), Ui.Fill,
                         Ui.Alpha(Ui.Yellow, 0.55f), 14f, 1.5f);
-                    Ui.Line(new Rect(pad + rowPad, left + header - Mathf.Max(1f, s),
+                    Ui.Line(new Rect(pad + rowPad, top + header - Mathf.Max(1f, s),
                         panelW - rowPad * 2f, Mathf.Max(1f, s)), Ui.Alpha(Ui.Yellow, 0.25f));
-                    Ui.Label(new Rect(pad + rowPad, left, panelW, header),
+                    Ui.Label(new Rect(pad + rowPad, top, panelW, header),
                         L.T("PLAYERS") + "  <color=#f5efe5>" + rows.Count + (view.MaxPlayers > 0 ? "/" + view.MaxPlayers : "") + "</color>", 24f, Ui.Yellow,
                         TextAnchor.MiddleLeft, false, true);
                     string head = "<color=#5ee07a>●</color> " + L.F("{0} ready", view.Ready)
                         + "    <color=#ffab33>●</color> " + L.F("{0} loading", view.Loading)
                         + (host ? "    <color=#ff6b6b>●</color> " + L.F("{0} results", view.Results) : "");
-                    Text(new Rect(pad, left, panelW - rowPad, header), head, _smallRight, Color.white);
+                    Text(new Rect(pad, top, panelW - rowPad, header), head, _smallRight, Color.white);
                 }
 
-                float y = left + header;
+                float y = top + header;
                 // A note line only while something is being waited for.
                 if (extra > 0)
                 {
@@ -553,9 +553,9 @@ namespace LateJoinPlus.Moderation
                         Text(new Rect(pad + rowPad + 250 * s, y, 150 * s, rowH), "● " + L.T(row.Status), _row, row.StatusColour);
                         if (row.Percent >= 0)
                         {
-                            float barH3 = Mathf.Min(rowH - 8 * s, 22 * s);
+                            float progressH = Mathf.Min(rowH - 8 * s, 22 * s);
                             ProgressBar(new Rect(pad + rowPad + 405 * s,
-                                y + (rowH - barH3) / 2f, 92 * s, barH3), row, s);
+                                y + (rowH - progressH) / 2f, 92 * s, progressH), row, s);
                         }
                     }
 
@@ -575,9 +575,9 @@ namespace LateJoinPlus.Moderation
                         // Three 62 px buttons with two 6 px gaps take 198 px, and two 94 px
                         // buttons with one gap take 194 px. Both fit the 200 px column.
                         float bw = row.CanBlock ? 62 * s : 94 * s;
-                        string[] row2 = row.CanBlock ? new[] { "kick", "ban", "block" } : new[] { "kick", "ban" };
+                        string[] actions = row.CanBlock ? new[] { "kick", "ban", "block" } : new[] { "kick", "ban" };
 
-                        foreach (string how in row2)
+                        foreach (string how in actions)
                         {
                             // A click on a different button re-arms that one instead of
                             // confirming, so a confirm only comes from two clicks on the same
@@ -610,7 +610,7 @@ namespace LateJoinPlus.Moderation
                     y += rowH;
                 }
                 if (repaint)
-                    Text(new Rect(pad + rowPad, y + 2 * s, panelW - rowPad * 2f, await),
+                    Text(new Rect(pad + rowPad, y + 2 * s, panelW - rowPad * 2f, footer),
                         "LJ+ · " + L.T("your mouse is free while this shows · Display > Loading Screen Players turns it off"),
                         _small, Grey);
             }

@@ -30,13 +30,13 @@ namespace LateJoinPlus.Moderation
         static void ReportOnce(string where, Exception error)
         {
             var inner = error.GetBaseException();
-            string sites = error.GetType().FullName + "/" + inner.GetType().FullName;
+            string types = error.GetType().FullName + "/" + inner.GetType().FullName;
             string line = where + ": " + error.GetType().Name + ": " + error.Message;
             if (!ReferenceEquals(inner, error)) line += " -> " + inner.GetType().Name + ": " + inner.Message;
 
             // Messages are not part of the key, so the same types from the same place count as a
             // repeat.
-            if (Seen.Add(where + "/" + sites)) Log.Warn(line);
+            if (Seen.Add(where + "/" + types)) Log.Warn(line);
             else Log.Debug(line);
 
             if (Log.DebugOn) Log.Debug(error.ToString());

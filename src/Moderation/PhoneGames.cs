@@ -367,12 +367,12 @@ namespace LateJoinPlus.Moderation
                 // not fit.
                 float boxW = Mathf.Min(field.width - 16 * S, Mathf.Max(Ui.Width(banner.ToUpperInvariant(), 20, true), Ui.Width(hint, 13, false)) + 36 * S);
                 float boxH = (newBest ? 96 : 76) * S;   // the new best gets a line of its own
-                var banox = new Rect(field.center.x - boxW / 2f, field.center.y - boxH / 2f, boxW, boxH);
-                Ui.Panel(banox, new Color(0.06f, 0.05f, 0.04f, 0.94f), Ui.Alpha(Ui.Yellow, 0.55f), 10, 1.5f);
-                Ui.Label(new Rect(banox.x, banox.y + 8 * S, banox.width, 30 * S), Ui.Fit(banner.ToUpperInvariant(), 20, banox.width - 12 * S, true), 20, Ui.Yellow, TextAnchor.MiddleCenter, true, true);
-                Ui.Label(new Rect(banox.x, banox.y + 42 * S, banox.width, 22 * S), Ui.Fit(hint, 13, banox.width - 12 * S, false), 13, Ui.Text, TextAnchor.MiddleCenter, false, true);
+                var bannerBox = new Rect(field.center.x - boxW / 2f, field.center.y - boxH / 2f, boxW, boxH);
+                Ui.Panel(bannerBox, new Color(0.06f, 0.05f, 0.04f, 0.94f), Ui.Alpha(Ui.Yellow, 0.55f), 10, 1.5f);
+                Ui.Label(new Rect(bannerBox.x, bannerBox.y + 8 * S, bannerBox.width, 30 * S), Ui.Fit(banner.ToUpperInvariant(), 20, bannerBox.width - 12 * S, true), 20, Ui.Yellow, TextAnchor.MiddleCenter, true, true);
+                Ui.Label(new Rect(bannerBox.x, bannerBox.y + 42 * S, bannerBox.width, 22 * S), Ui.Fit(hint, 13, bannerBox.width - 12 * S, false), 13, Ui.Text, TextAnchor.MiddleCenter, false, true);
                 if (newBest)
-                    Ui.Label(new Rect(banox.x, banox.y + 66 * S, banox.width, 20 * S), Ui.Fit(L.T("New best!"), 13, banox.width - 12 * S, true),
+                    Ui.Label(new Rect(bannerBox.x, bannerBox.y + 66 * S, bannerBox.width, 20 * S), Ui.Fit(L.T("New best!"), 13, bannerBox.width - 12 * S, true),
                         13, Ui.Green, TextAnchor.MiddleCenter, true, true);
             }
             Ui.Paragraph(new Rect(r.x, r.yMax - footH + 6 * S, r.width, footH), game.Help, 11, Ui.Muted, TextAnchor.UpperLeft);
@@ -682,7 +682,7 @@ namespace LateJoinPlus.Moderation
                     }
                 }
 
-                const float inset2 = 0.1f;
+                const float segmentInset = 0.1f;
                 int count = Body.Count;
                 // Segments are drawn from the tail, so each segment and its joint lie under the
                 // one nearer the head, and the head is drawn last.
@@ -692,11 +692,11 @@ namespace LateJoinPlus.Moderation
                     // head.
                     float t = count > 1 ? (float)i / (count - 1) : 0f;
                     var colour = Color.Lerp(HeadColour, TailColour, t);
-                    var part = CellRect(field, Cols, Rows, Body[i].x, Body[i].y, inset2);
+                    var part = CellRect(field, Cols, Rows, Body[i].x, Body[i].y, segmentInset);
                     if (i > 0)
                     {
                         // The joint to the next part, so the body reads as one piece.
-                        var next = CellRect(field, Cols, Rows, Body[i - 1].x, Body[i - 1].y, inset2);
+                        var next = CellRect(field, Cols, Rows, Body[i - 1].x, Body[i - 1].y, segmentInset);
                         Ui.Panel(Rect.MinMaxRect(Mathf.Min(part.xMin, next.xMin), Mathf.Min(part.yMin, next.yMin),
                             Mathf.Max(part.xMax, next.xMax), Mathf.Max(part.yMax, next.yMax)), colour, default, 5, 1.5f);
                     }
@@ -706,7 +706,7 @@ namespace LateJoinPlus.Moderation
 
                 if (count > 0)
                 {
-                    var head = CellRect(field, Cols, Rows, Body[0].x, Body[0].y, inset2);
+                    var head = CellRect(field, Cols, Rows, Body[0].x, Body[0].y, segmentInset);
                     var forward = new Vector2(Dir.x, Dir.y);
                     // side is forward turned a quarter. The eyes sit ahead of the centre and to
                     // either side, facing the way the snake moves.
@@ -3875,9 +3875,9 @@ namespace LateJoinPlus.Moderation
 
                 // Richer kinds fall faster, at 0.40, 0.43, 0.46 and 0.50 per second before
                 // SpeedScale; a bomb falls at kind 0's speed.
-                float spe = kind == 3 ? 0.50f : kind == 2 ? 0.46f : kind == 1 ? 0.43f : 0.40f;
+                float speed = kind == 3 ? 0.50f : kind == 2 ? 0.46f : kind == 1 ? 0.43f : 0.40f;
                 // Spawned just above the top edge.
-                AddDrop(x, -ItemR, spe * SpeedScale, kind);
+                AddDrop(x, -ItemR, speed * SpeedScale, kind);
             }
 
             internal override void Update(float dt)
@@ -3944,14 +3944,14 @@ namespace LateJoinPlus.Moderation
 
             internal override Pad? Bot()
             {
-                const float parade = 0.20899999f;
+                const float dodgeRange = 0.20899999f;
                 // A bomb about to land on the cart: get out from under it first.
                 foreach (var d in Drops)
                 {
-                    // A bomb in the lower part of the field and within parade of the cart sends
+                    // A bomb in the lower part of the field and within dodgeRange of the cart sends
                     // the cart toward the half the bomb is not in.
                     if (d.Kind == BombKind && d.Y > 0.64000005f && d.Y <= 1.184f &&
-                        Mathf.Abs(CartX - d.X) < parade)
+                        Mathf.Abs(CartX - d.X) < dodgeRange)
                     {
                         return d.X > 0.5f ? Pad.Left : Pad.Right;
                     }
@@ -3970,7 +3970,7 @@ namespace LateJoinPlus.Moderation
                 float dir = Mathf.Sign(aimAt - CartX);
                 float next = CartX + dir * CartSpeed * 0.1f;       // where the cart would be after a step
                 foreach (var d in Drops)
-                    if (d.Kind == BombKind && d.Y > 0.70000005f && d.Y <= 1.184f && Mathf.Abs(next - d.X) < parade)
+                    if (d.Kind == BombKind && d.Y > 0.70000005f && d.Y <= 1.184f && Mathf.Abs(next - d.X) < dodgeRange)
                         return null;                                // stepping would walk into the bomb
                 return dir < 0f ? Pad.Left : Pad.Right;
             }

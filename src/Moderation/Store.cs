@@ -165,7 +165,7 @@ internal static class Store
         var order = new List<string>();
         foreach (FileInfo file in versions)
         {
-            var few = new Dictionary<string, int>();
+            var copies = new Dictionary<string, int>();
             foreach (string raw in File.ReadAllLines(file.FullName, Encoding.UTF8))
             {
                 if (raw.Length == 0) continue;
@@ -179,8 +179,8 @@ internal static class Store
                     // Identical lines are counted, not collided away: the nth
                     // copy of a line in one file is the nth copy in another.
                     int seen;
-                    few.TryGetValue(raw, out seen);
-                    few[raw] = seen + 1;
+                    copies.TryGetValue(raw, out seen);
+                    copies[raw] = seen + 1;
                     // If two files each hold "x" twice, the ids are "x\n0" and "x\n1", so the
                     // result keeps two copies, not one or four.
                     id = raw + "\n" + seen;

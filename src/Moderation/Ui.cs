@@ -529,13 +529,13 @@ namespace LateJoinPlus.Moderation
         private static GUIStyle Wrap(float size)
         {
             // Rebuilt when the scaled pixel size or the font changes.
-            var styleStyle = Style(size);
+            var baseStyle = Style(size);
             // One style serves every size, so asking for a different size replaces it.
-            if (_wrap == null || _wrapPx != styleStyle.fontSize || _wrapFont != styleStyle.font)
+            if (_wrap == null || _wrapPx != baseStyle.fontSize || _wrapFont != baseStyle.font)
             {
-                _wrapPx = styleStyle.fontSize; _wrapFont = styleStyle.font;
+                _wrapPx = baseStyle.fontSize; _wrapFont = baseStyle.font;
                 // Paragraph overrides the UpperLeft alignment per call and then restores it.
-                _wrap = new GUIStyle(styleStyle) { wordWrap = true, alignment = TextAnchor.UpperLeft, clipping = TextClipping.Clip };
+                _wrap = new GUIStyle(baseStyle) { wordWrap = true, alignment = TextAnchor.UpperLeft, clipping = TextClipping.Clip };
             }
             return _wrap;
         }

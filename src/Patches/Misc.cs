@@ -57,9 +57,9 @@ namespace LateJoinPlus.Patches
 			if (ResultScreenLevelPatch.Reopened == null || GameDirector.instance == null || GameDirector.instance.currentState != GameDirector.gameState.EndWait) return;
 			// Reopened is cleared on the first EndWait frame whether or not this is the same
 			// screen, so the check runs at most once.
-			bool the = ResultScreenLevelPatch.Reopened == __instance;
+			bool sameScreen = ResultScreenLevelPatch.Reopened == __instance;
 			ResultScreenLevelPatch.Reopened = null;
-			if (!the) return;
+			if (!sameScreen) return;
 			try
 			{
 				int count = RoundDirector.instance == null ? 0 : Extracted(RoundDirector.instance)?.Count ?? 0;

@@ -117,27 +117,26 @@ namespace LateJoinPlus.Settings
 
                         // The field may have been reloaded while we were searching.
                         if (!NeedsFill(field)) continue;
-                        Transform replacement = source;
-                        source = WidgetCopy(field.Name, replacement);
+                        Transform replacement = WidgetCopy(field.Name, source);
                         try
                         {
-                            field.SetValue(null, source);
+                            field.SetValue(null, replacement);
                             // Reading the value back catches a write that appeared to succeed but
                             // left the field unchanged.
-                            if (field.GetValue(null) != source)
+                            if (field.GetValue(null) != replacement)
                                 throw new InvalidOperationException(
                                     "Template write did not stick: " + field.Name);
                         }
                         catch
                         {
                             // Keep the inactive holder while the caller may retry.
-                            if (source != replacement && field.GetValue(null) != source)
-                                UnityEngine.Object.DestroyImmediate(source.gameObject);
+                            if (replacement != source && field.GetValue(null) != replacement)
+                                UnityEngine.Object.DestroyImmediate(replacement.gameObject);
                             throw;
                         }
                         if (Reported.Add("filled:" + field.Name))
                             Log.Info("[MenuLib compatibility] Filled " + field.Name
-                                + " from " + PathOf(source) + ".");
+                                + " from " + PathOf(replacement) + ".");
                     }
                     catch (Exception exception)
                     {

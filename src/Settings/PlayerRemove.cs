@@ -51,8 +51,8 @@ namespace LateJoinPlus.Settings
         /// <summary>The hours of a ban length label; an unknown label counts as this lobby only.</summary>
         internal static int DurationOf(string banChoice)
         {
-            foreach (var (label, until) in SettingsMenu.BanLengths)
-                if (label == banChoice) return until;
+            foreach (var (label, hours) in SettingsMenu.BanLengths)
+                if (label == banChoice) return hours;
             return SettingsMenu.BanNone;
         }
 

@@ -337,11 +337,11 @@ namespace LateJoinPlus.Settings
                             || heading == null) continue;
                         heading.GetWorldCorners(corners);
                         // corners[1] is the heading's top-left corner.
-                        float lowest = page.maskRectTransform.InverseTransformPoint(corners[1]).y;
+                        float headingTop = page.maskRectTransform.InverseTransformPoint(corners[1]).y;
                         // Later sections overwrite earlier ones, so the last heading at or above
                         // the mask's top (within 2 px) wins. If none qualifies, the first section
                         // stays.
-                        if (lowest - page.maskRectTransform.rect.yMax >= -2f) active = index;
+                        if (headingTop - page.maskRectTransform.rect.yMax >= -2f) active = index;
                     }
                     SetSettingsSection(_settingsJumpSections[active]);
                 }
@@ -457,14 +457,14 @@ namespace LateJoinPlus.Settings
                     float currentHandle = scroll.scrollHandle.localPosition.y;
                     // Both tops are measured in the scroller's parent space, so shifting the
                     // scroller by their difference brings the heading's top to the mask's top.
-                    float clampedY = currentY + (maskTop - headingTop);
-                    target = clampedY;
+                    float targetY = currentY + (maskTop - headingTop);
+                    target = targetY;
                     // Pass 0 maps the target through the scroll range; later passes
                     // map the remaining scroller delta onto the handle.
                     float newHandle;
                     if (pass == 0)
                     {
-                        float normalized = Mathf.InverseLerp(start, end, clampedY);
+                        float normalized = Mathf.InverseLerp(start, end, targetY);
                         // This inverts SettingsContentAtHandle for each mapping. With the custom
                         // mapping, handle = normalized * track - half the handle height. Otherwise
                         // it is normalized * track / 1.1.
@@ -479,7 +479,7 @@ namespace LateJoinPlus.Settings
                         float scale = (end - start) / Mathf.Max(1f, track)
                             * (custom ? 1f : 1.1f);
                         newHandle = Mathf.Abs(scale) > 0.0001f
-                            ? currentHandle + (clampedY - currentY) / scale : currentHandle;
+                            ? currentHandle + (targetY - currentY) / scale : currentHandle;
                     }
                     // Once the handle hits either limit the target can't be reached, so the
                     // scroller is placed from the clamped handle instead of the target.
@@ -494,7 +494,7 @@ namespace LateJoinPlus.Settings
                     position.y = newHandle;
                     scroll.scrollHandle.localPosition = position;
                     position = scroll.scroller.localPosition;
-                    position.y = !saturated ? clampedY : SettingsContentAtHandle(scroll, newHandle, custom);
+                    position.y = !saturated ? targetY : SettingsContentAtHandle(scroll, newHandle, custom);
                     scroll.scroller.localPosition = position;
                     // Wait through the frame to its end so the rendered positions reflect this
                     // pass's write before they are measured.

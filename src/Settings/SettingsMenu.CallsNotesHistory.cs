@@ -113,16 +113,16 @@ namespace LateJoinPlus.Settings
                         Row(p, C(Cyan, L.T("Team call")) + "  " + Small(C(Grey, L.T("every moderator here"))),
                             () => Done(Calls.StartTeamCall(out var why), why));
                 }
-                var rung = 0;
+                var callable = 0;
                 // Host first, then moderators, then everyone else, each group by nickname.
                 foreach (var pl in PhotonNetwork.PlayerListOthers.OrderBy(x => x.IsMasterClient ? 0 : Hub.IsModerator(x.ActorNumber) ? 1 : 2).ThenBy(x => x.NickName))
                 {
                     var actor = pl.ActorNumber;
-                    // rung also counts players on our call or busy on another, so "Nobody to ring"
+                    // callable also counts players on our call or busy on another, so "Nobody to ring"
                     // shows only when nobody here could be on a call at all, not when everyone is
                     // busy.
                     if (!Calls.Callable(actor)) continue;
-                    rung++;
+                    callable++;
                     if (Calls.Members.Contains(actor)) continue;
                     if (Calls.OnAnyCall(actor))
                     {
@@ -132,7 +132,7 @@ namespace LateJoinPlus.Settings
                     var role = pl.IsMasterClient ? C(Gold, L.T("HOST")) : Hub.IsModerator(actor) ? C(Cyan, L.T("MOD")) : "";
                     Row(p, Guard.Guard.Trim(pl.NickName) + (role.Length > 0 ? "  " + Small(role) : ""), () => Calls.RingPlayer(actor));
                 }
-                if (rung == 0)
+                if (callable == 0)
                     Text(p, C(Grey, L.T("Nobody to ring: only players with LateJoinPlus 1.1.0 or later can be on a call.")), 0.48f);
             }
             Row(p, C(Grey, L.T("Call settings") + "  >"), () => Push(BuildCallSettings));

@@ -132,10 +132,10 @@ namespace LateJoinPlus.Settings
                     }
                     if (canBan || canBlock)
                     {
-                        // Entries whose Until is BanNone are always kept, and the rest only when
+                        // Entries whose Hours is BanNone are always kept, and the rest only when
                         // CanUse allows them. lengths[0] below needs at least one entry to survive
                         // this filter.
-                        var lengths = BanLengths.Where(l => l.Until == BanNone || CanUse(l.Until)).ToList();
+                        var lengths = BanLengths.Where(l => l.Hours == BanNone || CanUse(l.Hours)).ToList();
                         // The earlier choice is kept while it is still offered. Otherwise it falls
                         // back to the first allowed length.
                         if (!lengths.Any(l => l.Label == _banChoice)) _banChoice = lengths[0].Label;

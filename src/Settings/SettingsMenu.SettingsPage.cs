@@ -55,7 +55,7 @@ internal static partial class SettingsMenu
     /// <summary>
     /// Lengths are in hours. "This lobby" carries -1 and "For good" carries 0.
     /// </summary>
-    internal static readonly (string Label, int Until)[] BanLengths =
+    internal static readonly (string Label, int Hours)[] BanLengths =
         {
             ("This lobby", -1),   // for the rest of this lobby only
             ("1 day", 24),        // hours
@@ -65,7 +65,7 @@ internal static partial class SettingsMenu
         };
     // "This lobby" leaves nothing on the Block List, so it needs only the Ban permission.
     internal const int BanNone = -1;
-    private static bool CanUse(int until) => until == BanNone ? May(Caps.Ban) : May(Caps.BlockList);
+    private static bool CanUse(int hours) => hours == BanNone ? May(Caps.Ban) : May(Caps.BlockList);
     private static string _banChoice = "This lobby";
     private static string _historyFilter = "All";
     private static string _historySearch = "";

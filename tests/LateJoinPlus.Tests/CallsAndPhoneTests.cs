@@ -82,7 +82,7 @@ namespace LateJoinPlus.Tests
                 Assert.True(World.Until(() => PhotonNetwork.LocalPlayer.CustomProperties[PlayerVolume.BoostKey] is 150, 3));
                 // Cal's voice loses the game's muffling here while we share the call.
                 var calVoice = CallVoice.ChatOf(calActor).lowPassLogic;
-                Assert.True(World.Until(() => CallVoice.Clear.Contains(calVoice) && !calVoice.LowPass, 3));
+                Assert.True(World.Until(() => CallVoice.OpenedLowPass.Contains(calVoice) && !calVoice.LowPass, 3));
 
                 // Holding the talk-out key sends on everyone's channel and says so in ljp.out.
                 Keys.Hold(KeyCode.CapsLock);
@@ -95,7 +95,7 @@ namespace LateJoinPlus.Tests
                 // The leave key ends a two-person call for both, and voice goes back to everyone.
                 Keys.Press(KeyCode.End);
                 Assert.True(cal.WaitFor("Off call #", 10));
-                Assert.True(World.Until(() => groups.Count == 0 && recorder.InterestGroup == 0 && !CallVoice.Clear.Contains(calVoice), 5));
+                Assert.True(World.Until(() => groups.Count == 0 && recorder.InterestGroup == 0 && !CallVoice.OpenedLowPass.Contains(calVoice), 5));
                 Assert.False(Calls.OnCall);
                 Assert.True(World.Until(() => !PhotonNetwork.LocalPlayer.CustomProperties.ContainsKey(PlayerVolume.BoostKey), 3));
             }

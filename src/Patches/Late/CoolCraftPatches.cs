@@ -100,7 +100,7 @@ namespace LateJoinPlus.Patches.Late
         private static void Postfix(AudioLowPassLogic __instance)
         {
             // Checking the count first keeps the lookup off the path when the set is empty.
-            if (CallVoice.Clear.Count > 0 && CallVoice.Clear.Contains(__instance)) __instance.LowPass = false;
+            if (CallVoice.OpenedLowPass.Count > 0 && CallVoice.OpenedLowPass.Contains(__instance)) __instance.LowPass = false;
         }
     }
 
