@@ -207,7 +207,7 @@ internal static class AdminHub
         if (!Hosting || (bits & Features) == 0) return;
         // The low three power bits (mask 7) are the powers that run on the player's own game, the
         // same mask the "power" case checks.
-        int mask = AdminState.PowersOf(Guard.Guard.SteamIdOf(actor)) & 7;
+        int mask = AdminState.PowersOf(Guard.Guard.SteamIdOf(actor)) & AdminState.OwnGame;
         if (mask != 0)
         {
             Hub.Send(new[] { actor }, "ad.power", mask);
@@ -352,7 +352,7 @@ internal static class AdminHub
         if (!WithinRate(who, cost))
         {
             ModLog.Admin(caller + " (moderator): too many Admin actions at once; '" + action + "' was refused.");
-            Hub.Send(new[] { who }, "ad.res", id, false, L.NF("Slow down: at most {0} Admin actions every {1} s.", RateCount, RateCount));
+            Hub.Send(new[] { who }, "ad.res", id, false, L.NF("Slow down: at most {0} Admin actions every {1} s.", RateCount, RateWindow));
             return;
         }
         bool ok; string said;
@@ -619,7 +619,7 @@ internal static class AdminHub
                         var row = AdminState.Powers.FirstOrDefault(x => x.key == name);
                         if (row.bit == 0) { message = L.NF("This host's LateJoinPlus doesn't know that ({0}).", name); return false; }
                         // Powers that run on the target's own game need their Admin page.
-                        if ((row.bit & 7) != 0 && !HasAdminFeatures(target))
+                        if ((row.bit & AdminState.OwnGame) != 0 && !HasAdminFeatures(target))
                         { message = L.NF("{0} needs LateJoinPlus 1.2 for that.", toWhom); return false; }
                         bool wanted = n != 0;
                         // This counts as done even when the power already had that value.

@@ -447,7 +447,7 @@ namespace LateJoinPlus.Moderation
             Ui.Paragraph(note,
                 Hosting ? L.T("Moderators you allow Admin can use this menu too. What anyone does here goes in History.")
                         : L.F("The host's game carries these out. At most {0} actions every {1} seconds.",
-                              10, 10),
+                              AdminHub.RateCount, AdminHub.RateWindow),
                 12f, Ui.Muted);
         }
 
@@ -1031,7 +1031,7 @@ namespace LateJoinPlus.Moderation
             foreach (var (bit, spot, name, blurb) in AdminState.Powers)
             {
                 // Powers with a bit in the lowest three (mask 7) are hidden when OwnGame is false.
-                if ((bit & 7) != 0 && !ownGame) continue;
+                if ((bit & AdminState.OwnGame) != 0 && !ownGame) continue;
                 bool on = (power & bit) != 0;
                 bool now = Ui.ToggleRow(new Rect(c.x, py, c.width, 52f * S), L.T(name), L.T(blurb), on, spot);
                 // A request goes out only when the switch actually changed this frame.

@@ -579,7 +579,7 @@ namespace LateJoinPlus.Moderation
             float y = below > 0f ? below + 10f * s : 70f * s;
             // Measured against a 30-second ring. Below 25%, which is 7.5 s, the clock and bar turn
             // orange.
-            float frac = Mathf.Clamp01(ring.Left / 30f);
+            float frac = Mathf.Clamp01(ring.Left / Calls.RingSeconds);
             Ui.Panel(new Rect(x, y, w, panelH), Ui.Fill, Ui.Alpha(Ui.Yellow, 0.9f), 14f, 2f);
             float ix = x + pad;
             float iw = w - pad * 2f;

@@ -257,7 +257,7 @@ namespace LateJoinPlus.Moderation
                         // Upgrade all sends 30 as the level.
                         AdminRequest(L.T("Upgrade all"), "upgradeall", Ui.Yellow, target, "", 30);
                         foreach (var (mask, spot, label, _) in AdminState.Powers)
-                            if ((mask & 7) == 0 || AdminPanel.OwnGame(showing))
+                            if ((mask & AdminState.OwnGame) == 0 || AdminPanel.OwnGame(showing))
                                 AdminToggle(L.T(label), "phone:" + "adm:power:" + spot, () => (AdminPanel.PowerBits(showing) & mask) != 0, on =>
                                 {
                                     if (PhoneMay(Caps.Admin)) AdminHub.Request("power", target, spot, on ? 1 : 0);
@@ -393,15 +393,15 @@ namespace LateJoinPlus.Moderation
             else if (Press(Pad.Up))
             {
                 // Up moves only if a row above exists.
-                if (_hubAt - 3 >= 0) _hubAt -= 3;
+                if (_hubAt - HubCols >= 0) _hubAt -= HubCols;
             }
             else if (Press(Pad.Down))
             {
                 // Down goes straight below if that tile exists. Otherwise, if a later row exists,
                 // it goes to the last tile. With 7 games at tile 4, 4+3 is not below 7, but row 1
                 // is above row 2, so it lands on 6.
-                if (_hubAt + 3 < n) _hubAt += 3;
-                else if (_hubAt / 3 < (n - 1) / 3) _hubAt = n - 1;
+                if (_hubAt + HubCols < n) _hubAt += HubCols;
+                else if (_hubAt / HubCols < (n - 1) / HubCols) _hubAt = n - 1;
             }
             else if (PressOk) OpenApp(PhoneGames.Tabs[_hubAt]);
         }
@@ -410,7 +410,7 @@ namespace LateJoinPlus.Moderation
         {
             var tabs = PhoneGames.Tabs;
             Ui.Label(new Rect(r.x, r.y, r.width, 24f * S), L.F("{0} games", tabs.Length), 12f, Ui.Muted, TextAnchor.MiddleRight, false, true);
-            var cols = 3f;
+            float cols = HubCols;
             var cellW = r.width / cols;
             // The cell shrinks so every row fits on the screen, and the icon
             // with it, leaving room for the name and the best score.
@@ -426,8 +426,8 @@ namespace LateJoinPlus.Moderation
             for (int i = 0; i < tabs.Length; i++)
             {
                 var tab = tabs[i];
-                var cx = r.x + cellW * (i % 3 + 0.5f);
-                var cy = r.y + 32f * S + cell * (i / 3);
+                var cx = r.x + cellW * (i % HubCols + 0.5f);
+                var cy = r.y + 32f * S + cell * (i / HubCols);
                 var box = new Rect(Mathf.Round(cx - icon / 2), Mathf.Round(cy + 2f * S), icon, icon);
                 var hit = new Rect(cx - cellW / 2 + 2f * S, cy - 2f * S, cellW - 4f * S, cell);
                 var spot = "phone:" + "hub:" + tab;

@@ -190,7 +190,7 @@ namespace LateJoinPlus.Moderation
             Ui.Click();
             // Slot 4 is the first grid slot. Turning forward lands on the first icon and turning
             // back lands on the last one.
-            _homeAt = dir > 0 ? 4 : Apps.Length - 1;
+            _homeAt = dir > 0 ? DockCount : Apps.Length - 1;
         }
 
         private static void ClampHome()
@@ -199,14 +199,14 @@ namespace LateJoinPlus.Moderation
         }
 
         // Column a slot sits under: the dock spreads over its own icons, the grid over four columns.
-        private static float SlotAt(int i) => i >= 4 ? GridAt[Mathf.Min(i - 4, GridAt.Length - 1)] : DockAt[i];
+        private static float SlotAt(int i) => i >= DockCount ? GridAt[Mathf.Min(i - DockCount, GridAt.Length - 1)] : DockAt[i];
 
         // One step sideways past the grid's edge crosses onto the neighbouring page and stops at its first (last) icon.
         internal static void HomeMove(int step)
         {
             ClampHome();
-            bool dock = _homeAt < 4;
-            int n = _homeAt + step, lo = dock ? 0 : 4, hi = dock ? 4 : Apps.Length;
+            bool dock = _homeAt < DockCount;
+            int n = _homeAt + step, lo = dock ? 0 : DockCount, hi = dock ? DockCount : Apps.Length;
             // Stepping past the dock's ends does nothing. Only the grid crosses onto a
             // neighbouring page.
             if (n >= lo && n < hi) _homeAt = n;
@@ -217,14 +217,14 @@ namespace LateJoinPlus.Moderation
         internal static void HomeVertical(int dir)
         {
             ClampHome();
-            bool dock = _homeAt < 4;
+            bool dock = _homeAt < DockCount;
             // Down from the dock and up from the grid are ignored, so a vertical move only
             // switches between the dock and the grid.
             if (dock && dir > 0 || !dock && dir < 0) return; // the edge ends it: no page turn
             float x = SlotAt(_homeAt);
             int best = _homeAt;
             float bestDist = float.MaxValue;
-            for (int i = dock ? 4 : 0; i < (dock ? Apps.Length : 4); i++)
+            for (int i = dock ? DockCount : 0; i < (dock ? Apps.Length : DockCount); i++)
             {
                 float d = Mathf.Abs(SlotAt(i) - x);
                 // The 0.001 margin means a later slot must be strictly closer to win, so ties keep
@@ -284,7 +284,7 @@ namespace LateJoinPlus.Moderation
             // The grid row under the widget, in the grid's columns.
             float icon = 50f * S;
             float g = Mathf.Round(r.y + (top + 88f) * S);
-            for (int i = 4; i < Apps.Length; i++)
+            for (int i = DockCount; i < Apps.Length; i++)
                 AppSlot(i, new Rect(Mathf.Round(r.x + drift + r.width * SlotAt(i) - icon / 2f),
                     g, icon, icon), r.width / GridAt.Length);
 
@@ -293,14 +293,14 @@ namespace LateJoinPlus.Moderation
             Rect rail = new Rect(r.x + 2f * S, r.yMax - dockH, r.width - 4f * S, dockH);
             PageDots(new Vector2(rail.center.x, rail.y - 11f * S));
             Ui.Panel(rail, new Color(1, 1, 1, .12f), new Color(1, 1, 1, .20f), Margin);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < DockCount; i++)
                 AppSlot(i, new Rect(Mathf.Round(rail.x + rail.width * DockAt[i] - icon / 2f),
-                    Mathf.Round(rail.y + 9f * S), 46f * S, 46f * S), rail.width / 4f);
+                    Mathf.Round(rail.y + 9f * S), 46f * S, 46f * S), rail.width / DockCount);
         }
 
         private static void OpenSlot(int index)
         {
-            if (Apps[index] == Tab.Plugin) OpenPlugin(GridPlugin(index - 4)?.Id);
+            if (Apps[index] == Tab.Plugin) OpenPlugin(GridPlugin(index - DockCount)?.Id);
             else OpenApp(Apps[index]);
             _homeAt = index;
         }
@@ -308,11 +308,11 @@ namespace LateJoinPlus.Moderation
         private static void AppSlot(int i, Rect icon, float colW)
         {
             Tab t = Apps[i];
-            PhoneApps.App plugin = t == Tab.Plugin ? GridPlugin(i - 4) : null;
+            PhoneApps.App plugin = t == Tab.Plugin ? GridPlugin(i - DockCount) : null;
             // The hit area spans the whole column minus a 2 × S inset. Grid slots reach 26 units
             // further down so the name label is clickable too.
             Rect spot = new Rect(icon.center.x - colW / 2f + 2f * S, icon.y - 4f * S,
-                colW - 4f * S, icon.height + (i < 4 ? 4f : 26f) * S);
+                colW - 4f * S, icon.height + (i < DockCount ? 4f : 26f) * S);
             string key = "phone:app:" + (plugin?.Id ?? t.ToString());
             Ui.Spots[key] = spot;
             if (UsingMouse && Ui.Hover(spot))
@@ -330,7 +330,7 @@ namespace LateJoinPlus.Moderation
             if (plugin != null) PhoneApps.Invoke(plugin, () => badge = plugin.Badge?.Invoke() ?? 0);
             CountDot(new Rect(icon.xMax - 13f * S, icon.y - 6f * S, 20f * S, 20f * S), badge, Ui.Red, Ui.Text);
             // Grid apps wear their name under the icon.
-            if (i >= 4)
+            if (i >= DockCount)
                 Ui.Label(new Rect(icon.center.x - colW / 2f, icon.yMax + 3f * S, colW, 16f * S),
                     FitRow(plugin?.Name ?? AppName(t), 11f, colW - 4f * S), 11f, Ui.Text, TextAnchor.MiddleCenter);
             if (GUI.Button(spot, GUIContent.none, GUIStyle.none) || Ui.FakeClick(spot))

@@ -469,7 +469,7 @@ namespace LateJoinPlus.Moderation
             var valuables = ValuableDirector.instance;
             // Without enemies the last step is never expected, so total is 6 and the loop stops
             // before it.
-            var total = RunManager.instance?.levelCurrent != null && RunManager.instance.levelCurrent.HasEnemies ? AllSteps : 6;
+            var total = RunManager.instance?.levelCurrent != null && RunManager.instance.levelCurrent.HasEnemies ? AllSteps : EnemiesStep;
             var loading = LevelUnstick.StillLoading();
             var done = new Dictionary<int, int>();
             var seen = new HashSet<int>();
@@ -490,7 +490,7 @@ namespace LateJoinPlus.Moderation
                     // Steps count only in order: the first step a player has not reached ends the
                     // count, even if they already appear in a later step's list. Step 0 has no
                     // list and instead means the player is no longer in LevelUnstick.StillLoading.
-                    if (step == 0 ? loading.Contains(actor) : lists[step] == null || !lists[step].Contains(player)) break;
+                    if (step == LoadedStep ? loading.Contains(actor) : lists[step] == null || !lists[step].Contains(player)) break;
                     steps++;
                     // A step's timing is recorded only the first time anyone reaches it, or when
                     // this player had not done it at the last look (Done <= step). StepLast and

@@ -57,7 +57,7 @@ namespace LateJoinPlus.Patches
         /// Only the master client or a singleplayer session applies sleep; other clients run the
         /// normal Update.
         /// </summary>
-        internal static bool Sleeping => (AdminState.WorldBits & 512) != 0
+        internal static bool Sleeping => (AdminState.WorldBits & AdminState.Shopkeeper) != 0
             && SemiFunc.IsMasterClientOrSingleplayer();
 
         static bool Prefix(ShopKeeper __instance)
@@ -129,7 +129,7 @@ namespace LateJoinPlus.Patches
         /// </summary>
         static bool Prefix()
         {
-            return (AdminState.WorldBits & 2) == 0
+            return (AdminState.WorldBits & AdminState.Deaf) == 0
                 || !PhotonNetwork.IsMasterClient;
         }
     }
@@ -144,7 +144,7 @@ namespace LateJoinPlus.Patches
         /// </summary>
         static void Prefix(ref int _damage, int ___healthCurrent)
         {
-            if ((AdminState.WorldBits & 4) != 0
+            if ((AdminState.WorldBits & AdminState.OneHit) != 0
                 && PhotonNetwork.IsMasterClient && _damage > 0 && ___healthCurrent > _damage)
             {
                 _damage = ___healthCurrent;
@@ -160,7 +160,7 @@ namespace LateJoinPlus.Patches
         /// </summary>
         static bool Prefix(PhysGrabObjectImpactDetector __instance)
         {
-            return (AdminState.WorldBits & 8) == 0
+            return (AdminState.WorldBits & AdminState.NoBreak) == 0
                 || !PhotonNetwork.IsMasterClient || __instance.isEnemy;
         }
     }
@@ -185,7 +185,7 @@ namespace LateJoinPlus.Patches
             var avatar = __instance.playerAvatar;
             // A missing avatar or steamID field leaves the ID null.
             string steamId = avatar != null ? SteamIdOf?.GetValue(avatar) as string : null;
-            return (AdminState.PowersOf(steamId) & 8) == 0;
+            return (AdminState.PowersOf(steamId) & AdminState.NoTumble) == 0;
         }
     }
 
@@ -224,7 +224,7 @@ namespace LateJoinPlus.Patches
 
         static bool Prefix()
         {
-            return (AdminState.WorldBits & 16) == 0 || !PhotonNetwork.IsMasterClient;
+            return (AdminState.WorldBits & AdminState.NoTraps) == 0 || !PhotonNetwork.IsMasterClient;
         }
     }
 
@@ -236,7 +236,7 @@ namespace LateJoinPlus.Patches
         /// </summary>
         static void Postfix(ItemBattery __instance)
         {
-            if ((AdminState.WorldBits & 32) != 0 && PhotonNetwork.IsMasterClient
+            if ((AdminState.WorldBits & AdminState.Batteries) != 0 && PhotonNetwork.IsMasterClient
                 && __instance.batteryLife < 100f)
             {
                 __instance.batteryLife = 100f;
@@ -253,7 +253,7 @@ namespace LateJoinPlus.Patches
         /// </summary>
         static void Prefix(ref EnemyDuck.State _state)
         {
-            if (_state == EnemyDuck.State.Despawn && (AdminState.WorldBits & 64) != 0
+            if (_state == EnemyDuck.State.Despawn && (AdminState.WorldBits & AdminState.FriendlyDuck) != 0
                 && PhotonNetwork.IsMasterClient)
             {
                 _state = EnemyDuck.State.Investigate;
@@ -271,7 +271,7 @@ namespace LateJoinPlus.Patches
         /// </summary>
         static bool Prefix(ref int damage, int ___health, PhotonView ___photonView)
         {
-            if ((AdminState.Mine & 2) == 0
+            if ((AdminState.Mine & AdminState.CantDie) == 0
                 || (PhotonNetwork.InRoom && (___photonView == null || !___photonView.IsMine)))
             {
                 return true;

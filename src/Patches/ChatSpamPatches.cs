@@ -142,7 +142,7 @@ namespace LateJoinPlus.Patches
             return _methods;
         }
         private static bool Prefix()
-            => (AdminState.WorldBits & 256) == 0 || !SemiFunc.IsMasterClientOrSingleplayer();
+            => (AdminState.WorldBits & AdminState.Freeze) == 0 || !SemiFunc.IsMasterClientOrSingleplayer();
     }
 
 }

@@ -243,7 +243,7 @@ internal static partial class SettingsMenu
                 {
                     // The block ends just after the sixth newline, so that newline stays with its
                     // own block. Example: a sixth '\n' at index 40 makes count 41.
-                    if (preview[offset + index] == '\n' && ++lines == 6)
+                    if (preview[offset + index] == '\n' && ++lines == BugPreviewLines)
                     {
                         count = index + 1;
                         break;
@@ -252,7 +252,7 @@ internal static partial class SettingsMenu
                 // A block cut by length alone backs off to its last newline, but only if that
                 // keeps at least 121 characters. Otherwise it is cut mid-line, so a long line
                 // without breaks still moves forward.
-                if (offset + count < preview.Length && lines < 6)
+                if (offset + count < preview.Length && lines < BugPreviewLines)
                 {
                     int breakAt = preview.LastIndexOf('\n', offset + count - 1, count);
                     if (breakAt >= offset + 120)
