@@ -118,8 +118,7 @@ namespace LateJoinPlus
         private static string Name(PlayerAvatar avatar)
         {
             // Falls back to the actor number when the owner is gone.
-            string steam = avatar.photonView.Owner?.NickName ?? "player " + avatar.photonView.OwnerActorNr;
-            return Guard.Guard.Trim(steam);
+            return Guard.Guard.Trim(avatar.photonView.Owner?.NickName ?? "player " + avatar.photonView.OwnerActorNr);
         }
     }
 }

@@ -215,9 +215,8 @@ namespace LateJoinPlus.Moderation
                     what = AdminCatalog.Cosmetics().First(e => e.Key == key).Name;
                     for (int i = 0; i < count; i++)
                     {
-                        var spread = Spread(ahead, i);
                         GameObject obj = PhotonNetwork.InstantiateRoomObject(cosmetic.prefab.ResourcePath,
-                            spread, Quaternion.identity);
+                            Spread(ahead, i), Quaternion.identity);
                         if (obj == null)
                             continue;
 

@@ -857,7 +857,7 @@ namespace LateJoinPlus.Moderation
             // The plugin component is added directly, in case the scene search failed or missed
             // it.
             if (info?.Instance != null && info.Instance.GetType().Assembly == code
-                && info.Instance.gameObject.scene.IsValid()) found.Add((MonoBehaviour)info.Instance);
+                && info.Instance.gameObject.scene.IsValid()) found.Add(info.Instance);
 
             foreach (var behaviour in found)
             {

@@ -110,7 +110,7 @@ namespace LateJoinPlus.Moderation {
             ShownUntil = 0f;
             // A count of 0 with a reason tells clients the countdown was called off; FromHost
             // shows the reason.
-            Hub.Send(Hub.ProtocolPlayers, "r.count", (object)0, why);
+            Hub.Send(Hub.ProtocolPlayers, "r.count", 0, why);
             StatusOverlay.ShowNotice(RunStartNote(why), 4f);
             ModLog.Run("Run start " + why + ".");
         }
@@ -129,7 +129,7 @@ namespace LateJoinPlus.Moderation {
             // the start. The empty reason means clients show no notice.
             _startAt = 0f;
             ShownUntil = 0f;
-            Hub.Send(Hub.ProtocolPlayers, "r.count", (object)0, "");
+            Hub.Send(Hub.ProtocolPlayers, "r.count", 0, "");
             var lobby = MenuPageLobby.instance;
             if (lobby == null || !SemiFunc.RunIsLobbyMenu()) return;
 
@@ -178,7 +178,7 @@ namespace LateJoinPlus.Moderation {
             if (whole != _lastSent && (whole % 5 == 0 || whole <= 10 || _lastSent < 0))
             {
                 _lastSent = whole;
-                Hub.Send(Hub.ProtocolPlayers, "r.count", (object)whole, _startedBy ?? "");
+                Hub.Send(Hub.ProtocolPlayers, "r.count", whole, _startedBy ?? "");
             }
         }
 
