@@ -12,7 +12,7 @@ namespace LateJoinPlus.Core
     // Config settings that the patches read.
     internal static class ModConfig
     {
-        // ---- Mod conflicts (the dropdowns live in MainMenuInterface) ----
+        // ---- Mod conflicts (the dropdowns live on the settings page, SettingsMenu.SettingsPage.cs) ----
         private static ConfigFile _conflictConfig;
 
         // Each row: the other mod's guid, its name, the config key,
