@@ -455,11 +455,11 @@ namespace LateJoinPlus.Guard
                         HostOnlyDrop(sender, methodName);
                         return false;
                     }
-                    object heal;
+                    object viewId;
                     // Index 0 is the target view id. Only an int id is checked here.
                     if (HostOrOwnerOnly.Contains(methodName) &&
-                        (heal = rpcData[(byte)0]) is int &&
-                        GameIgnores(sender.IsMasterClient, sender.ActorNumber, (int)heal))
+                        (viewId = rpcData[(byte)0]) is int &&
+                        GameIgnores(sender.IsMasterClient, sender.ActorNumber, (int)viewId))
                     {
                         HostOnlyDrop(sender, methodName);
                         return false;

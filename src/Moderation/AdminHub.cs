@@ -430,9 +430,9 @@ internal static class AdminHub
             {
                 // The name is "kind:item". With no colon, or a colon first, kind is empty and the
                 // whole name is the item.
-                int slash = name.IndexOf(':');
-                string kind = slash > 0 ? name.Substring(0, slash) : "";
-                string item = slash > 0 ? name.Substring(slash + 1) : name;
+                int colon = name.IndexOf(':');
+                string kind = colon > 0 ? name.Substring(0, colon) : "";
+                string item = colon > 0 ? name.Substring(colon + 1) : name;
                 // A moderator's request is capped by the host's setting; the host's own by the rate limit.
                 int cap = by.IsLocal ? RateCount : ModConfig.ModeratorSpawnMax?.Value ?? 5;
                 // Three of a monster, or the ask, whichever is smaller.
@@ -643,9 +643,9 @@ internal static class AdminHub
                         done = AdminActions.MoveTo(them, mine!, out message); caption = L.NF("brought to {0}", by_name); break;
                     case "sendto":
                     {
-                        var to = Guard.Watch.AvatarOf(other!.ActorNumber); string wherein = NameOf(other.ActorNumber);
-                        if (to == null) { message = L.NF("{0} has no character right now.", wherein); return false; }
-                        done = AdminActions.MoveTo(them, to, out message); caption = L.NF("sent to {0}", wherein); break;
+                        var to = Guard.Watch.AvatarOf(other!.ActorNumber); string targetName = NameOf(other.ActorNumber);
+                        if (to == null) { message = L.NF("{0} has no character right now.", targetName); return false; }
+                        done = AdminActions.MoveTo(them, to, out message); caption = L.NF("sent to {0}", targetName); break;
                     }
                     case "truck":
                         done = AdminActions.ToTruck(them, out message); caption = L.N("sent to the truck"); break;

@@ -300,19 +300,19 @@ namespace LateJoinPlus.Moderation
 
         internal static void SetMine(int bits)
         {
-            bool said = bits != Mine;
+            bool changed = bits != Mine;
             int before = Mine;
             // Masked so Ignored and NoTumble never reach our own body.
             Mine = bits & OwnGame;
             ApplyMine(before);
             // The notice appears only when powers change to a non-empty set; losing them all is
             // only logged.
-            if (said && Mine != 0)
+            if (changed && Mine != 0)
             {
                 string[] got = Powers.Where(p => (Mine & p.bit) != 0).Select(p => L.T(p.label)).ToArray();
                 StatusOverlay.ShowNotice(L.F("The host gave you: {0}.", string.Join(", ", got)), 5);
             }
-            if (said) ModLog.Admin("Our powers from the host: " + (Mine == 0 ? "none" : string.Join(", ", Powers.Where(p => (Mine & p.bit) != 0).Select(p => p.label))) + ".");
+            if (changed) ModLog.Admin("Our powers from the host: " + (Mine == 0 ? "none" : string.Join(", ", Powers.Where(p => (Mine & p.bit) != 0).Select(p => p.label))) + ".");
         }
 
         /// Our own body: god mode and endless stamina, switched on and back off.

@@ -156,14 +156,14 @@ namespace LateJoinPlus.Moderation
             // IMGUI calls this for layout and input events too. Drawing only on Repaint draws
             // everything once per frame.
             if (Event.current == null || Event.current.type != EventType.Repaint || !PhotonNetwork.InRoom) return;
-            bool masterPanel = ModConfig.ShowCallPanel.Value
+            bool showPanel = ModConfig.ShowCallPanel.Value
                 && (Calls.OnCall || Calls.RingingActor != 0)
                 && !MenuOpen() && !CallPhone.IsOpen;
             // When the phone shows the ring itself, this notice stays hidden so it isn't drawn
             // twice.
             bool ring = Calls.Incoming != null && !CallPhone.ShowsRing;
             bool countdown = RunControl.CountingDown && SemiFunc.RunIsLobbyMenu();
-            if (!masterPanel && !ring && !countdown) return;
+            if (!showPanel && !ring && !countdown) return;
             Wrap(delegate
             {
                 // Top-centre: the start-of-run countdown, in the lobby
@@ -174,7 +174,7 @@ namespace LateJoinPlus.Moderation
                 if (ring) DrawRing(LiveRing(Calls.Incoming), countdown ? CountdownBottom(PhotonNetwork.IsMasterClient) : 0f);
 
                 // The call panel, in its corner
-                if (masterPanel) DrawPanel(LivePanel());
+                if (showPanel) DrawPanel(LivePanel());
             });
         }
 

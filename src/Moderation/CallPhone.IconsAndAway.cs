@@ -292,12 +292,12 @@ namespace LateJoinPlus.Moderation
                     break;
 
                 default:
-                    var ys = new[] { Ui.Red, Ui.Orange, Ui.Yellow };
+                    var colours = new[] { Ui.Red, Ui.Orange, Ui.Yellow };
                     for (int line = 0; line < 3; line++)
                     {
                         for (int i = 0; i < 4; i++)
                         {
-                            Ui.Line(P(1.6f + i * 1.75f, 1.8f + line * 0.9f, 1.55f, 0.7f), ys[line]);
+                            Ui.Line(P(1.6f + i * 1.75f, 1.8f + line * 0.9f, 1.55f, 0.7f), colours[line]);
                         }
                     }
 

@@ -146,13 +146,13 @@ internal static partial class CallPhone
             Add(36, w =>
             {
                 var g = 6 * S;
-                var more2 = 44 * S;
+                var moreW = 44 * S;
                 // Only the row that holds the extra cell past count draws the More/Less button.
                 // Its fixed width and one gap are taken out before the rest is shared. Collapsed:
                 // each = (w.width - 44S - 6S - 2·6S) / 3.
                 var more = from + rowCells > count;
                 var cellCount = more ? rowCells - 1 : rowCells;
-                var each = (w.width - (more ? more2 + g : 0) - g * Mathf.Max(0, cellCount - 1)) / Mathf.Max(1, cellCount);
+                var each = (w.width - (more ? moreW + g : 0) - g * Mathf.Max(0, cellCount - 1)) / Mathf.Max(1, cellCount);
                 var x = w.x;
                 for (int i = 0; i < cellCount; i++)
                 {
@@ -166,7 +166,7 @@ internal static partial class CallPhone
                 if (more)
                 {
                     var text = _quickRaised ? L.T("Less") : L.T("More");
-                    if (Btn(new Rect(w.xMax - more2, w.y + 3 * S, more2, w.height - 6 * S), FitRow(text, 11f, more2 - 6 * S), Ui.Muted, 11f, "phone:quickmore"))
+                    if (Btn(new Rect(w.xMax - moreW, w.y + 3 * S, moreW, w.height - 6 * S), FitRow(text, 11f, moreW - 6 * S), Ui.Muted, 11f, "phone:quickmore"))
                     {
                         _quickRaised = !_quickRaised;
                         _threadToEnd = true;

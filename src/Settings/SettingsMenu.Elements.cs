@@ -30,9 +30,9 @@ namespace LateJoinPlus.Settings
             page.scrollView.scrollSpeed = new float?(3f);
             page.pageDimmerOpacity = 0.93f;
             FitPageDimmer(page);
-            var mask = page.maskPadding;
-            mask.top = 30f;
-            page.maskPadding = mask;
+            var padding = page.maskPadding;
+            padding.top = 30f;
+            page.maskPadding = padding;
             page.AddElement(parent => { OwnElement(MenuAPI.CreateREPOButton(L.T("Close"), new Action(CloseAll), parent, new Vector2(66f, 18f))); });
             page.AddElement(parent =>
             {

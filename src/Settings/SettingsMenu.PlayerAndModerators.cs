@@ -38,12 +38,12 @@ namespace LateJoinPlus.Settings
             string steam = demo != null ? demo.SteamId : Guard.SteamIdOf(actor);
             // A demo entry always counts as having a Steam id. A real player counts only when
             // Guard.IsSteamId accepts the id, and many sections below are skipped without it.
-            bool sid = demo != null || Guard.IsSteamId(steam);
+            bool hasSteamId = demo != null || Guard.IsSteamId(steam);
 
             REPOPopupPage page = NewPage(who, true);
             bool first = true;
 
-            if ((sid && (Hosting || ModView)))
+            if ((hasSteamId && (Hosting || ModView)))
             {
                 Heading(page, L.N("Personal tags"), true);
                 Text(page, C(Grey, L.T("Personal tags stay on this computer.")), 0.5f);
@@ -66,9 +66,9 @@ namespace LateJoinPlus.Settings
                 if (mark.Length > 0) Text(page, C(Orange, mark), 0.55f);
                 Toggle(page, "Protect from moderators",
                        demo != null ? demo.Protected : Protected.Is(steam),
-                       v => { if (demo != null && sid) Demo.SetProtected(actor, v);
-                              else if (sid) Hub.SetProtected(steam, who, v); });
-                if (sid) AddColorPicker(page, "Name colour", steam);
+                       v => { if (demo != null && hasSteamId) Demo.SetProtected(actor, v);
+                              else if (hasSteamId) Hub.SetProtected(steam, who, v); });
+                if (hasSteamId) AddColorPicker(page, "Name colour", steam);
 
                 // A moderator's permissions open from here; a player with
                 // LateJoinPlus can be made a moderator.
@@ -84,7 +84,7 @@ namespace LateJoinPlus.Settings
                            () => Push(() => BuildGrant(g.KeyId)));
                 }
                 else if ((demo != null ? demo.LateJoin == "LateJoinPlus"
-                                       : Hub.SpeaksModeration(actor) || Hub.NotAnswering(actor)) && sid)
+                                       : Hub.SpeaksModeration(actor) || Hub.NotAnswering(actor)) && hasSteamId)
                 {
                     // A player whose game hasn't answered yet can still be made a moderator; this
                     // line only explains the wait.
@@ -105,7 +105,7 @@ namespace LateJoinPlus.Settings
             bool canKick = May(Caps.Kick);
             bool canBan = May(Caps.Ban);
             // Blocking needs a Steam id as well as the permission.
-            bool canBlock = May(Caps.BlockList) && sid;
+            bool canBlock = May(Caps.BlockList) && hasSteamId;
             if (canKick || canBan || canBlock)
             {
                 Heading(page, "Remove", first);
@@ -161,14 +161,14 @@ namespace LateJoinPlus.Settings
             }
 
             // Notes: for the host and for moderators allowed to keep them.
-            if (Hub.Enabled && (demo != null || sid) && (Hosting || May(Caps.Notes)))
+            if (Hub.Enabled && (demo != null || hasSteamId) && (Hosting || May(Caps.Notes)))
             {
                 AddNotes(page, steam, name, first);
                 first = false;
             }
 
             // Anyone can keep these for themselves.
-            if (demo != null || sid)
+            if (demo != null || hasSteamId)
             {
                 Heading(page, "For you", first);
                 first = false;
@@ -193,7 +193,7 @@ namespace LateJoinPlus.Settings
             Heading(page, "Player", first);
             string tags = Tags(actor);
             if (tags.Length > 0) Text(page, tags, 0.6f);
-            Text(page, C(Grey, L.T("Steam ID") + " ") + (sid ? steam : L.T("unknown")), 0.52f);
+            Text(page, C(Grey, L.T("Steam ID") + " ") + (hasSteamId ? steam : L.T("unknown")), 0.52f);
 
             string line = demo != null
                 ? (demo.LateJoin == "LateJoinPlus"
@@ -212,7 +212,7 @@ namespace LateJoinPlus.Settings
             Text(page, C(Grey, L.T("Game version:") + " ") + version, 0.52f);
 
             // Only real players with a Steam id get a profile button.
-            if (sid && demo == null)
+            if (hasSteamId && demo == null)
                 Button(page, L.T("Steam Profile"), () => PlayerRemove.OpenProfile(actor));
             return page;
         }

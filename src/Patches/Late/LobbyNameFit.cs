@@ -60,9 +60,9 @@ internal static class LobbyNameFit
     // text showing the same words, so all of them are fitted the same way.
     private static TMP_Text[] TextsOf(MenuSlider slider)
     {
-        TMP_Text a = slider.elementNameText;
-        List<TMP_Text> texts = new List<TMP_Text> { a };
-        if (slider.segmentMaskText != null && slider.segmentText == a && slider.segmentMaskText != a)
+        TMP_Text nameText = slider.elementNameText;
+        List<TMP_Text> texts = new List<TMP_Text> { nameText };
+        if (slider.segmentMaskText != null && slider.segmentText == nameText && slider.segmentMaskText != nameText)
         {
             texts.Add(slider.segmentMaskText);
         }
@@ -71,7 +71,7 @@ internal static class LobbyNameFit
         {
             // Matched by its words, so any child showing the same name is fitted along with the
             // label. Empty texts never match.
-            if (!texts.Contains(extra) && !string.IsNullOrEmpty(extra.text) && extra.text == a.text)
+            if (!texts.Contains(extra) && !string.IsNullOrEmpty(extra.text) && extra.text == nameText.text)
             {
                 texts.Add(extra);
             }

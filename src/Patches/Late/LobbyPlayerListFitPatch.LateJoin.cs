@@ -368,8 +368,8 @@ namespace LateJoinPlus.Patches.Late
         {
             // Turns a list-space distance into the transform's parent space, so nested and scaled
             // parts shift by the same visible amount.
-            Vector3 device = list.TransformVector(new Vector3(amount, 0f, 0f));
-            t.localPosition += t.parent.InverseTransformVector(device);
+            Vector3 shift = list.TransformVector(new Vector3(amount, 0f, 0f));
+            t.localPosition += t.parent.InverseTransformVector(shift);
         }
 
         private static void SetWidth(RectTransform rect, Transform list, float width)

@@ -25,13 +25,13 @@ internal static class PausePlayerListFitPatch
         {
             List<Transform> rows = new List<Transform>();
             // When the field cannot be read, the layout is left as it was.
-            IDictionary book = SlidersField?.GetValue(__instance) as IDictionary;
-            if (book == null)
+            IDictionary sliders = SlidersField?.GetValue(__instance) as IDictionary;
+            if (sliders == null)
             {
                 return;
             }
 
-            foreach (object row in book.Values)
+            foreach (object row in sliders.Values)
             {
                 // Entries may be components or GameObjects. Destroyed ones compare equal to null
                 // and are skipped.
