@@ -275,8 +275,14 @@ namespace LateJoinPlus.Tests
             var log = World.LogFrom();
             StandIn.Game.NextLevel();
             Assert.True(Has(log, "[Run] Run starts in 5 s (Tess).", 2));
-            hal.Send("screen");
-            Assert.True(hal.WaitFor("RUN STARTS IN", 5));
+            // The count reaches Hal's game over the network, so the screen is read again until it shows.
+            bool shown = false;
+            for (int i = 0; i < 4 && !shown; i++)
+            {
+                hal.Send("screen");
+                shown = hal.WaitFor("RUN STARTS IN", 1);
+            }
+            Assert.True(shown);
 
             // Start again calls it off.
             StandIn.Game.NextLevel();
