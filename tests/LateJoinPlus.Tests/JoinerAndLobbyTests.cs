@@ -275,14 +275,7 @@ namespace LateJoinPlus.Tests
             var log = World.LogFrom();
             StandIn.Game.NextLevel();
             Assert.True(Has(log, "[Run] Run starts in 5 s (Tess).", 2));
-            // The count reaches Hal's game over the network, so the screen is read again until it shows.
-            bool shown = false;
-            for (int i = 0; i < 4 && !shown; i++)
-            {
-                hal.Send("screen");
-                shown = hal.WaitFor("RUN STARTS IN", 1);
-            }
-            Assert.True(shown);
+            Assert.True(hal.ScreenShows("RUN STARTS IN", 4));
 
             // Start again calls it off.
             StandIn.Game.NextLevel();

@@ -328,13 +328,7 @@ namespace LateJoinPlus.Tests
                 Assert.DoesNotContain(grabber, grabbing);
                 Assert.Same(level, RunManager.instance.levelCurrent);
                 const string note = "Only the host and moderators they allow can start the truck here.";
-                bool told = false;
-                for (int i = 0; i < 5 && !told; i++)
-                {
-                    p.Send("screen");
-                    told = p.WaitFor(note, 1);
-                }
-                Assert.True(told, string.Join("\n", p.Lines.TakeLast(30)));
+                Assert.True(p.ScreenShows(note, 5), string.Join("\n", p.Lines.TakeLast(30)));
                 // The host's own grab starts the truck.
                 StandIn.Game.Grab();
                 Assert.True(World.Until(() => RunManager.instance.levelCurrent != level, 3), "the host's grab did not start the truck");

@@ -48,6 +48,18 @@ namespace LateJoinPlus.Tests
         /// <summary>Keeps this process's own game running while the other player works; true once a line holds the text.</summary>
         internal bool WaitFor(string text, float seconds) => World.Until(() => Lines.Any(l => l.Contains(text)), seconds);
 
+        /// <summary>Reads the screen again, a second apart, until it shows the text: what it waits for may still be on its
+        /// way over the network.</summary>
+        internal bool ScreenShows(string text, int tries)
+        {
+            for (int i = 0; i < tries; i++)
+            {
+                Send("screen");
+                if (WaitFor(text, 1)) return true;
+            }
+            return false;
+        }
+
         /// <summary>Joins the test run's room and waits until this player is in it.</summary>
         internal void Join()
         {
