@@ -122,12 +122,12 @@ internal static class Calls
     internal static void RingPlayer(int actor)
     {
         bool into = OnCall;
-        if (Hosting) HostRing(PhotonNetwork.LocalPlayer, actor, into);
-        else Hub.SendToHost("c.ring", actor, into);
-
         // The ringing state is set even before the host rejects it. A refusal, a "c.rung" or the
         // RingSeconds timeout clears it.
         RingingActor = actor; RingingUntil = Time.unscaledTime + RingSeconds;
+        if (Hosting) { HostRing(PhotonNetwork.LocalPlayer, actor, into); if (RingingActor == 0) return; }
+        else Hub.SendToHost("c.ring", actor, into);
+
         ModLog.Calls("Ringing " + NameOf(actor) + (into ? " to bring them into our call." : "."));
         StatusOverlay.ShowNotice(L.F("Ringing {0}…", NameOf(actor)), 4f); Hub.Notify();
     }
